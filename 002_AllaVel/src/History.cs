@@ -1,0 +1,114 @@
+using System.IO;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.Security.Policy;
+
+using System.Xml.Serialization;
+using System.Data.Common;
+using System.Net.Cache;
+using W = System.Windows;
+using WF = System.Windows.Forms;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Forms;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using AllaVel.Core.Activation;
+using AllaVel.Core.Api;
+using AllaVel.Core.Claim;
+using AllaVel.Core.Models;
+using AllaVel.Core.Support;
+using AllaVel.DownloadEngine.Engine;
+using AllaVel.DownloadEngine.Integrations;
+using AllaVel.DownloadEngine.Split;
+using AllaVel.DownloadEngine.Transport;
+using AllaVel.Providers.Cache;
+using AllaVel.Providers.Jdown;
+using AllaVel.Providers.Projects;
+using AllaVel.Providers.Quark;
+using AllaVel.Providers.Selection;
+using AllaVel.Providers.Transfer;
+using AllaVel.Providers.Update;
+
+namespace AllaVel
+{
+    /// <summary>
+    /// Order values fix the serialized member sequence, so a new member should take the next number
+    /// rather than reuse one.
+    /// </summary>
+    [DataContract]
+    public class HistoryRecord
+    {
+        [DataMember(Order = 1)]
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Size and Time are stored as text, not numbers.
+        /// </summary>
+        [DataMember(Order = 2)]
+        public string Size { get; set; }
+
+        [DataMember(Order = 3)]
+        public string Path { get; set; }
+
+        [DataMember(Order = 4)]
+        public string Status { get; set; }
+
+        [DataMember(Order = 5)]
+        public string Time { get; set; }
+    }
+
+    /// <summary>
+    /// Members are ordered 1 to 11, and a new field continues from 12.
+    /// </summary>
+    [DataContract]
+    public class ShareHistoryEntry
+    {
+        [DataMember(Order = 1)]
+        public string PwdId { get; set; }
+
+        [DataMember(Order = 2)]
+        public string Passcode { get; set; }
+
+        [DataMember(Order = 3)]
+        public string StartFid { get; set; }
+
+        // 分享里选中的那一项的名字。
+        [DataMember(Order = 4)]
+        public string Name { get; set; }
+
+        // 选中项是否文件夹。
+        [DataMember(Order = 5)]
+        public bool IsFolder { get; set; }
+
+        [DataMember(Order = 6)]
+        public string Time { get; set; }
+
+        [DataMember(Order = 7)]
+        public bool Pinned { get; set; }
+
+        // 所属网盘。
+        [DataMember(Order = 8)]
+        public int PanKind { get; set; }
+
+        // 分享有效期类型。
+        [DataMember(Order = 9)]
+        public int Validity { get; set; }
+
+        // 到期本地时间(yyyy-MM-dd HH:mm)。
+        [DataMember(Order = 10)]
+        public string ValidityAt { get; set; }
+
+        // 分享原始链接。
+        [DataMember(Order = 11)]
+        public string Url { get; set; }
+    }
+}
