@@ -34,7 +34,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
     private readonly ShareSession _share = new();
     private readonly SemaphoreSlim _panSwitchGate = new(1, 1);
     private string _curFid = "0";
-    private readonly SettingsAccess _settingsAccess = new();
+    private SettingsAccess _settings = new();
     private readonly AllaVel.Core.Support.LinkCache _linkCache = new();   // 直链缓存
     private readonly Dictionary<string, int> _autoRetryRoundsByDest =
         new(StringComparer.OrdinalIgnoreCase);
@@ -56,7 +56,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
     private int _queueLowWater = 6;
     private readonly System.Collections.Generic.HashSet<string> _taskGroupNamesUsed = new();
     private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<System.Windows.Controls.Border>> _favoriteBadges = new();
-    private System.Collections.Generic.List<AllaVel.DownloadEngine.Duplicate.ShareHistoryEntry> _historyItems = new();
+    private System.Collections.Generic.List<ShareHistoryEntry> _historyItems = new();
     private readonly System.Collections.Generic.Dictionary<string, System.Windows.Controls.Border> _historyBadges = new();
     private string _islandChainVerb = "正在准备直链";
     private readonly System.Collections.Generic.Dictionary<string, int> _logDupCount = new();

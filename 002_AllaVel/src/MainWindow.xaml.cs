@@ -475,7 +475,7 @@ namespace AllaVel
                 var primary = AccountStore.GetPrimary((int)kind);
                 if (primary != null)
                 {
-                    var cap = primary.Caption;
+                    var cap = primary.DisplayName;
                     if (!string.IsNullOrWhiteSpace(cap)) return cap!.Trim();
                 }
             }

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using AllaVel.Core.Support;
+
+namespace AllaVel
+{
+    /// <summary>
+    /// settings.json：放在程序目录（跟着程序走）；程序目录写不进去时改放 AppData\Local\AllaVel。
+    /// 凭证类字段用 SecretProtector.ProtectField 加密成 "enc:v1:..." 再落盘，读回时解密。
+    /// </summary>
+    public static class SettingsStore
+    {
+        private const string FileName = "settings.json";
+        private static readonly object Gate = new object();
+        private static string _path;
+
+        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true };
+
+        /// <summary>设置文件完整路径（进程内只定一次）。</summary>
+        public static string FilePath
+        {
+            get
+            {
+                lock (Gate)
+                {
+                    if (_path != null) return _path;
+                    string beside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileName);
+                    // 程序目录已有设置文件、或程序目录可写，就用程序目录；否则退到 AppData。
+                    _path = File.Exists(beside) || Util.IsWritable(AppDomain.CurrentDomain.BaseDirectory)
+                        ? beside
+                        : Path.Combine(Util.GetLocalAppDataDir(), FileName);
+                    return _path;
+                }
+            }
+        }
+
+        /// <summary>读设置；文件不存在或读不动时返回默认设置（读不动的文件改名留档，不被下次保存覆盖）。</summary>
+        public static SettingsAccess Load()
+        {
+            lock (Gate)
+            {
+                string path = FilePath;
+                try
+                {
+                    if (!File.Exists(path)) return new SettingsAccess();
+                    var s = JsonSerializer.Deserialize<SettingsAccess>(File.ReadAllText(path), Json) ?? new SettingsAccess();
+                    s.Cookie = SecretProtector.UnprotectField(s.Cookie);
+                    s.UcCookie = SecretProtector.UnprotectField(s.UcCookie);
+                    s.AliyunRefreshToken = SecretProtector.UnprotectField(s.AliyunRefreshToken);
+                    s.AliyunAccessToken = SecretProtector.UnprotectField(s.AliyunAccessToken);
+                    s.AliyunDevicePrivateKey = SecretProtector.UnprotectField(s.AliyunDevicePrivateKey);
+                    s.XunleiPanToken = SecretProtector.UnprotectField(s.XunleiPanToken);
+                    s.XunleiRefreshToken = SecretProtector.UnprotectField(s.XunleiRefreshToken);
+                    s.XunleiWebRefreshToken = SecretProtector.UnprotectField(s.XunleiWebRefreshToken);
+                    s.XunleiCaptchaToken = SecretProtector.UnprotectField(s.XunleiCaptchaToken);
+                    return s;
+                }
+                catch (Exception ex)
+                {
+                    try
+                    {
+                        string dest = path + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+                        if (!File.Exists(dest)) File.Move(path, dest);
+                        LogStore.Append("[settings] 设置文件读不动（" + ex.GetType().Name + "），已留档为 " + Path.GetFileName(dest) + "，按默认设置启动");
+                    }
+                    catch { }
+                    return new SettingsAccess();
+                }
+            }
+        }
+
+        /// <summary>原子写入设置；失败只记日志，不抛给界面。</summary>
+        public static void Save(SettingsAccess settings)
+        {
+            if (settings == null) return;
+            lock (Gate)
+            {
+                try
+                {
+                    var s = settings.Copy();
+                    s.Cookie = SecretProtector.ProtectField(s.Cookie);
+                    s.UcCookie = SecretProtector.ProtectField(s.UcCookie);
+                    s.AliyunRefreshToken = SecretProtector.ProtectField(s.AliyunRefreshToken);
+                    s.AliyunAccessToken = SecretProtector.ProtectField(s.AliyunAccessToken);
+                    s.AliyunDevicePrivateKey = SecretProtector.ProtectField(s.AliyunDevicePrivateKey);
+                    s.XunleiPanToken = SecretProtector.ProtectField(s.XunleiPanToken);
+                    s.XunleiRefreshToken = SecretProtector.ProtectField(s.XunleiRefreshToken);
+                    s.XunleiWebRefreshToken = SecretProtector.ProtectField(s.XunleiWebRefreshToken);
+                    s.XunleiCaptchaToken = SecretProtector.ProtectField(s.XunleiCaptchaToken);
+                    byte[] data = JsonSerializer.SerializeToUtf8Bytes(s, Json);
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                    if (!AllaVel.Core.Storage.AtomicFile.Write(FilePath, fs => fs.Write(data, 0, data.Length), out var failure))
+                        LogStore.Append("[settings] 保存失败: " + (failure == null ? "未知原因" : failure.GetType().Name + " " + failure.Message));
+                }
+                catch (Exception ex)
+                {
+                    LogStore.Append("[settings] 保存失败: " + ex.GetType().Name + " " + ex.Message);
+                }
+            }
+        }
+    }
+}
