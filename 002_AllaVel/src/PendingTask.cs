@@ -4,8 +4,9 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using AllaVel.Application.Services;
+using System.Text.Json;
 using AllaVel.Core.Api;
+using AllaVel.Core.Support;
 using AllaVel.DownloadEngine;
 
 namespace AllaVel
@@ -79,10 +80,19 @@ namespace AllaVel
                 Sha1 = p.Sha1,
                 Sha256 = p.Sha256,
                 AccountTag = p.AccountTag,
-                LinkSnapshot = string.IsNullOrEmpty(job.Url) ? null
-                    : AllaVel.Application.Services.LinkSnapshot.Pack(job.Url, job.Cookie, job.Referer, job.UserAgent, job.Origin),
+                LinkSnapshot = PackSnapshot(job),
                 ResumeHint = string.IsNullOrEmpty(resumeHint) ? null : resumeHint,
             };
+        }
+
+        /// <summary>直链快照：LinkSnapshot.TryUnpack 读的 JSON 对象 {"Url","Cookie","Referer","UserAgent","Origin"}；没有直链时为 null。</summary>
+        private static string PackSnapshot(DownloadJob job)
+        {
+            if (string.IsNullOrEmpty(job.Url)) return null;
+            return JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["Url"] = job.Url, ["Cookie"] = job.Cookie, ["Referer"] = job.Referer, ["UserAgent"] = job.UserAgent, ["Origin"] = job.Origin,
+            });
         }
 
         /// <summary>这条任务的来源（自有 / 分享 / 哪种分享），决定续传走哪条取链路。</summary>
