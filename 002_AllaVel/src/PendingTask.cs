@@ -85,13 +85,16 @@ namespace AllaVel
             };
         }
 
-        /// <summary>直链快照：LinkSnapshot.TryUnpack 读的 JSON 对象 {"Url","Cookie","Referer","UserAgent","Origin"}；没有直链时为 null。</summary>
+        /// <summary>
+        /// 直链快照：LinkSnapshot.TryUnpack 读的 JSON 对象 {"Url","Referer","UserAgent","Origin"}；没有直链时为 null。
+        /// Cookie 不进存档（这个文件不加密）：续传时取当时账号的 Cookie。
+        /// </summary>
         private static string PackSnapshot(DownloadJob job)
         {
             if (string.IsNullOrEmpty(job.Url)) return null;
             return JsonSerializer.Serialize(new Dictionary<string, string>
             {
-                ["Url"] = job.Url, ["Cookie"] = job.Cookie, ["Referer"] = job.Referer, ["UserAgent"] = job.UserAgent, ["Origin"] = job.Origin,
+                ["Url"] = job.Url, ["Referer"] = job.Referer, ["UserAgent"] = job.UserAgent, ["Origin"] = job.Origin,
             });
         }
 
