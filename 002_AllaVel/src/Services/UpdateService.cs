@@ -55,7 +55,7 @@ namespace AllaVel.Services
         {
             int n = _parts.Length;
             while (n > 3 && _parts[n - 1] == 0) n--;
-            return string.Join(".", _parts, 0, n);
+            return string.Join(".", System.Linq.Enumerable.Take(_parts, n));
         }
     }
 
