@@ -81,7 +81,7 @@ namespace AllaVel
             string dir = null;
             // The report goes beside the log file, and if that directory cannot be found the
             // report path stays null.
-            try { dir = global::System.IO.Path.GetDirectoryName(AllaVel.Core.Support.LogStore.FilePath); } catch { }
+            try { dir = global::System.IO.Path.GetDirectoryName(LogStore.FilePath); } catch { }
             if (!string.IsNullOrEmpty(dir)) _reportPath = global::System.IO.Path.Combine(dir, "h2bench-report.txt");
             // Each run starts a fresh report, because Append only ever appends.
             try { global::System.IO.File.Delete(_reportPath); } catch { }

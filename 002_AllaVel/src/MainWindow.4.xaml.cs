@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using AllaVel.Application.Services;
+using static AllaVel.Core.Support.ClientIdentity;
 using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;

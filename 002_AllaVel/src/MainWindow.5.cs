@@ -36,6 +36,8 @@ public partial class MainWindow : Window, IStoredCleanupHost
     private string _curFid = "0";
     private readonly SettingsAccess _settingsAccess = new();
     private readonly AllaVel.Core.Support.LinkCache _linkCache = new();   // 直链缓存
+    /// <summary>取链流水线与换链用的直链缓存就是 _linkCache：换账号、解析新分享时随它一起清空。</summary>
+    private AllaVel.Core.Support.LinkCache LinkCacheForAccount => _linkCache;
     private readonly Dictionary<string, int> _autoRetryRoundsByDest =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentQueue<LogLine> _logQueue = new();
