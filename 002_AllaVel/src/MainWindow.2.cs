@@ -142,9 +142,9 @@ namespace AllaVel
             // The cached link is dropped before fetching, so a stale or expired entry is never
             // handed back.
             LinkCacheForAccount.Invalidate(item.Fid);
-            // Shares from these two kinds go through an IPanProvider. Other shared items use a
+            // Shares from the provider kinds go through an IPanProvider. Other shared items use a
             // QuarkClient below.
-            if (item.FromShare && (kind == PanKind.Alipan || kind == PanKind.Pan115))
+            if (item.FromShare && LinkRoutePolicy.IsProviderKind(kind))
             {
                 IPanProvider shareProv = ProviderForKind(kind);
                 if (shareProv == null) { LogDetail("换链失败：当前没有可用的 " + PanUrlParser.DisplayNameOf(kind) + " 会话（这条任务来自该网盘的分享）"); return null; }

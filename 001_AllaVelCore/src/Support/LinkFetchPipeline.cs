@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 
 namespace AllaVel.Core.Support
@@ -14,7 +15,7 @@ namespace AllaVel.Core.Support
 
     /// <summary>
     /// 取直链的流水线：先查缓存，其余按 BatchSize 分批交给 fetchBatch；
-    /// 一批抛出可重试的错误时退避后重试（最多 MaxAttempts 次），仍失败就记下并接着取下一批。
+    /// 一批抛出可重试的错误（传输层异常、可重试的 HTTP 状态、RetryPolicy 认为可重试的失败）时退避后重试（最多 MaxAttempts 次），仍失败就记下并接着取下一批。
     /// 服务端应答了但没给某个文件直链的，不重试（换一次也是一样）。
     /// </summary>
     public static class LinkFetchPipeline
@@ -60,7 +61,10 @@ namespace AllaVel.Core.Support
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                     catch (Exception ex)
                     {
-                        bool retryable = RetryPolicy.IsTransportIo(ex) || RetryPolicy.IsRetryableFailure(ex.Message);
+                        // 服务端明确答了不可重试的状态码（如 403/404），换一次也一样。
+                        bool retryable = ex is QuarkApiException qa && qa.HttpStatus.HasValue
+                            ? RetryPolicy.IsRetryableHttpStatus(qa.HttpStatus.Value)
+                            : RetryPolicy.IsTransportIo(ex) || RetryPolicy.IsRetryableFailure(ex.Message);
                         if (!retryable || attempt >= MaxAttempts)
                         {
                             log?.Invoke("取直链失败（" + batch.Count + " 个文件）：" + ex.Message);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;
 using Xunit;
@@ -40,7 +41,7 @@ namespace AllaVel.Tests.Core
             var r = await LinkFetchPipeline.FetchAsync(Targets(LinkFetchPipeline.BatchSize + 2), null, null,
                 b =>
                 {
-                    if (calls++ == 0) throw new InvalidOperationException("该文件类型不支持下载");
+                    if (calls++ == 0) throw new QuarkApiException("文件不存在", 404);
                     return Task.FromResult(LinksFor(b).Take(1).ToList());
                 },
                 null, logged.Add, CancellationToken.None);
