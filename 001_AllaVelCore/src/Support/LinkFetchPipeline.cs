@@ -15,7 +15,8 @@ namespace AllaVel.Core.Support
 
     /// <summary>
     /// 取直链的流水线：先查缓存，其余按 BatchSize 分批交给 fetchBatch；
-    /// 一批抛出可重试的错误（传输层异常、可重试的 HTTP 状态、RetryPolicy 认为可重试的失败）时退避后重试（最多 MaxAttempts 次），仍失败就记下并接着取下一批。
+    /// 一批抛出可重试的错误（传输层异常、可重试的 HTTP 状态、RetryPolicy 认为可重试的失败）时
+    /// 退避后重试（最多 MaxAttempts 次），仍失败就记下并接着取下一批。
     /// 服务端应答了但没给某个文件直链的，不重试（换一次也是一样）。
     /// </summary>
     public static class LinkFetchPipeline
