@@ -121,6 +121,35 @@ namespace AllaVel.Tests.Providers
         }
 
         [Fact]
+        public async Task ShareLink_ExpiredStoken_ReResolvesAlongRelDir()
+        {
+            var acc = Server.AddQuarkAccount("续传者");
+            var share = Server.AddQuarkShare("续传", "r5t6");
+            byte[] data = StandInServer.Generate(1234, 7);
+            var dir = share.Root.Folder("一级").Folder("二级");
+            var file = dir.File("v.bin", data);
+            using var client = new QuarkClient(acc.Cookie, PanKind.Quark);
+            string oldStoken = await client.GetStokenAsync(share.PwdId, "r5t6");
+            share.ExpireStokens();
+
+            string freshStoken = null, freshToken = null;
+            ShareLinkResolution r = await client.ResolveShareLinkAsync(file.Fid, "stale", share.PwdId, oldStoken, "r5t6", "0", "一级\\二级",
+                (s, t) => { freshStoken = s; freshToken = t; }, null, CancellationToken.None);
+            Assert.True(r.ReResolved);
+            using var http = new HttpClient();
+            Assert.Equal(data, await http.GetByteArrayAsync(r.Url));
+            Assert.NotEqual(oldStoken, freshStoken);
+            Assert.Contains(await client.ShareDetailAsync(share.PwdId, freshStoken, dir.Fid), e => e.Token == freshToken);
+
+            // 提取码被改掉：重新解析不成，返回空结果而不抛出。
+            share.Passcode = "zzzz";
+            share.ExpireStokens();
+            ShareLinkResolution dead = await client.ResolveShareLinkAsync(file.Fid, freshToken, share.PwdId, freshStoken, "r5t6", "0", "一级\\二级", null, null, CancellationToken.None);
+            Assert.Null(dead.Url);
+            Assert.False(dead.ReResolved);
+        }
+
+        [Fact]
         public async Task SaveShare_OverCapacity_IsReportedAsCapacity()
         {
             var acc = Server.AddQuarkAccount("小容量", total: 1000);

@@ -130,7 +130,7 @@ namespace AllaVel.Providers.Quark
             if (!info.ok) { LastError = info.error; return (false, null); }
             if (!string.IsNullOrEmpty(info.avatar)) AvatarUrl = info.avatar;
             string uid = QuarkSession.CookieValue(CookieStr, "__uid");
-            AccountSig = string.IsNullOrEmpty(uid) ? null : Kind.ToString().ToLowerInvariant() + ":" + uid;
+            AccountSig = string.IsNullOrEmpty(uid) ? null : (Kind == PanKind.Uc ? "uc:" : "quark:") + uid;
             Interlocked.Exchange(ref _expiredRaised, 0);
             return (true, info.nick);
         }
@@ -250,20 +250,20 @@ namespace AllaVel.Providers.Quark
         /// <summary>
         /// 自有文件的直链。retry 为 true 时，网络故障与 408/429/5xx 按 RetryPolicy 退避再试（最多 3 次）。
         /// </summary>
-        public async Task<List<DownloadLink>> GetDownloadAsync(IEnumerable<string> fids, bool retry)
+        public async Task<List<DownloadLink>> GetDownloadAsync(IEnumerable<string> fids, bool retry, CancellationToken ct = default)
         {
             var body = new { fids = fids.ToArray() };
             for (int attempt = 1; ; attempt++)
             {
                 try
                 {
-                    return Links(await CallAsync(HttpMethod.Post, "/1/clouddrive/file/download", body, CancellationToken.None).ConfigureAwait(false));
+                    return Links(await CallAsync(HttpMethod.Post, "/1/clouddrive/file/download", body, ct).ConfigureAwait(false));
                 }
                 catch (QuarkApiException ex) when (retry && attempt < 3
                     && (ex.HttpStatus == null ? RetryPolicy.IsTransportIo(ex) : RetryPolicy.IsRetryableHttpStatus(ex.HttpStatus.Value)))
                 {
                     Log("取直链失败（第 " + attempt + " 次）：" + ex.Message);
-                    await RetryPolicy.BackoffAsync(attempt, CancellationToken.None).ConfigureAwait(false);
+                    await RetryPolicy.BackoffAsync(attempt, ct).ConfigureAwait(false);
                 }
             }
         }
@@ -378,23 +378,32 @@ namespace AllaVel.Providers.Quark
             {
                 log?.Invoke("分享直链获取失败：" + ex.Message + "，重新解析分享…");
             }
-            string fresh = await GetStokenAsync(pwdId, passcode).ConfigureAwait(false);
-            if (string.IsNullOrEmpty(fresh)) return new ShareLinkResolution();
-            string dir = string.IsNullOrEmpty(startFid) ? "0" : startFid;
-            foreach (string seg in ShareRelPath.Segments(shareRelDir))
+            try
             {
-                QuarkFileEntry sub = (await ShareDetailAsync(pwdId, fresh, dir, ct).ConfigureAwait(false)).FirstOrDefault(e => e.IsDir && e.Name == seg);
-                if (sub == null) { log?.Invoke("重新解析分享：找不到目录「" + seg + "」"); return new ShareLinkResolution(); }
-                dir = sub.Fid;
+                string fresh = await GetStokenAsync(pwdId, passcode).ConfigureAwait(false);
+                if (string.IsNullOrEmpty(fresh)) return new ShareLinkResolution();
+                string dir = string.IsNullOrEmpty(startFid) ? "0" : startFid;
+                foreach (string seg in ShareRelPath.Segments(shareRelDir))
+                {
+                    QuarkFileEntry sub = (await ShareDetailAsync(pwdId, fresh, dir, ct).ConfigureAwait(false)).FirstOrDefault(e => e.IsDir && e.Name == seg);
+                    if (sub == null) { log?.Invoke("重新解析分享：找不到目录「" + seg + "」"); return new ShareLinkResolution(); }
+                    dir = sub.Fid;
+                }
+                QuarkFileEntry hit = (await ShareDetailAsync(pwdId, fresh, dir, ct).ConfigureAwait(false)).FirstOrDefault(e => e.Fid == fid);
+                if (hit == null) { log?.Invoke("重新解析分享：分享里已没有这个文件"); return new ShareLinkResolution(); }
+                onReResolved?.Invoke(fresh, hit.Token);
+                return new ShareLinkResolution
+                {
+                    Url = FirstUrl(await GetShareDownloadAsync(pwdId, fresh, new[] { fid }, new[] { hit.Token ?? "" }, ct).ConfigureAwait(false)),
+                    ReResolved = true,
+                };
             }
-            QuarkFileEntry hit = (await ShareDetailAsync(pwdId, fresh, dir, ct).ConfigureAwait(false)).FirstOrDefault(e => e.Fid == fid);
-            if (hit == null) { log?.Invoke("重新解析分享：分享里已没有这个文件"); return new ShareLinkResolution(); }
-            onReResolved?.Invoke(fresh, hit.Token);
-            return new ShareLinkResolution
+            catch (QuarkApiException ex)
             {
-                Url = FirstUrl(await GetShareDownloadAsync(pwdId, fresh, new[] { fid }, new[] { hit.Token ?? "" }, ct).ConfigureAwait(false)),
-                ReResolved = true,
-            };
+                // 分享被取消、删除或改了提取码：没有重新解析成，由调用方提示。
+                log?.Invoke("重新解析分享失败：" + ex.Message);
+                return new ShareLinkResolution();
+            }
         }
 
         private static string FirstUrl(List<DownloadLink> links)

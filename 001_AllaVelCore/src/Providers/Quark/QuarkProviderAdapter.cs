@@ -53,7 +53,7 @@ namespace AllaVel.Providers.Quark
 
         public Task<List<DownloadLink>> GetOwnDownloadLinksAsync(List<PanFileEntry> files, CancellationToken ct)
         {
-            return _client.GetDownloadAsync(files.Select(f => f.Fid), true);
+            return _client.GetDownloadAsync(files.Select(f => f.Fid), true, ct);
         }
 
         public async Task<List<DownloadLink>> GetShareDownloadLinksAsync(PanShareRef share, List<PanFileEntry> files, CancellationToken ct)

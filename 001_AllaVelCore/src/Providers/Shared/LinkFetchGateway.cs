@@ -14,7 +14,7 @@ namespace AllaVel.Providers.Shared
         /// <summary>转存后的副本（已在中转账号自己的网盘里）。不在这里重试：取不到时调用方会先核对转存结果再取。</summary>
         public static Task<List<DownloadLink>> FetchTransitAsync(QuarkClient transit, IList<LinkTarget> targets, CancellationToken ct = default)
         {
-            return transit.GetDownloadAsync(targets.Select(t => t.Fid), false);
+            return transit.GetDownloadAsync(targets.Select(t => t.Fid), false, ct);
         }
 
         /// <summary>夸克 / UC 分享，不转存：凭 stoken 与各文件的 token 取链。</summary>
@@ -26,7 +26,7 @@ namespace AllaVel.Providers.Shared
         /// <summary>夸克 / UC 自己网盘里的文件。</summary>
         public static Task<List<DownloadLink>> FetchQuarkOwnAsync(QuarkClient client, IList<LinkTarget> targets, CancellationToken ct = default)
         {
-            return client.GetDownloadAsync(targets.Select(t => t.Fid), true);
+            return client.GetDownloadAsync(targets.Select(t => t.Fid), true, ct);
         }
 
         /// <summary>云端盘（阿里 / 迅雷等）的分享。</summary>
