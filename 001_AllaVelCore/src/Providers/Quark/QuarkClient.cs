@@ -61,9 +61,15 @@ namespace AllaVel.Providers.Quark
 
         private void Absorb(QuarkSession.Reply r)
         {
-            if (r.SetCookies.Count == 0) return;
+            // 只在某一项的值真变了时才改写（重发同值不算轮换）。
+            bool changed = r.SetCookies.Any(sc =>
+            {
+                string pair = sc.Split(';')[0];
+                int eq = pair.IndexOf('=');
+                return eq > 0 && QuarkSession.CookieValue(CookieStr, pair.Substring(0, eq).Trim()) != pair.Substring(eq + 1).Trim();
+            });
+            if (!changed) return;
             string merged = QuarkSession.MergeCookies(CookieStr, r.SetCookies);
-            if (merged == CookieStr) return;
             CookieStr = merged;
             QuarkSession.Diag(PanUrlParser.DisplayNameOf(Kind) + " Cookie 已由服务端更新");
             try { CookieChanged?.Invoke(merged); } catch { }
