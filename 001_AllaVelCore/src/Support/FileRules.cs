@@ -35,7 +35,7 @@ namespace AllaVel.Core.Support
     }
 
     /// <summary>
-    /// 清扫历史遗留的分片目录（*.qparts）：只看根目录本身和它的直接子目录，
+    /// 清扫历史遗留的分片目录（*.qparts，现在的下载用 .geziparts / .geziresume，续传不靠它们）：只看根目录本身和它的直接子目录，
     /// 最后写入早于 olderThanDays 天的才删；keep 里的目录（仍在用的）不动；删不掉的（被占用）计入 Skipped。
     /// </summary>
     public static class PartsSweeper
