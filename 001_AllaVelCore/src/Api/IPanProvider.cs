@@ -24,6 +24,10 @@ namespace AllaVel.Core.Api
         Task DeleteFilesAsync(IList<string> fids);
         Task<List<DownloadLink>> GetOwnDownloadLinksAsync(List<PanFileEntry> files, CancellationToken ct);
         Task<List<DownloadLink>> GetShareDownloadLinksAsync(PanShareRef share, List<PanFileEntry> files, CancellationToken ct);
+        /// <summary>列出分享里的一个目录（FetchOtherPanDirPageAsync 用；分享根：阿里 "root"，迅雷 ""）。
+        /// 夸克/UC 的分享走 QuarkClient，不经这里。</summary>
+        Task<IReadOnlyList<QuarkFileEntry>> ListShareDirAsync(PanShareRef share, string fid, CancellationToken ct = default)
+            => throw new NotSupportedException();
     }
 
     /// <summary>网盘容量（字节）。</summary>
