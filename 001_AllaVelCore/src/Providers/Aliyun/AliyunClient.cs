@@ -189,6 +189,11 @@ namespace AllaVel.Providers.Aliyun
                     _signature = null;
                     await EnsureSessionAsync(ct).ConfigureAwait(false);
                 }
+                else if (RefreshToken.Length == 0)
+                {
+                    LastError = ErrorOf(status, root) + "（只有 access_token，没有 refresh_token 可续，请重新登录）";
+                    throw new QuarkApiException(LastError, 401);
+                }
                 else if (!await EnsureTokenAsync(true, ct).ConfigureAwait(false)) throw new QuarkApiException(LastError, 401);
                 (status, root) = await SendAsync(url, body, AccessToken, _signature, ct, shareToken).ConfigureAwait(false);
             }
@@ -351,14 +356,15 @@ namespace AllaVel.Providers.Aliyun
         private async Task<string> ShareTokenAsync(PanShareRef share, bool fresh, CancellationToken ct)
         {
             string id = share.ShareId ?? "";
+            string key = id + "|" + (share.Passcode ?? "");
             lock (_shareTokens)
             {
-                if (!fresh && _shareTokens.TryGetValue(id, out var cached)) return cached;
+                if (!fresh && _shareTokens.TryGetValue(key, out var cached)) return cached;
             }
             var root = await CallAsync(DriveApi + "/v2/share_link/get_share_token", new { share_id = id, share_pwd = share.Passcode ?? "" }, ct).ConfigureAwait(false);
             string token = Str(root, "share_token");
             if (string.IsNullOrEmpty(token)) throw new QuarkApiException("没拿到分享令牌（share_token）");
-            lock (_shareTokens) _shareTokens[id] = token;
+            lock (_shareTokens) _shareTokens[key] = token;
             return token;
         }
 

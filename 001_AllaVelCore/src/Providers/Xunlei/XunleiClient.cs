@@ -237,18 +237,20 @@ namespace AllaVel.Providers.Xunlei
                 LastError = "分享不可用：" + status + " " + (XunleiProtocol.Str(root, "share_status_text") ?? "");
                 throw new QuarkApiException(LastError);
             }
-            lock (_passCodeTokens) _passCodeTokens[share.ShareId ?? ""] = XunleiProtocol.Str(root, "pass_code_token") ?? "";
+            lock (_passCodeTokens) _passCodeTokens[ShareKey(share)] = XunleiProtocol.Str(root, "pass_code_token") ?? "";
             return root;
         }
+
+        private static string ShareKey(PanShareRef share) => (share.ShareId ?? "") + "|" + (share.Passcode ?? "");
 
         private async Task<string> PassCodeTokenAsync(PanShareRef share, CancellationToken ct)
         {
             lock (_passCodeTokens)
             {
-                if (_passCodeTokens.TryGetValue(share.ShareId ?? "", out var t)) return t;
+                if (_passCodeTokens.TryGetValue(ShareKey(share), out var t)) return t;
             }
             await ShareRootPageAsync(share, "", ct).ConfigureAwait(false);
-            lock (_passCodeTokens) return _passCodeTokens[share.ShareId ?? ""];
+            lock (_passCodeTokens) return _passCodeTokens[ShareKey(share)];
         }
 
         /// <summary>列分享里的一个目录；分享根是 ""。</summary>
