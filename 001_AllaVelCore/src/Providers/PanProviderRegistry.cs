@@ -1,6 +1,7 @@
 using System;
 using AllaVel.Core.Api;
 using AllaVel.Providers.Aliyun;
+using AllaVel.Providers.Quark;
 using AllaVel.Providers.Xunlei;
 
 namespace AllaVel.Providers
@@ -14,6 +15,10 @@ namespace AllaVel.Providers
             cred = cred ?? new PanCredential();
             switch (kind)
             {
+                case PanKind.Quark:
+                    return new QuarkProviderAdapter(new QuarkClient(cred.QuarkCookie ?? "", PanKind.Quark), true);
+                case PanKind.Uc:
+                    return new QuarkProviderAdapter(new QuarkClient(cred.UcCookie ?? "", PanKind.Uc), true);
                 case PanKind.Aliyun:
                     // 两把令牌都交给客户端：access_token 先用，过期了再拿 refresh_token 续。
                     return new AliyunClient(cred.RefreshToken, null, null, cred.AccessToken, cred.AliyunDeviceId, cred.AliyunDevicePrivateKey);

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using AllaVel.Core.Api;
 using AllaVel.Providers;
 using AllaVel.Providers.Aliyun;
+using AllaVel.Providers.Quark;
 using AllaVel.Providers.Xunlei;
 using Xunit;
 
@@ -11,6 +12,8 @@ namespace AllaVel.Tests.Providers
     public class RegistryTests
     {
         [Theory]
+        [InlineData(PanKind.Quark, typeof(QuarkProviderAdapter))]
+        [InlineData(PanKind.Uc, typeof(QuarkProviderAdapter))]
         [InlineData(PanKind.Aliyun, typeof(AliyunClient))]
         [InlineData(PanKind.Xunlei, typeof(XunleiClient))]
         [InlineData(PanKind.Baidu, typeof(NotSupportedException))]
