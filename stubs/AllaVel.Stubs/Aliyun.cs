@@ -87,6 +87,14 @@ namespace AllaVel.Stubs
                 return at;
             }
 
+            /// <summary>Every access token of the account runs out now (as after two hours).</summary>
+            public void ExpireAccessTokens(Account a)
+            {
+                lock (AccessTokens)
+                    foreach (var k in AccessTokens.Where(kv => kv.Value.acct == a).Select(kv => kv.Key).ToList())
+                        AccessTokens[k] = (a, DateTime.UtcNow.AddSeconds(-1));
+            }
+
             public string AddShare(Account owner, string pwd, params string[] rootIds)
             {
                 var s = new Share { ShareId = Guid.NewGuid().ToString("N").Substring(0, 11), Pwd = pwd ?? "", Owner = owner, RootIds = rootIds.ToList() };

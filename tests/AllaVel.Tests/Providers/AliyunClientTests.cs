@@ -116,5 +116,23 @@ namespace AllaVel.Tests.Providers
                 Assert.Single(acct.Sessions);
             }
         }
+
+        [Fact]
+        public async Task ExpiredAccessToken_RenewedWithRefreshToken_CallGoesThrough()
+        {
+            var server = StandIn.Server;
+            var acct = server.Aliyun.AddAccount("rt.exp." + Guid.NewGuid().ToString("N"), "过期");
+            acct.AddFile("root", "c.txt", new byte[5]);
+            string rt = acct.RefreshToken;
+            var cred = new PanCredential { RefreshToken = rt, AccessToken = server.Aliyun.IssueAccessToken(acct) };
+            using (var ali = (AliyunClient)PanProviderRegistry.Create(PanKind.Aliyun, cred))
+            {
+                Assert.True((await ali.ValidateAsync()).valid);     // user and device session set up on the live token
+                server.Aliyun.ExpireAccessTokens(acct);              // the token the app saved runs out
+                Assert.Equal("c.txt", Assert.Single(await ali.ListOwnDirAsync("root")).Name);
+                Assert.NotEqual(rt, ali.RefreshToken);
+                Assert.NotEqual(cred.AccessToken, ali.AccessToken);
+            }
+        }
     }
 }

@@ -118,7 +118,6 @@ namespace AllaVel.Providers.Aliyun
                 _nick = Str(root, "nick_name") ?? _nick;
                 AvatarUrl = Str(root, "avatar") ?? AvatarUrl;
                 AccountName = Str(root, "user_name") ?? AccountName;
-                _signature = null;
                 return true;
             }
             finally { _tokenGate.Release(); }
@@ -184,17 +183,14 @@ namespace AllaVel.Providers.Aliyun
             if (status == 401)
             {
                 string code = Str(root, "code") ?? "";
-                if (code.IndexOf("DeviceSession", StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    _signature = null;
-                    await EnsureSessionAsync(ct).ConfigureAwait(false);
-                }
+                if (code.IndexOf("DeviceSession", StringComparison.OrdinalIgnoreCase) >= 0) _signature = null;
                 else if (RefreshToken.Length == 0)
                 {
                     LastError = ErrorOf(status, root) + "（只有 access_token，没有 refresh_token 可续，请重新登录）";
                     throw new QuarkApiException(LastError, 401);
                 }
                 else if (!await EnsureTokenAsync(true, ct).ConfigureAwait(false)) throw new QuarkApiException(LastError, 401);
+                await EnsureSessionAsync(ct).ConfigureAwait(false);
                 (status, root) = await SendAsync(url, body, AccessToken, _signature, ct, shareToken).ConfigureAwait(false);
             }
             if (status < 200 || status >= 300)
