@@ -54,6 +54,7 @@ namespace AllaVel.Tests.Providers
                 Assert.False(valid);
                 Assert.Equal("", nick);
                 Assert.Contains(reason, p.LastError);
+                Assert.True(((IPanLoginStateSource)p).LoginState.NeedsRelogin);
             }
         }
     }

@@ -17,7 +17,7 @@ namespace AllaVel.Providers.Aliyun
     /// 阿里云盘（aliyundrive.com / alipan.com）网页接口客户端：refresh_token 换 access_token（refresh_token 每次换都会轮换），
     /// 设备会话（secp256k1 设备私钥签名），自有网盘浏览 / 容量 / 删除 / 直链，分享浏览与直链。
     /// </summary>
-    public sealed class AliyunClient : IPanProvider
+    public sealed class AliyunClient : IPanProvider, IPanLoginStateSource
     {
         private const string AuthApi = "https://auth.alipan.com";
         private const string UserApi = "https://user.alipan.com";
@@ -37,6 +37,8 @@ namespace AllaVel.Providers.Aliyun
         private string _userId;
         private string _nick;
         private string _signature;
+        // 最近一次换令牌失败的 HTTP 状态（没有令牌可换记 401）。
+        private int _tokenStatus;
 
         public string RefreshToken { get; private set; }
         public string AccessToken { get; private set; }
@@ -53,6 +55,8 @@ namespace AllaVel.Providers.Aliyun
         public string AccountId => _userId;
         public string AccountName { get; private set; }
         public string AvatarUrl { get; private set; }
+        /// <summary>最近一次校验失败的结论：令牌被服务端拒绝才算要重新登录；校验通过后为 null。</summary>
+        public PanLoginState LoginState { get; private set; }
 
         public AliyunClient(string refreshToken, string driveId, string userId, string accessToken, string deviceId, string devicePrivateKey)
         {
@@ -94,6 +98,7 @@ namespace AllaVel.Providers.Aliyun
                 if (!force && AccessToken.Length > 0 && DateTime.UtcNow < _accessExpiresUtc) return true;
                 if (RefreshToken.Length == 0)
                 {
+                    _tokenStatus = 401;
                     LastError = AccessToken.Length == 0 ? "没有可用的令牌，请重新登录" : "access_token 已失效（没有 refresh_token 可续），请重新登录";
                     return false;
                 }
@@ -101,6 +106,7 @@ namespace AllaVel.Providers.Aliyun
                     new { grant_type = "refresh_token", refresh_token = RefreshToken }, null, null, ct).ConfigureAwait(false);
                 if (status != 200)
                 {
+                    _tokenStatus = status;
                     LastError = "refresh_token 无效或已过期：" + ErrorOf(status, root);
                     return false;
                 }
@@ -274,20 +280,33 @@ namespace AllaVel.Providers.Aliyun
         {
             try
             {
-                if (!await EnsureTokenAsync(false, ct).ConfigureAwait(false)) return (false, "");
+                if (!await EnsureTokenAsync(false, ct).ConfigureAwait(false))
+                {
+                    LoginState = StateOf(_tokenStatus);
+                    return (false, "");
+                }
                 // 用户信息每次现查，顺便确认 access_token 还被服务端认。
                 _driveId = null;
                 await DriveIdAsync(ct).ConfigureAwait(false);
                 LastError = null;
+                LoginState = null;
                 return (true, _nick ?? "");
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                LoginState = StateOf((ex as QuarkApiException)?.HttpStatus ?? 0);
                 Diag("校验失败：" + ex.Message);
                 return (false, "");
             }
+        }
+
+        /// <summary>400/401/403 是服务端不认这把令牌（要重新登录）；网络、5xx 之类只是暂时判断不了。</summary>
+        private PanLoginState StateOf(int status)
+        {
+            if (status == 400 || status == 401 || status == 403) return new PanLoginState { NeedsRelogin = true, Reason = LastError };
+            return PanLoginState.Unknown(LastError);
         }
 
         public async Task<IReadOnlyList<QuarkFileEntry>> ListOwnDirAsync(string fid)

@@ -17,7 +17,7 @@ namespace AllaVel.Providers.Xunlei
     /// 验证码令牌过期时经 CaptchaRefresher 换新再重发；给了 refresh_token 时 pan token 过期会自己续（PanToken 随之轮换）。
     /// 自有网盘根与分享根都是 ""；分享文件要先转存到自己网盘才能取直链（DownloadLink.StoredId 记下转存出的文件）。
     /// </summary>
-    public sealed class XunleiClient : IPanProvider
+    public sealed class XunleiClient : IPanProvider, IPanLoginStateSource
     {
         /// <summary>诊断日志出口（宿主挂到详细日志）。</summary>
         public static Action<string> DiagSink { get; set; }
@@ -38,6 +38,8 @@ namespace AllaVel.Providers.Xunlei
         public string AccountId { get; private set; }
         public string AccountName => null;
         public string AvatarUrl { get; private set; }
+        /// <summary>最近一次校验失败的结论：401 是令牌失效（要重新登录），其余只是暂时判断不了；校验通过后为 null。</summary>
+        public PanLoginState LoginState { get; private set; }
 
         public XunleiClient(string panToken, string captchaToken, string refreshToken, string deviceId, string sub)
         {
@@ -150,7 +152,12 @@ namespace AllaVel.Providers.Xunlei
 
         public async Task<(bool valid, string nick)> ValidateAsync(CancellationToken ct = default)
         {
-            if (!IsLoggedIn) { LastError = "没有 pan token，请先登录迅雷"; return (false, ""); }
+            if (!IsLoggedIn)
+            {
+                LastError = "没有 pan token，请先登录迅雷";
+                LoginState = new PanLoginState { NeedsRelogin = true, Reason = LastError };
+                return (false, "");
+            }
             try
             {
                 var me = await CallAsync(HttpMethod.Get, XunleiProtocol.UserApi + "/v1/user/me", null, ct).ConfigureAwait(false);
@@ -158,12 +165,16 @@ namespace AllaVel.Providers.Xunlei
                 _nick = XunleiProtocol.Str(me, "name") ?? "";
                 AvatarUrl = XunleiProtocol.Str(me, "picture");
                 LastError = null;
+                LoginState = null;
                 return (true, _nick);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                LoginState = (ex as QuarkApiException)?.HttpStatus == 401
+                    ? new PanLoginState { NeedsRelogin = true, Reason = LastError }
+                    : PanLoginState.Unknown(LastError);
                 Diag("校验失败：" + ex.Message);
                 return (false, "");
             }
