@@ -81,5 +81,25 @@ namespace AllaVel.Tests.Providers
             Assert.Contains("PASS_CODE_ERROR", ex.Message);
             p.Dispose();
         }
+
+        [Fact]
+        public async Task OwnDrive_ListedWithCapacity_DeleteTrashes()
+        {
+            var server = StandIn.Server;
+            var me = server.Xunlei.AddAccount("xr.own." + Guid.NewGuid().ToString("N"), "自有");
+            string file = me.AddFile("", "f.bin", new byte[1000]);
+            me.AddFolder("", "目录");
+            var cred = new PanCredential { PanToken = server.Xunlei.IssueAccessToken(me), DeviceId = "dev-own-1", CaptchaToken = server.Xunlei.IssueCaptchaToken("dev-own-1") };
+            using (var p = PanProviderRegistry.Create(PanKind.Xunlei, cred))
+            {
+                Assert.Equal(new[] { "f.bin", "目录" }, (await p.ListOwnDirAsync("0")).Select(e => e.Name).ToArray());
+                var space = await p.GetSpaceAsync();
+                Assert.Equal(1000, space.Used);
+                Assert.Equal(me.Limit, space.Total);
+
+                await p.DeleteFilesAsync(new List<string> { file });
+                Assert.Equal("目录", Assert.Single(await p.ListOwnDirAsync("")).Name);
+            }
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace AllaVel.Providers.Aliyun
                     LastError = "refresh_token 无效或已过期：" + ErrorOf(status, root);
                     return false;
                 }
-                AccessToken = Str(root, "access_token");
+                AccessToken = Str(root, "access_token") ?? "";
                 string rotated = Str(root, "refresh_token");
                 if (!string.IsNullOrEmpty(rotated) && rotated != RefreshToken)
                 {
