@@ -643,7 +643,7 @@ namespace AllaVel.DownloadEngine
                 var reason = ClassifyLinkError(failure);
                 // A stall gets only one refresh. A second stall ends the download instead of
                 // refreshing again.
-                bool stallBug = failure is LinkStalledException && longCaptureWaitedOnce;
+                bool stallBug = failure is ChunkStalledException && longCaptureWaitedOnce;
                 // Stops on errors that are not link-related, when no refresher exists, after three
                 // quick failures, when the budget is spent, or on a second stall.
                 if (reason == LinkRefreshReason.None
@@ -657,7 +657,7 @@ namespace AllaVel.DownloadEngine
                 }
 
                 linkRefreshes++;
-                if (failure is LinkStalledException) longCaptureWaitedOnce = true;
+                if (failure is ChunkStalledException) longCaptureWaitedOnce = true;
                 if (log != null)
                     log(string.Format("直链{0}，正在重新取链（第 {1}/{2} 次）…",
                         DescribeRefreshReason(reason), linkRefreshes, maxLinkRefreshes));
@@ -892,7 +892,7 @@ namespace AllaVel.DownloadEngine
         {
             if (ex == null) return LinkRefreshReason.None;
             if (ex is LinkLengthMismatchException) return LinkRefreshReason.LengthMismatch;
-            if (ex is LinkStalledException) return LinkRefreshReason.Stalled;
+            if (ex is ChunkStalledException) return LinkRefreshReason.Stalled;
 
             int status = 0;
             if (ex is WebException we && we.Response is HttpWebResponse hr) status = (int)hr.StatusCode;

@@ -302,7 +302,7 @@ namespace AllaVel.DownloadEngine.Framework
 
                 if (_stallAbortRequested)
                 {
-                    var stalled = new LinkStalledException(
+                    var stalled = new ChunkStalledException(
                         $"连续 {StallAbortSeconds / 60} 分钟没有任何字节落盘：最后几个分片的请求被服务端反复拒绝，直链多半已经失效。" +
                         "进度已保留，重新取链或点「重试下载」可以接着下。");
                     _logger?.LogError(stalled, "本次下载因长期无进展被中止，交由上层重新取链。");
@@ -1184,7 +1184,7 @@ namespace AllaVel.DownloadEngine.Framework
                     "进度全部保留，接下来会重新取一张链再试。");
                 // Cancelling the global token ends the workers. StartDownload then sees
                 // _stallAbortRequested in its cancellation handler and reports Failed with
-                // LinkStalledException instead of Stopped.
+                // ChunkStalledException instead of Stopped.
                 try { _globalCancellationTokenSource.Cancel(); } catch { }
             }
             catch { }
