@@ -363,8 +363,8 @@ namespace AllaVel
         }
 
         /// <summary>
-        /// This is a cheap probe so the full sweep is skipped when no .qparts directory exists. A
-        /// root itself named *.qparts counts, but only direct subdirectories are searched.
+        /// This is a cheap probe so the full sweep is skipped when no .geziparts entry exists. A
+        /// root itself named *.geziparts counts, but only direct entries are searched.
         /// </summary>
         private static bool HasAnyQparts(IList<string> roots, string outDir)
         {
@@ -378,8 +378,8 @@ namespace AllaVel
                 try
                 {
                     if (!Directory.Exists(d)) continue;
-                    if (d.EndsWith(".qparts", StringComparison.OrdinalIgnoreCase)) return true;
-                    if (Directory.GetDirectories(d, "*.qparts").Length > 0) return true;
+                    if (d.EndsWith(PartsPaths.PartsSuffix, StringComparison.OrdinalIgnoreCase)) return true;
+                    if (Directory.GetFileSystemEntries(d, "*" + PartsPaths.PartsSuffix).Length > 0) return true;
                 }
                 catch { }
             }

@@ -5,8 +5,8 @@ using System.IO;
 namespace AllaVel.DownloadEngine
 {
     /// <summary>
-    /// 下载留在磁盘上的半成品：目标文件旁的 .geziresume 续传记录和 .geziparts 分片目录，
-    /// 以及放在"下载缓存目录"里的同名分片目录。
+    /// 下载留在磁盘上的半成品：目标文件旁的 .geziresume 续传记录和 .geziparts 分片文件，
+    /// 以及放在"下载缓存目录"里的同名分片。
     /// </summary>
     public static class PartsPaths
     {
@@ -15,7 +15,7 @@ namespace AllaVel.DownloadEngine
 
         /// <summary>
         /// Every leftover that may belong to dest, whether or not it exists: the resume record and
-        /// parts folder beside it, then a parts folder of the same name under each parts root.
+        /// parts file beside it, then parts of the same name under each parts root.
         /// </summary>
         public static IEnumerable<string> EnumeratePartialPaths(string dest, List<string> partsRoots)
         {
@@ -32,10 +32,10 @@ namespace AllaVel.DownloadEngine
         }
 
         /// <summary>
-        /// Deletes leftovers whose download is gone: a resume record or parts folder whose target
-        /// file no longer exists (a cancel or delete that could not finish while the file was
-        /// held open), searched through each root and its subfolders. A parts folder is kept while
-        /// its resume record is still there. Returns how many were deleted.
+        /// Deletes leftovers whose download is gone: a resume record or parts file (or folder)
+        /// whose target file no longer exists (a cancel or delete that could not finish while the
+        /// file was held open), searched through each root and its subfolders. Parts are kept
+        /// while their resume record is still there. Returns how many were deleted.
         /// </summary>
         public static int SweepPendingDeletes(List<string> roots)
         {
@@ -53,11 +53,16 @@ namespace AllaVel.DownloadEngine
                         if (File.Exists(dest)) continue;
                         try { File.Delete(res); removed++; } catch { }
                     }
-                    foreach (string parts in Directory.EnumerateDirectories(root, "*" + PartsSuffix, opts))
+                    foreach (string parts in Directory.EnumerateFileSystemEntries(root, "*" + PartsSuffix, opts))
                     {
                         string dest = parts.Substring(0, parts.Length - PartsSuffix.Length);
                         if (File.Exists(dest) || File.Exists(dest + ResumeSuffix)) continue;
-                        try { Directory.Delete(parts, true); removed++; } catch { }
+                        try
+                        {
+                            if (Directory.Exists(parts)) Directory.Delete(parts, true); else File.Delete(parts);
+                            removed++;
+                        }
+                        catch { }
                     }
                 }
                 catch { }

@@ -9,7 +9,7 @@ namespace AllaVel.DownloadEngine.Storage
 {
     /// <summary>
     /// Sequential file growth without a bounded window: chunks write their bytes at their offsets
-    /// into a fragment file ("{dest}.parts"), and a merger copies the covered prefix in order into
+    /// into a fragment file ("{dest}.geziparts"), and a merger copies the covered prefix in order into
     /// the destination, which therefore only ever grows from its start. Length is the merged
     /// prefix; when it reaches the total the fragment file is deleted.
     /// </summary>
@@ -35,7 +35,7 @@ namespace AllaVel.DownloadEngine.Storage
         public FragmentMergeStorage(string filename, long totalBytes, bool resuming, long resumeOffset)
         {
             _path = filename;
-            _partsPath = filename + ".parts";
+            _partsPath = filename + PartsPaths.PartsSuffix;
             _total = totalBytes > 0 ? totalBytes : 0;
             _dest = SafeFileStream.Open(filename, resuming ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.ReadWrite,
                 FileShare.ReadWrite | FileShare.Delete, 1, FileOptions.None);
