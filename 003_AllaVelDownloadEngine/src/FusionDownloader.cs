@@ -127,7 +127,7 @@ namespace AllaVel.DownloadEngine
             int sampleCount = 0;
 
             int linkSlots = 0;
-            if (job.AlternateUrls != null && job.AlternateUrls.Count > 1) linkSlots = job.AlternateUrls.Count;
+            if (linkPool.Count > 1) linkSlots = linkPool.Count;
             var linkCounter = linkSlots > 0 ? new AllaVel.DownloadEngine.LinkByteCounter() : null;
             var prevBytes = new long[8];
             var speeds = new double[8];

@@ -21,6 +21,8 @@ namespace AllaVel.Stubs
             public DateTimeOffset LastModified;
             /// <summary>Number of GET requests served for this file.</summary>
             public int Requests;
+            /// <summary>Body bytes sent for this file.</summary>
+            public long BytesServed;
         }
 
         /// <summary>Files by id.</summary>
@@ -100,6 +102,7 @@ namespace AllaVel.Stubs
             long len = end - start + 1;
             res.ContentLength = len;
             if (HttpMethods.IsHead(req.Method)) return;
+            System.Threading.Interlocked.Add(ref f.BytesServed, len);
             await res.Body.WriteAsync(f.Data.AsMemory((int)start, (int)len), ctx.RequestAborted);
         }
     }

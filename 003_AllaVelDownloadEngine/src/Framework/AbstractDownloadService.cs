@@ -109,11 +109,12 @@ namespace AllaVel.DownloadEngine.Framework
         }
 
         /// <summary>
-        /// A chunk made progress: reports the whole download, at most every 200 ms.
+        /// A chunk made progress: reports the whole download, at most every 200 ms and always when
+        /// a chunk finishes.
         /// </summary>
         protected virtual void OnChunkDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            RaiseProgress(false);
+            RaiseProgress(e != null && e.ReceivedBytesSize >= e.TotalBytesToReceive);
         }
 
         /// <summary>Shows a step (probe, merge, flush, verify) in the progress.</summary>

@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using AllaVel.DownloadEngine;
+using AllaVel.DownloadEngine.Framework;
+using AllaVel.DownloadEngine.Resume;
+using AllaVel.Stubs;
+using Xunit;
+
+namespace AllaVel.Tests.Engine
+{
+    /// <summary>
+    /// Downloads through FusionDownloader against the stand-in download host. One class, so the
+    /// runs (which share the process-wide rate limiter) never overlap.
+    /// </summary>
+    public sealed class FusionDownloaderTests : IDisposable
+    {
+        private const int Size = 3 * 1024 * 1024;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "allavel-engine-" + Guid.NewGuid().ToString("N"));
+
+        public FusionDownloaderTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        /// <summary>Reports on the calling thread, so a test sees each report as it happens.</summary>
+        private sealed class SyncProgress : IProgress<DownloadProgress>
+        {
+            private readonly Action<DownloadProgress> _onReport;
+            public SyncProgress(Action<DownloadProgress> onReport) { _onReport = onReport; }
+            public void Report(DownloadProgress value) { _onReport(value); }
+        }
+
+        private static StandInServer Host => StandIn.Server;
+
+        private static StandInServer.HostedFile FileOf(string url)
+        {
+            string id = new Uri(url).Segments[2].TrimEnd('/');
+            return Host.Files[id];
+        }
+
+        private (string url, byte[] data, string dest) Publish(int seed, TimeSpan? ttl = null)
+        {
+            byte[] data = StandInServer.Generate(Size, seed);
+            string name = "f" + seed + ".bin";
+            return (Host.Publish(name, data, ttl), data, Path.Combine(_dir, name));
+        }
+
+        private static Task<DownloadResult> Run(DownloadJob job, int threads, IProgress<DownloadProgress> progress = null,
+            CancellationToken cancel = default, PauseToken pause = null)
+        {
+            return FusionDownloader.DownloadAsync(job, threads, progress, cancel, pause ?? new PauseTokenSource().Token);
+        }
+
+        [Fact]
+        public async Task Download_WithSeveralConnections_FileEqualsSource()
+        {
+            var (url, data, dest) = Publish(11);
+
+            DownloadResult result = await Run(new DownloadJob { Url = url, Dest = dest }, 4);
+
+            Assert.True(result.Ok, result.Message);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+            Assert.True(FileOf(url).Requests > 4, "ranged GETs: " + FileOf(url).Requests);
+            Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
+        }
+
+        [Fact]
+        public async Task Download_PausedThenResumed_StopsWhilePausedAndFinishes()
+        {
+            var (url, data, dest) = Publish(12);
+            var pause = new PauseTokenSource();
+            long done = 0;
+            var progress = new SyncProgress(p =>
+            {
+                Interlocked.Exchange(ref done, p.Done);
+                if (p.Done > Size / 4 && p.Done < Size) pause.Pause();
+            });
+
+            Task<DownloadResult> run = Run(new DownloadJob { Url = url, Dest = dest, MaxTotalSpeedBytes = 2 * 1024 * 1024 }, 2, progress, pause: pause.Token);
+            while (!pause.IsPaused && !run.IsCompleted) await Task.Delay(20);
+            await Task.Delay(400);
+            long atPause = Interlocked.Read(ref done);
+            await Task.Delay(600);
+            Assert.Equal(atPause, Interlocked.Read(ref done));
+            Assert.False(run.IsCompleted);
+
+            pause.Resume();
+            DownloadResult result = await run;
+
+            Assert.True(result.Ok, result.Message);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        [Fact]
+        public async Task Download_CancelledThenRunAgain_ResumesWithoutRefetchingFinishedChunks()
+        {
+            var (url, data, dest) = Publish(13);
+            var cts = new CancellationTokenSource();
+            var progress = new SyncProgress(p => { if (p.Done > Size / 2) cts.Cancel(); });
+
+            DownloadResult first = await Run(new DownloadJob { Url = url, Dest = dest, MaxTotalSpeedBytes = 2 * 1024 * 1024 }, 2, progress, cts.Token);
+            Assert.False(first.Ok);
+            Assert.True(File.Exists(FileResumeStore.StatePathOf(dest)));
+
+            long servedBefore = Interlocked.Read(ref FileOf(url).BytesServed);
+            DownloadResult second = await Run(new DownloadJob { Url = url, Dest = dest }, 2);
+            long servedAgain = Interlocked.Read(ref FileOf(url).BytesServed) - servedBefore;
+
+            Assert.True(second.Ok, second.Message);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+            Assert.True(servedAgain < Size * 3 / 4, "second run fetched " + servedAgain + " of " + Size);
+            Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
+        }
+
+        [Fact]
+        public async Task Download_ResumeStateOfAnotherSource_IsDiscardedAndTheFileFetchedWhole()
+        {
+            var (url, data, dest) = Publish(16);
+            File.WriteAllBytes(dest, new byte[Size]);
+            var stale = new ResumeState
+            {
+                TotalBytes = Size,
+                Validator = "\"another-file\"",
+                SourceKey = "3145728|fid-a|x",
+                Chunks = new[]
+                {
+                    new ResumeChunk { Start = 0, End = Size / 2 - 1, Position = Size / 2 },
+                    new ResumeChunk { Start = Size / 2, End = Size - 1, Position = 0 }
+                }
+            };
+            await FileResumeStore.Instance.SaveAsync(dest, stale, CancellationToken.None);
+
+            DownloadResult result = await Run(new DownloadJob { Url = url, Dest = dest, SourceKey = "3145728|fid-b|x" }, 2);
+
+            Assert.True(result.Ok, result.Message);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        [Fact]
+        public async Task Download_Md5MismatchAndContentDiffersFromServer_ReportsFailure()
+        {
+            var (url, data, dest) = Publish(14);
+            var hosted = FileOf(url);
+            // The server's file changes once every byte is in, so the sample check after the
+            // mismatch finds the local copy differing from the server.
+            var progress = new SyncProgress(p =>
+            {
+                if (p.Total > 0 && p.Done >= p.Total) hosted.Data = StandInServer.Generate(Size, 99);
+            });
+
+            DownloadResult result = await Run(new DownloadJob
+            {
+                Url = url, Dest = dest, StrictVerify = true, Md5 = "00000000000000000000000000000000"
+            }, 2, progress);
+
+            Assert.False(result.Ok);
+            Assert.Contains("不一致", result.Message);
+            Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
+        }
+
+        [Fact]
+        public async Task Download_ExpiredLink_RefreshesLinkAndFinishes()
+        {
+            var (url, data, dest) = Publish(15, TimeSpan.FromSeconds(-30));
+            string id = FileOf(url).Id;
+            int refreshed = 0;
+
+            DownloadResult result = await Run(new DownloadJob
+            {
+                Url = url,
+                Dest = dest,
+                LinkRefresher = ct => { Interlocked.Increment(ref refreshed); return Task.FromResult(Host.LinkFor(id, TimeSpan.FromHours(1))); }
+            }, 2);
+
+            Assert.True(result.Ok, result.Message);
+            Assert.Equal(1, refreshed);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+    }
+}
