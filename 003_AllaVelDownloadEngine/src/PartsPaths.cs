@@ -34,8 +34,8 @@ namespace AllaVel.DownloadEngine
         /// <summary>
         /// Deletes leftovers whose download is gone: a resume record or parts file (or folder)
         /// whose target file no longer exists (a cancel or delete that could not finish while the
-        /// file was held open), searched through each root and its subfolders. Parts are kept
-        /// while their resume record is still there. Returns how many were deleted.
+        /// file was held open), searched through each root and its subfolders. Returns how many
+        /// were deleted.
         /// </summary>
         public static int SweepPendingDeletes(List<string> roots)
         {
@@ -56,7 +56,7 @@ namespace AllaVel.DownloadEngine
                     foreach (string parts in Directory.EnumerateFileSystemEntries(root, "*" + PartsSuffix, opts))
                     {
                         string dest = parts.Substring(0, parts.Length - PartsSuffix.Length);
-                        if (File.Exists(dest) || File.Exists(dest + ResumeSuffix)) continue;
+                        if (File.Exists(dest)) continue;
                         try
                         {
                             if (Directory.Exists(parts)) Directory.Delete(parts, true); else File.Delete(parts);

@@ -14,6 +14,7 @@ namespace AllaVel.Tests.Engine
     /// Downloads through FusionDownloader against the stand-in download host. One class, so the
     /// runs (which share the process-wide rate limiter) never overlap.
     /// </summary>
+    [Collection("EngineDownloads")]
     public sealed class FusionDownloaderTests : IDisposable
     {
         private const int Size = 3 * 1024 * 1024;
