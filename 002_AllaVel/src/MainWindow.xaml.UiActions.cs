@@ -1,5 +1,6 @@
 using System.Windows.Shapes;
 using Application = System.Windows.Application;
+using AllaVel.DownloadEngine;
 
 namespace AllaVel;
 
