@@ -58,8 +58,8 @@ namespace AllaVel.DownloadEngine
         private CancellationTokenSource _cancel = new CancellationTokenSource();
         private readonly PauseTokenSource _pause = new PauseTokenSource();
 
-        /// <summary>Raised by PauseJob so the scheduler can report the paused state.</summary>
-        internal event Action Paused;
+        /// <summary>Raised when the job is paused or unpaused, so the scheduler can report it.</summary>
+        internal event Action PauseChanged;
 
         internal PauseToken PauseToken { get { return _pause.Token; } }
 
@@ -74,12 +74,13 @@ namespace AllaVel.DownloadEngine
         public void PauseJob()
         {
             _pause.Pause();
-            Paused?.Invoke();
+            PauseChanged?.Invoke();
         }
 
         internal void Unpause()
         {
             _pause.Resume();
+            PauseChanged?.Invoke();
         }
 
         /// <summary>Stops the download; a paused job is released so it can wind down.</summary>

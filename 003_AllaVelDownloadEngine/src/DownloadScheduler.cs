@@ -75,7 +75,6 @@ namespace AllaVel.DownloadEngine
                         if (ReferenceEquals(held.Job, job))
                         {
                             job.Unpause();
-                            Report(progress, job, JobState.Running);
                             runs.Add(held.Run);
                         }
                         else
@@ -134,18 +133,21 @@ namespace AllaVel.DownloadEngine
             await registered.ConfigureAwait(false);
             string key = job.Dest ?? "";
             bool slot = false;
-            Action onPause = () => Report(progress, job, JobState.Paused);
-            job.Paused += onPause;
+            Action onPause = () => Report(progress, job, job.IsPaused ? JobState.Paused : slot ? JobState.Running : JobState.Pending);
+            job.PauseChanged += onPause;
             using (var stop = CancellationTokenSource.CreateLinkedTokenSource(job.CancelToken, batchCancel, _disposed.Token))
             {
                 try
                 {
                     Report(progress, job, job.IsPaused ? JobState.Paused : JobState.Pending);
-                    // A job paused while queued waits here without taking a slot.
-                    while (job.IsPaused) await Task.Delay(100, stop.Token).ConfigureAwait(false);
-                    await _slots.WaitAsync(stop.Token).ConfigureAwait(false);
-                    slot = true;
-                    Report(progress, job, job.IsPaused ? JobState.Paused : JobState.Running);
+                    // A job paused while queued waits without holding a slot.
+                    while (!slot)
+                    {
+                        while (job.IsPaused) await Task.Delay(100, stop.Token).ConfigureAwait(false);
+                        await _slots.WaitAsync(stop.Token).ConfigureAwait(false);
+                        if (job.IsPaused) _slots.Release(); else slot = true;
+                    }
+                    Report(progress, job, JobState.Running);
 
                     var forward = new Forward<DownloadProgress>(p =>
                         Report(progress, job, job.IsPaused ? JobState.Paused : JobState.Running, null, p));
@@ -168,7 +170,7 @@ namespace AllaVel.DownloadEngine
                 }
                 finally
                 {
-                    job.Paused -= onPause;
+                    job.PauseChanged -= onPause;
                     _services.TryRemove(key, out _);
                     lock (_activeGate) _active.TryRemove(key, out _);
                     if (slot) _slots.Release();
