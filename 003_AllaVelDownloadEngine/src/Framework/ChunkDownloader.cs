@@ -137,7 +137,7 @@ namespace AllaVel.DownloadEngine.Framework
             var clock = Stopwatch.StartNew();
             long windowStartMs = 0;
             long windowBytes = 0;
-            string link = request.Address.AbsoluteUri;
+            int link = request.LinkIndex;
 
             while (true)
             {

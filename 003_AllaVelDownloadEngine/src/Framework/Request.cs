@@ -33,6 +33,9 @@ namespace AllaVel.DownloadEngine.Framework
 
         public RequestConfiguration Configuration { get; }
 
+        /// <summary>Which link of the download this is: 0 for the first, +1 per Redirect.</summary>
+        public int LinkIndex { get; private set; }
+
         public async Task<long> GetFileSize()
         {
             await ProbeAsync().ConfigureAwait(false);
@@ -60,6 +63,7 @@ namespace AllaVel.DownloadEngine.Framework
             if (!Uri.TryCreate(address, UriKind.Absolute, out Uri uri)) return false;
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return false;
             Volatile.Write(ref _address, uri);
+            LinkIndex++;
             return true;
         }
 
