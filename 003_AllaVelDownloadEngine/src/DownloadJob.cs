@@ -70,7 +70,10 @@ namespace AllaVel.DownloadEngine
             get { lock (_gate) return _cancel.Token; }
         }
 
-        /// <summary>Parks the download in place; a queued job waits without taking a slot.</summary>
+        /// <summary>
+        /// Parks the download in place; a queued job waits without taking a slot. Running the job
+        /// again through DownloadScheduler.RunAllAsync resumes it.
+        /// </summary>
         public void PauseJob()
         {
             _pause.Pause();
