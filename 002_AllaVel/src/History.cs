@@ -23,20 +23,10 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using AllaVel.Core.Activation;
 using AllaVel.Core.Api;
-using AllaVel.Core.Claim;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;
-using AllaVel.DownloadEngine.Engine;
-using AllaVel.DownloadEngine.Integrations;
-using AllaVel.DownloadEngine.Split;
 using AllaVel.DownloadEngine.Transport;
-using AllaVel.Providers.Cache;
-using AllaVel.Providers.Jdown;
-using AllaVel.Providers.Projects;
 using AllaVel.Providers.Quark;
-using AllaVel.Providers.Selection;
-using AllaVel.Providers.Transfer;
-using AllaVel.Providers.Update;
 
 namespace AllaVel
 {

@@ -27,6 +27,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using System.Windows.Threading;
+using LinkTarget = AllaVel.Core.Models.LinkTarget;
 
 namespace AllaVel
 {

@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using AllaVel.Core;
 using AllaVel.Core.Api;
 using AllaVel.DownloadEngine;
-using AllaVel.DownloadEngine.Platform;
 using AllaVel.DownloadEngine.Storage;
 using AllaVel.DownloadEngine.Transport;
 using AllaVel.Providers.Quark;

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using AllaVel.DownloadEngine;
-using AllaVel.DownloadEngine.Config;
-using AllaVel.Mobile;
 using AllaVel.Providers.Quark;
 
 namespace AllaVel

@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
+using AllaVel.DownloadEngine;
 
 namespace AllaVel
 {

@@ -1,3 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Windows;
+using AllaVel.Core.Api;
+using AllaVel.Core.Support;
+using AllaVel.DownloadEngine;
+using AllaVel.DownloadEngine.Planning;
+using AllaVel.Providers.Shared;
+
 namespace AllaVel;
 
 public partial class MainWindow

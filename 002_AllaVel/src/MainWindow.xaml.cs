@@ -75,15 +75,25 @@ namespace AllaVel
         private static readonly Dictionary<string, DateTime> _deletedPendingDests = new(StringComparer.OrdinalIgnoreCase);
         private const int StartupLoginWaitMs = 20000;
         private QrLoginWindow? _qrWin;
-        private static readonly System.Windows.Media.Color SpeedBoostColor;
-        private static readonly System.Windows.Media.Color SpeedOverloadColor;
+        private static readonly System.Windows.Media.Color SpeedBoostColor = System.Windows.Media.Color.FromRgb(0xFF, 0x95, 0x00);
+        private static readonly System.Windows.Media.Color SpeedOverloadColor = System.Windows.Media.Color.FromRgb(0xFF, 0x3B, 0x30);
         private string _lastDiskHintDir = "";
 
         private const string SettingsBusyHint = "有任务正在进行，暂停任务后再改设置";
         private const int DeleteWaitTimeoutMs = 30_000;
         private long _loginUsed;
         private long _loginTotal;
-        private static readonly string[] Tips;
+        private static readonly string[] Tips =
+        {
+            "复制分享链接后会自动识别并解析（设置里可关闭）。",
+            "在文件列表里双击文件夹进入，右键可下载、收藏或删除。",
+            "标题栏的历史按钮能找回解析过的分享链接。",
+            "任务可以暂停，下次启动会提示继续未完成的下载。",
+            "下载中的视频可直接播放，会优先下载正在看的部分。",
+            "机械硬盘同时只下载一个文件，固态盘最多三个。",
+            "速度档位越高连接越多，遇到限流就降回「标准」。",
+            "登录后默认先转存到自己网盘再取直链，更稳定。",
+        };
         private DispatcherTimer? _tipTimer;
         private string? _webSnapshot;
         private ShareFileItem[]? _webFiles;
@@ -112,7 +122,7 @@ namespace AllaVel
         private System.IntPtr _clipboardHookHwnd = IntPtr.Zero;
         private System.IntPtr _hooksOnHwnd = IntPtr.Zero;
         private string _clipboardLastPwdId = "";
-        private static readonly System.Text.RegularExpressions.Regex ClipboardUrlRx;
+        private static readonly System.Text.RegularExpressions.Regex ClipboardUrlRx = new(@"https?://\S+", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         private const int MaxClipboardScanChars = 20000;
         /// <summary>批量入队/批量下载的确认门槛。</summary>
         private const int ConfirmThreshold = 100;
@@ -185,12 +195,12 @@ namespace AllaVel
         private const int _pendingSkipLimit = 10;
         private string? _pauseAllSig;
 
-        private static readonly int[] ThreadPresets;
+        private static readonly int[] ThreadPresets = { 8, 16, 32, 64, 128, 256, 512, 1024, 2048, 3000, 4096 };
 
-        private static readonly int[] XunleiThreadPresets;
-        private static readonly int[] HddThreadPresets;
+        private static readonly int[] XunleiThreadPresets = { 1, 2, 4, 8, 16, 32, 64 };
+        private static readonly int[] HddThreadPresets = { 8, 16, 32, 64, 128 };
 
-        private static readonly int[] MaxTotalSpeedPresets;
+        private static readonly int[] MaxTotalSpeedPresets = { 0, 512, 1024, 2048, 5120, 10240, 20480, 51200 };
 
         private int _themeRevealSeq;
 
@@ -204,8 +214,8 @@ namespace AllaVel
         private bool _emptyStatePending;
 
         private bool _xunleiAutoRenewing;
-        private static readonly TimeSpan XunleiAutoRenewCooldown;
-        private static readonly TimeSpan XunleiAutoRenewDebounce;
+        private static readonly TimeSpan XunleiAutoRenewCooldown = TimeSpan.FromMinutes(30);
+        private static readonly TimeSpan XunleiAutoRenewDebounce = TimeSpan.FromSeconds(8);
 
         #region
         private void PersistProviderToken()
