@@ -398,7 +398,7 @@ namespace AllaVel
         }
 
         /// <summary>全局账号栏：昵称 + 容量 + 平台。</summary>
-        private void UpdateAccountCard(string nick, long used, long total, PanKind? kind = null)
+        private void UpdateAccountCard(string nick, long used = 0, long total = 0, PanKind? kind = null)
         {
             SyncLoginPageState(nick, used, total, kind);
         }

@@ -43,7 +43,7 @@ namespace AllaVel
     public partial class MainWindow : Window, IStoredCleanupHost
     {
         # region 应用内选择菜单（替代系统 ContextMenu，可跟随当前皮肤等级）
-        private void ShowChoiceMenu(object sender, Tuple<string, Action>[] items)
+        private void ShowChoiceMenu(object sender, params Tuple<string, Action>[] items)
         {
             var anchor = sender as FrameworkElement;
             // A missing anchor or an empty item list shows nothing.
