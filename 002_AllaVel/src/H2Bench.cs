@@ -31,7 +31,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Documents;
-using AllaVel.Core.Activation;
 using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;

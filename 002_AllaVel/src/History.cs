@@ -21,7 +21,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using AllaVel.Core.Activation;
 using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;

@@ -81,9 +81,8 @@ namespace AllaVel
                 var (ok, nick, avatar) = await ResolveAccountInfoAsync(client, cookie);
                 if (!ok)
                 {
-                    string why = client.LastError;
                     try { client.Dispose(); } catch { }
-                    Log(label + " 登录校验失败" + (string.IsNullOrEmpty(why) ? "" : "：" + why) + "，请重新登录。");
+                    Log(label + " 登录校验失败，Cookie 无效或已过期，请重新登录。");
                     RefreshPanCards();
                     return;
                 }

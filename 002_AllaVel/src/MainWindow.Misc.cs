@@ -16,6 +16,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
 using AllaVel.DownloadEngine;
+using AllaVel.Services;
 
 namespace AllaVel
 {

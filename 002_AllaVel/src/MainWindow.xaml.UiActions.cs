@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using AllaVel.DownloadEngine;
 using System.Windows.Shapes;
 using Application = System.Windows.Application;
 
