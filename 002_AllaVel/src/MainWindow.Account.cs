@@ -185,6 +185,7 @@ namespace AllaVel
                 _panAccount.Client = client;
                 _panAccount.OwnProvider = null;
                 HookQuarkClient(client);
+                client.StartKeepAlive(5);
             }
             else
             {
