@@ -14,7 +14,6 @@ using AllaVel.Core.Api;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;
 using AllaVel.DownloadEngine;
-using AllaVel.DownloadEngine.Duplicate;
 using AllaVel.DownloadEngine.Models;
 using AllaVel.DownloadEngine.Resume;
 using AllaVel.Providers.Quark;

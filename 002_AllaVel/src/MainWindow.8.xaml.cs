@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using AllaVel.Core.Download;
 using AllaVel.Core.Models;
 using AllaVel.Core.Support;
 using AllaVel.DownloadEngine;
