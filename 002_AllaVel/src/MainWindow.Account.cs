@@ -233,8 +233,45 @@ namespace AllaVel
             }
         }
 
-        /// <summary>账号状态列表里的「切换」：切到这一行的网盘。</summary>
-        internal void OnOpenAccounts(object sender, RoutedEventArgs e) => OnDrivePanTabClick(sender, e);
+        /// <summary>账号状态列表里的「切换」：列出这家网盘存过的账号，点一个就换成它；末项是登录新账号。</summary>
+        internal void OnOpenAccounts(object sender, RoutedEventArgs e)
+        {
+            if (sender is not FrameworkElement fe || !Enum.TryParse<PanKind>(fe.Tag as string, true, out var kind)) return;
+            var items = new List<Tuple<string, Action>>();
+            List<AccountProfile> accounts;
+            try { accounts = AccountStore.LoadAll(kind); }
+            catch { accounts = new List<AccountProfile>(); }
+            bool activeKind = IsLoggedInAny && _panAccount.ActiveKind == kind;
+            foreach (var acc in accounts)
+            {
+                if (acc == null || string.IsNullOrWhiteSpace(acc.Cookie)) continue;
+                var a = acc;
+                string name = string.IsNullOrEmpty(a.DisplayName) ? a.Key : a.DisplayName;
+                items.Add(Tuple.Create<string, Action>((activeKind && a.IsPrimary ? "✓ " : "") + name, () => { _ = SwitchToAccountAsync(kind, a); }));
+            }
+            items.Add(Tuple.Create<string, Action>("登录新账号", () => OpenWebLoginForNewAccount(kind)));
+            ShowChoiceMenu(sender, items.ToArray());
+        }
+
+        private async Task SwitchToAccountAsync(PanKind kind, AccountProfile acc)
+        {
+            try { await _panSwitchGate.WaitAsync(); }
+            catch (Exception ex) { LogDetail("切换账号排队失败：" + ex.Message); return; }
+            try
+            {
+                LogDetail("切换到 " + PanUrlParser.DisplayNameOf(kind) + " 账号：" + (string.IsNullOrEmpty(acc.DisplayName) ? acc.Key : acc.DisplayName));
+                if (kind == PanKind.Aliyun || kind == PanKind.Xunlei)
+                    await ApplyProviderLoginAsync(kind, acc.Cookie, true);
+                else
+                    await ApplyLoginAsync(acc.Cookie, kind);
+            }
+            catch (Exception ex) { Log("切换账号失败：" + ex.Message); }
+            finally
+            {
+                _panSwitchGate.Release();
+                RefreshDrivePanTabs();
+            }
+        }
 
         /// <summary>登录页的粘贴框：tag 为 "Uc" / "Aliyun" / "Xunlei" 时展开对应的一个，null 时全部收起。</summary>
         private void SetPanPaste(string? tag)
