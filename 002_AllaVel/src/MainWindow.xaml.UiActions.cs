@@ -1,5 +1,13 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using AllaVel.DownloadEngine;
 using System.Windows.Shapes;
 using Application = System.Windows.Application;
+using AllaVel.DownloadEngine;
 
 namespace AllaVel;
 
