@@ -13,11 +13,7 @@ namespace AllaVel
             if (_tray != null) return;
             try
             {
-                _tray = new TrayIcon(RestoreFromTray, () =>
-                {
-                    _exiting = true;
-                    ExitApp();
-                });
+                _tray = new TrayIcon(RestoreFromTray, ExitApp);
                 ThemeManager.ThemeChanged += OnThemeChangedRedrawTray;
             }
             catch (Exception ex)
