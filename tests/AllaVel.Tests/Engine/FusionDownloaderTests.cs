@@ -77,10 +77,11 @@ namespace AllaVel.Tests.Engine
             var (url, data, dest) = Publish(12);
             var pause = new PauseTokenSource();
             long done = 0;
+            int pausedOnce = 0;
             var progress = new SyncProgress(p =>
             {
                 Interlocked.Exchange(ref done, p.Done);
-                if (p.Done > Size / 4 && p.Done < Size) pause.Pause();
+                if (p.Done > Size / 4 && Interlocked.Exchange(ref pausedOnce, 1) == 0) pause.Pause();
             });
 
             Task<DownloadResult> run = Run(new DownloadJob { Url = url, Dest = dest, MaxTotalSpeedBytes = 2 * 1024 * 1024 }, 2, progress, pause: pause.Token);
