@@ -74,7 +74,8 @@ namespace AllaVel.DownloadEngine.Framework
                     }
                     await RetryPolicy.BackoffAsync(failures, cancel).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (ex is IOException || RetryPolicy.IsTransportIo(ex))
+                catch (Exception ex) when ((ex is IOException || RetryPolicy.IsTransportIo(ex))
+                                           && !(ex is HttpRequestException refused && refused.StatusCode.HasValue))
                 {
                     if (_chunk.Position > before) failures = 0;
                     failures++;

@@ -60,15 +60,20 @@ namespace AllaVel.Tests.Engine
         }
 
         [Fact]
-        public async Task Download_WithSeveralConnections_FileEqualsSource()
+        public async Task Download_WithSeveralConnections_FileEqualsSourceAndPassesItsMd5()
         {
             var (url, data, dest) = Publish(11);
+            string md5 = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data));
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
-            DownloadResult result = await Run(new DownloadJob { Url = url, Dest = dest }, 4);
+            DownloadResult result = await FusionDownloader.DownloadAsync(
+                new DownloadJob { Url = url, Dest = dest, StrictVerify = true, Md5 = md5 }, 4, null,
+                CancellationToken.None, new PauseTokenSource().Token, log: log.Enqueue);
 
             Assert.True(result.Ok, result.Message);
             Assert.Equal(data, File.ReadAllBytes(dest));
             Assert.True(FileOf(url).Requests > 4, "ranged GETs: " + FileOf(url).Requests);
+            Assert.Contains(log, line => line.Contains("MD5 校验通过"));
             Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
         }
 
@@ -184,6 +189,28 @@ namespace AllaVel.Tests.Engine
             Assert.True(result.Ok, result.Message);
             Assert.Equal(1, refreshed);
             Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        [Fact]
+        public async Task Download_LinkExpiresMidway_RefreshesAndResumesTheRest()
+        {
+            var (url, data, dest) = Publish(17, TimeSpan.FromSeconds(1));
+            string id = FileOf(url).Id;
+            int refreshed = 0;
+
+            // About 3 s at this rate, so the 1 s link runs out while chunks are still being fetched.
+            DownloadResult result = await Run(new DownloadJob
+            {
+                Url = url,
+                Dest = dest,
+                MaxTotalSpeedBytes = 1024 * 1024,
+                LinkRefresher = ct => { Interlocked.Increment(ref refreshed); return Task.FromResult(Host.LinkFor(id, TimeSpan.FromHours(1))); }
+            }, 2);
+
+            Assert.True(result.Ok, result.Message);
+            Assert.True(refreshed >= 1);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+            Assert.True(FileOf(url).BytesServed < Size * 2, "served " + FileOf(url).BytesServed);
         }
     }
 }
