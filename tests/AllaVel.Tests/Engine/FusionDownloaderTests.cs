@@ -11,8 +11,8 @@ using Xunit;
 namespace AllaVel.Tests.Engine
 {
     /// <summary>
-    /// Downloads through FusionDownloader against the stand-in download host. One class, so the
-    /// runs (which share the process-wide rate limiter) never overlap.
+    /// Downloads through FusionDownloader against the stand-in download host. One collection with
+    /// the scheduler's downloads, so runs (which share the process-wide rate limiter) never overlap.
     /// </summary>
     [Collection("EngineDownloads")]
     public sealed class FusionDownloaderTests : IDisposable
