@@ -62,17 +62,15 @@ namespace AllaVel
             List<StoredEntry> mine;
             lock (_gate)
             {
+                // The destination stays tracked: a retry of the same task stores a fresh copy,
+                // which its own end then removes.
                 if (!_itemsByDest.TryGetValue(dest, out var items)) return Task.CompletedTask;
-                _itemsByDest.Remove(dest);
-                // An item shared with another destination that is still running keeps its stored
-                // copy until that one ends too.
-                var stillUsed = new HashSet<DownloadItem>(_itemsByDest.Values.SelectMany(l => l));
-                mine = _stored.Where(e => items.Contains(e.Item) && !stillUsed.Contains(e.Item)).ToList();
+                mine = _stored.Where(e => items.Contains(e.Item)).ToList();
             }
             return DeleteAsync(mine, "任务结束");
         }
 
-        /// <summary>补删：记下超过 10 分钟、又没有挂在任何进行中任务上的转存。</summary>
+        /// <summary>补删：记下超过 10 分钟、又没有挂在任何任务上的转存。</summary>
         public Task SweepStaleStoredAsync()
         {
             List<StoredEntry> stale;
