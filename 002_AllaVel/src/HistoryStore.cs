@@ -170,6 +170,19 @@ namespace AllaVel
             });
         }
 
+        /// <summary>有效性探测结果（分享 ID → 1 有效 / 2 失效）连同探测时间写回。</summary>
+        public static void SetShareValidity(IDictionary<string, int> results, string at)
+        {
+            if (results == null || results.Count == 0) return;
+            lock (Gate)
+            {
+                var st = Load();
+                foreach (var e in st.Shares)
+                    if (results.TryGetValue(e.PwdId ?? "", out int v)) { e.Validity = v; e.ValidityAt = at; }
+                Save(st);
+            }
+        }
+
         public static void ClearShareHistory()
         {
             lock (Gate)

@@ -165,6 +165,7 @@ namespace AllaVel
         {
             var items = new List<ShareHistoryEntry>(_historyItems);
             var providers = new Dictionary<PanKind, IPanProvider?>();
+            var results = new Dictionary<string, int>();
             try
             {
                 foreach (var it in items)
@@ -175,12 +176,17 @@ namespace AllaVel
                     if (v == null) continue;
                     it.Validity = v.Value;
                     it.ValidityAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+                    results[it.PwdId] = v.Value;
                     if (gen == _historyGen && _historyBadges.TryGetValue(it.PwdId, out var badge))
                         badge.Visibility = v.Value == 2 ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
             catch (Exception ex) { LogDetail("探测解析历史有效性失败: " + ex.Message); }
-            finally { DisposeProbeProviders(providers); }
+            finally
+            {
+                DisposeProbeProviders(providers);
+                try { HistoryStore.SetShareValidity(results, DateTime.Now.ToString("yyyy-MM-dd HH:mm")); } catch { }
+            }
         }
 
         private async Task ProbeFavoriteValidityAsync(List<FavoriteEntry> items, int gen)
