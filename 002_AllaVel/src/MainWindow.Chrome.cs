@@ -360,6 +360,12 @@ namespace AllaVel
             _ = DrillToFavoriteAsync(relDir, name, fid);
         }
 
+        // 列表是一批批放出来的：定位前把这一级已取到的条目都放进列表，免得只在第一批里找。
+        private void RevealFetchedItems()
+        {
+            while (_curDir != null && _curDir.RevealCount < _curDir.Items.Count) RevealNextBatch();
+        }
+
         // 按 `/` 或 `\` 分隔的相对路径一段段钻进目录；钻完后在文件列表里按 fid、名称、规整后的名称依次匹配，
         // 选中并滚到可见。
         private async Task DrillToFavoriteAsync(string? relDir, string? fileName, string? fileFid)
@@ -372,6 +378,7 @@ namespace AllaVel
                 var segs = (relDir ?? "").Replace('/', '\\').Split(new[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var seg in segs)
                 {
+                    RevealFetchedItems();
                     // A segment matches a folder by its listed name or by its sanitized name, so a
                     // path stored in sanitized form still resolves.
                     var dir = _files.FirstOrDefault(f => f.IsDir
@@ -394,6 +401,7 @@ namespace AllaVel
 
                 // Matching goes by fid first, then exact name, then sanitized name. An empty fid
                 // skips the first step.
+                RevealFetchedItems();
                 ShareFileItem? target = null;
                 if (!string.IsNullOrEmpty(fileFid))
                     target = _files.FirstOrDefault(f => !f.IsDir && f.Fid == fileFid);
