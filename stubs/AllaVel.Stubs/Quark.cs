@@ -216,14 +216,15 @@ namespace AllaVel.Stubs
 
         partial void MapQuark(WebApplication app)
         {
-            // Every /1/clouddrive call needs a live account, except the share-code lookup.
-            void Api(string method, string path, Func<HttpContext, QuarkAccount, Task<IResult>> handler)
+            // Every /1/clouddrive call needs a live account, except the share-code lookup and (guest) opening
+            // and listing a share, which a visitor who is not logged in may do.
+            void Api(string method, string path, Func<HttpContext, QuarkAccount, Task<IResult>> handler, bool guest = false)
             {
                 foreach (string host in new[] { "drive-pc.quark.cn", "pc-api.uc.cn" })
                     app.MapMethods("/" + host + path, new[] { method }, async (HttpContext ctx) =>
                     {
                         var acc = QuarkAccountOf(ctx);
-                        if (acc == null) return QErr(401, 31001, "require login [guest]");
+                        if (acc == null && !guest) return QErr(401, 31001, "require login [guest]");
                         return await handler(ctx, acc);
                     });
             }
@@ -340,7 +341,7 @@ namespace AllaVel.Stubs
                 string stoken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
                 s.Stokens[stoken] = true;
                 return QOk(new { stoken, title = s.Title });
-            });
+            }, guest: true);
 
             Api("GET", "/1/clouddrive/share/sharepage/detail", (ctx, acc) =>
             {
@@ -350,7 +351,7 @@ namespace AllaVel.Stubs
                 var dir = s.Root.Find(ctx.Request.Query["pdir_fid"]);
                 if (dir == null || !dir.IsDir) return Task.FromResult(QErr(404, 41020, "文件夹不存在"));
                 return Task.FromResult(QPage(dir, ctx, n => Item(n, QuarkShare.TokenFor(stoken, n.Fid))));
-            });
+            }, guest: true);
 
             Api("POST", "/1/clouddrive/share/sharepage/save", async (ctx, acc) =>
             {
