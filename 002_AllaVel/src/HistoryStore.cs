@@ -113,6 +113,7 @@ namespace AllaVel
                 if (e != null) st.Shares.Remove(e);
                 else e = new ShareHistoryEntry { PwdId = pwdId, Name = name, IsFolder = isFolder };
                 e.Passcode = passcode;
+                e.ValidityAt = null;   // 重新解析过：下次打开面板重新探测
                 e.StartFid = startFid;
                 e.PanKind = panKind;
                 if (!string.IsNullOrEmpty(url)) e.Url = url;
