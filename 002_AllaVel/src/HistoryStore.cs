@@ -113,6 +113,7 @@ namespace AllaVel
                 if (e != null) st.Shares.Remove(e);
                 else e = new ShareHistoryEntry { PwdId = pwdId, Name = name, IsFolder = isFolder };
                 e.Passcode = passcode;
+                e.ValidityAt = null;   // 重新解析过：下次打开面板重新探测
                 e.StartFid = startFid;
                 e.PanKind = panKind;
                 if (!string.IsNullOrEmpty(url)) e.Url = url;
@@ -168,6 +169,19 @@ namespace AllaVel
                 e.Name = newName;
                 return true;
             });
+        }
+
+        /// <summary>有效性探测结果（分享 ID → 1 有效 / 2 失效）连同探测时间写回。</summary>
+        public static void SetShareValidity(IDictionary<string, int> results, string at)
+        {
+            if (results == null || results.Count == 0) return;
+            lock (Gate)
+            {
+                var st = Load();
+                foreach (var e in st.Shares)
+                    if (results.TryGetValue(e.PwdId ?? "", out int v)) { e.Validity = v; e.ValidityAt = at; }
+                Save(st);
+            }
         }
 
         public static void ClearShareHistory()
