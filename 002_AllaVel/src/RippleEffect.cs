@@ -107,16 +107,15 @@ namespace AllaVel
             var fade = new DoubleAnimation(RipplePeak, 0, dur) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn } };
 
             var scale = (ScaleTransform)ripple.RenderTransform;
-            scale.BeginAnimation(ScaleTransform.ScaleXProperty, grow);
-            scale.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
-            ripple.BeginAnimation(UIElement.OpacityProperty, fade);
-
             fade.Completed += (_, _) =>
             {
                 host.Children.Remove(ripple);
                 scale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
                 scale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
             };
+            scale.BeginAnimation(ScaleTransform.ScaleXProperty, grow);
+            scale.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
+            ripple.BeginAnimation(UIElement.OpacityProperty, fade);
         }
 
         private static double Len(double dx, double dy)
