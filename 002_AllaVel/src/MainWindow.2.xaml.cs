@@ -381,7 +381,7 @@ namespace AllaVel
         {
             try
             {
-                PanKind[] order = { PanKind.Quark, PanKind.Baidu, PanKind.Aliyun, PanKind.Xunlei };
+                PanKind[] order = { PanKind.Quark, PanKind.UC, PanKind.Aliyun, PanKind.Xunlei };
                 // 只刷已登录或有凭证的平台。
                 var tasks = new List<Task>();
                 foreach (PanKind k in order)
