@@ -287,6 +287,7 @@ namespace AllaVel
                 if (string.IsNullOrEmpty(acctKey)) acctKey = _settings.Who;
                 _settings.CurrentAccountKey = acctKey;          // 当前账号随设置持久化，下次启动还原
                 SettingsStore.Save(_settings);
+                SyncCredentialBox(kind);
                 LogDetail("[耗时] provider.写配置 " + swLogin.ElapsedMilliseconds + "ms");
                 swLogin.Restart();
                 // 本次跑通的账号存进档案（含头像、上次使用时间）
@@ -542,6 +543,7 @@ namespace AllaVel
             if (!string.IsNullOrEmpty(at)) _settings.AliyunAccessToken = at;
             if (!string.IsNullOrEmpty(rt)) _settings.AliyunRefreshToken = rt;
             SettingsStore.Save(_settings);
+            SyncCredentialBox(PanKind.Aliyun);
             Log("阿里云盘新令牌已保存（当前账号保持不变）。");
         }
 

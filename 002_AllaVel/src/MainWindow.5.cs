@@ -500,6 +500,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                     _panAccount.PanLive[PanKind.Xunlei] = true;
                     _panAccount.PanNeedRenew.Remove(PanKind.Xunlei);
                     _panAccount.PanNick[PanKind.Xunlei] = newNick;
+                    SyncCredentialBox(PanKind.Xunlei);
                     try
                     {
                         // Clearing the failure time lifts the persisted cooldown.

@@ -51,9 +51,23 @@ namespace AllaVel
                     _settings.Cookie = cookie;
                 }
                 SettingsStore.Save(_settings);
+                SyncCredentialBox(_panAccount.Client.Kind);
                 LogDetail(PanUrlParser.DisplayNameOf(_panAccount.Client.Kind) + " Cookie 已续期，已保存。");
             }
             catch (Exception ex) { LogDetail("保存续期的 Cookie 失败：" + ex.Message); }
+        }
+
+        /// <summary>
+        /// 登录页的凭证框跟着设置走：ApplySettings 把框里的文字存回设置，框里留着换号或续期前的凭证，
+        /// 下一次改任何设置就会把新凭证盖回旧的。
+        /// </summary>
+        private void SyncCredentialBox(PanKind kind)
+        {
+            if (kind == PanKind.Uc && UcCookieBox != null) UcCookieBox.Text = _settings.UcCookie ?? "";
+            else if (kind == PanKind.Aliyun && AliyunTokenBox != null)
+                AliyunTokenBox.Text = !string.IsNullOrEmpty(_settings.AliyunRefreshToken) ? _settings.AliyunRefreshToken
+                    : !string.IsNullOrEmpty(_settings.AliyunAccessToken) ? "at:" + _settings.AliyunAccessToken : "";
+            else if (kind == PanKind.Xunlei && XunleiTokenBox != null) XunleiTokenBox.Text = _settings.XunleiPanToken ?? "";
         }
 
         private void HookQuarkClient(QuarkClient client)
@@ -109,6 +123,7 @@ namespace AllaVel
                     : _settings.Who + "-" + acctId.Substring(0, Math.Min(8, acctId.Length));
                 _settings.CurrentAccountKey = acctKey;
                 SettingsStore.Save(_settings);
+                SyncCredentialBox(kind);
                 AccountStore.Save(acctKey, _settings.Who, cookie, (int)kind, acctId);
                 AccountStore.UpdateAvatar((int)kind, acctKey, avatar ?? "");
                 AccountStore.SetPrimary((int)kind, acctKey);

@@ -252,7 +252,7 @@ namespace AllaVel
                     }
                     // Settings are written only when a value actually changed, so calling this
                     // often costs nothing.
-                    if (changed) SettingsStore.Save(_settings);
+                    if (changed) { SettingsStore.Save(_settings); SyncCredentialBox(PanKind.Aliyun); }
                 }
                 else if (_panAccount.ActiveKind == PanKind.Xunlei && _panAccount.OwnProvider is AllaVel.Providers.Xunlei.XunleiClient xl)
                 {
@@ -261,6 +261,7 @@ namespace AllaVel
                     {
                         _settings.XunleiPanToken = current;
                         SettingsStore.Save(_settings);
+                        SyncCredentialBox(PanKind.Xunlei);
                         LogDetail("迅雷 pan_token 已更新，已保存。");
                     }
                 }
