@@ -392,6 +392,7 @@ namespace AllaVel
                     }
                     if (ok) PrewarmProvider(kind, provider);
                     else { try { ((IDisposable)provider).Dispose(); } catch { } }
+                    if (ok && _panAccount.ProviderCache.TryGetValue(kind, out var kept) && ReferenceEquals(kept, provider)) PersistProviderToken(kind, provider);
                 }
 
                 if (ok)

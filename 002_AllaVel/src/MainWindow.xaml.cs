@@ -218,14 +218,17 @@ namespace AllaVel
         private static readonly TimeSpan XunleiAutoRenewDebounce = TimeSpan.FromSeconds(8);
 
         #region
-        private void PersistProviderToken()
+        private void PersistProviderToken() => PersistProviderToken(_panAccount.ActiveKind, _panAccount.OwnProvider);
+
+        /// <summary>Also for a validated provider kept in the cache: its refresh may have rotated the token the settings hold.</summary>
+        private void PersistProviderToken(PanKind kind, IPanProvider provider)
         {
-            // This does nothing when no own provider is attached. Only the Aliyun and Xunlei
+            // This does nothing without a provider. Only the Aliyun and Xunlei
             // clients carry tokens that rotate, so Quark and UC fall through without saving.
-            if (_panAccount.OwnProvider == null) return;
+            if (provider == null) return;
             try
             {
-                if (_panAccount.ActiveKind == PanKind.Aliyun && _panAccount.OwnProvider is AllaVel.Providers.Aliyun.AliyunClient ali)
+                if (kind == PanKind.Aliyun && provider is AllaVel.Providers.Aliyun.AliyunClient ali)
                 {
                     var currentRefreshToken = ali.RefreshToken ?? "";
                     var changed = false;
@@ -254,7 +257,7 @@ namespace AllaVel
                     // often costs nothing.
                     if (changed) { SettingsStore.Save(_settings); SyncCredentialBox(PanKind.Aliyun); }
                 }
-                else if (_panAccount.ActiveKind == PanKind.Xunlei && _panAccount.OwnProvider is AllaVel.Providers.Xunlei.XunleiClient xl)
+                else if (kind == PanKind.Xunlei && provider is AllaVel.Providers.Xunlei.XunleiClient xl)
                 {
                     var current = xl.PanToken ?? "";
                     if (!string.IsNullOrEmpty(current) && current != _settings.XunleiPanToken)
