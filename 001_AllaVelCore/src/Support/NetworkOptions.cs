@@ -1,3 +1,7 @@
+using System;
+using System.Net;
+using System.Net.Http;
+
 namespace AllaVel.Core.Support
 {
     /// <summary>
@@ -10,5 +14,24 @@ namespace AllaVel.Core.Support
         /// every request and rebuild their clients when it changes.
         /// </summary>
         public static bool UseSystemProxy { get; set; } = true;
+
+        /// <summary>
+        /// The proxy the drive and feed API clients are built with: the system proxy while
+        /// UseSystemProxy is on, a direct connection otherwise (asked on every request).
+        /// </summary>
+        public static IWebProxy Proxy { get; } = new SwitchedProxy();
+
+        private sealed class SwitchedProxy : IWebProxy
+        {
+            public ICredentials Credentials
+            {
+                get => HttpClient.DefaultProxy.Credentials;
+                set => HttpClient.DefaultProxy.Credentials = value;
+            }
+
+            public Uri GetProxy(Uri destination) => HttpClient.DefaultProxy.GetProxy(destination);
+
+            public bool IsBypassed(Uri host) => !UseSystemProxy || HttpClient.DefaultProxy.IsBypassed(host);
+        }
     }
 }

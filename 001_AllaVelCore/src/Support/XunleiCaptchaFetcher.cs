@@ -15,7 +15,7 @@ namespace AllaVel.Core.Support
     /// </summary>
     public static class XunleiCaptchaFetcher
     {
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { Proxy = NetworkOptions.Proxy }) { Timeout = TimeSpan.FromSeconds(15) };
 
         public static Func<bool> IsBlocked { get; set; }
         public static Action<string> DeviceIdSink { get; set; }

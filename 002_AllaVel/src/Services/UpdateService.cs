@@ -89,7 +89,7 @@ namespace AllaVel.Services
 
         private static HttpClient CreateHttp()
         {
-            var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            var http = new HttpClient(new HttpClientHandler { Proxy = NetworkOptions.Proxy }) { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("AllaVel-Updater");
             http.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
             return http;

@@ -28,7 +28,7 @@ namespace AllaVel.Providers.Aliyun
         /// <summary>诊断日志出口（宿主挂到详细日志）。</summary>
         public static Action<string> DiagSink { get; set; }
 
-        private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        private readonly HttpClient _http = new HttpClient(new HttpClientHandler { Proxy = NetworkOptions.Proxy }) { Timeout = TimeSpan.FromSeconds(30) };
         private readonly SemaphoreSlim _tokenGate = new SemaphoreSlim(1, 1);
         private readonly Dictionary<string, string> _shareTokens = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly ECDsa _deviceKey;

@@ -25,7 +25,7 @@ namespace AllaVel.Providers.Xunlei
         /// <summary>换验证码令牌：(动作 "GET:/drive/v1/files", 设备 ID, ct) → 新令牌或 null。宿主挂 XunleiCaptchaFetcher.FetchAsync。</summary>
         public Func<string, string, CancellationToken, Task<string>> CaptchaRefresher { get; set; }
 
-        private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        private readonly HttpClient _http = new HttpClient(new HttpClientHandler { Proxy = NetworkOptions.Proxy }) { Timeout = TimeSpan.FromSeconds(30) };
         private readonly Dictionary<string, string> _passCodeTokens = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly string _deviceId;
         private string _captchaToken;

@@ -22,7 +22,7 @@ namespace AllaVel.Providers.Xunlei
     /// </summary>
     public sealed class XunleiLoginService : IDisposable
     {
-        private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        private readonly HttpClient _http = new HttpClient(new HttpClientHandler { Proxy = NetworkOptions.Proxy }) { Timeout = TimeSpan.FromSeconds(20) };
         private readonly Action<string> _log;
 
         /// <summary>本次续期用的设备 ID（没给时新生成一个，调用方应存下来下次再用）。</summary>
