@@ -27,7 +27,7 @@ namespace AllaVel
         private bool _aliyunAutoRenewing = false;
 
         private bool _panWebLoginOpen;
-        private static readonly TimeSpan AliyunAutoRenewCooldown = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan AliyunAutoRenewCooldown = TimeSpan.FromMinutes(30);
         private static readonly TimeSpan AliyunAutoRenewDebounce = TimeSpan.FromSeconds(8);
         private static readonly TimeSpan AliyunAutoRenewTimeout = TimeSpan.FromSeconds(25);
         private bool _parseInFlight;
