@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
+using AllaVel.Core.Api;
 using AllaVel.Core.Support;
 using AllaVel.Providers.Uc;
 using AllaVel.Providers.Xunlei;
@@ -25,6 +27,38 @@ namespace AllaVel.Tests.Jobs
             Assert.Equal(ok, valid);
             if (ok) Assert.Equal("UC用户", nick);
             else Assert.Contains(whyHas, why);
+        }
+
+        /// <summary>
+        /// A login ends with AccountStore.Save / UpdateAvatar / SetPrimary; switching drives later takes GetPrimary.
+        /// The credential is left empty: SecretProtector's DPAPI does not run here.
+        /// </summary>
+        [Fact]
+        public void AccountArchive_LastLoginIsThePrimaryTheDriveSwitchUses()
+        {
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string a = "甲-" + id, b = "乙-" + id;
+            try
+            {
+                AccountStore.Save(a, "甲", "", (int)PanKind.Quark, "a" + id);
+                AccountStore.SetPrimary((int)PanKind.Quark, a);
+                AccountStore.Save(b, "乙", "", (int)PanKind.Quark, "b" + id);
+                AccountStore.UpdateAvatar((int)PanKind.Quark, b, "https://img.example/b.png");
+                AccountStore.SetPrimary((int)PanKind.Quark, b);
+                var primary = AccountStore.GetPrimary((int)PanKind.Quark);
+                Assert.Equal((b, "乙", "https://img.example/b.png"), (primary.Key, primary.DisplayName, primary.AvatarUrl));
+
+                // 甲 logs in again under another nick: same account id, so its one file is updated and it leads again.
+                AccountStore.Save(a + "x", "甲2", "", (int)PanKind.Quark, "a" + id);
+                AccountStore.SetPrimary((int)PanKind.Quark, a);
+                var mine = AccountStore.LoadAll(PanKind.Quark).Where(p => p.Key.Contains(id)).ToList();
+                Assert.Equal(new[] { (a, "甲2", true), (b, "乙", false) }, mine.Select(p => (p.Key, p.DisplayName, p.IsPrimary)));
+            }
+            finally
+            {
+                AccountStore.Remove((int)PanKind.Quark, a, out _);
+                AccountStore.Remove((int)PanKind.Quark, b, out _);
+            }
         }
 
         /// <summary>An "xlrt:" seed (startup, RunXunleiAutoRenewAsync): refresh, then a new client on the renewed token.</summary>
