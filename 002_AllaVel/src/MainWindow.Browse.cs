@@ -58,7 +58,7 @@ namespace AllaVel
                 throw new InvalidOperationException("分享还没解析，请先点「解析」。");
             if (page > 1) return new QuarkClient.DirPage();
             var items = await provider.ListShareDirAsync(_share.ShareRef, fid).ConfigureAwait(true);
-            PersistProviderToken();
+            PersistProviderToken(_share.Kind, provider);
             return new QuarkClient.DirPage { Items = new List<QuarkFileEntry>(items), HasMore = false };
         }
 
