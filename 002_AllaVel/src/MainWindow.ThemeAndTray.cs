@@ -361,6 +361,9 @@ namespace AllaVel
                 }
                 else
                 {
+                    // The account being logged in, or already in use, is not probed with a second client:
+                    // an Aliyun refresh would use up the refresh token that login or client holds.
+                    if (kind == _panAccount.ActiveKind && (_panAccount.OwnProvider != null || _panAccount.StartupLoginTask is { IsCompleted: false })) return;
                     IPanProvider provider = CreateProviderFor(kind);
                     if (provider == null || !provider.IsLoggedIn)
                     {
