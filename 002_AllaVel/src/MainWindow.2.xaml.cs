@@ -287,6 +287,7 @@ namespace AllaVel
                 if (string.IsNullOrEmpty(acctKey)) acctKey = _settings.Who;
                 _settings.CurrentAccountKey = acctKey;          // 当前账号随设置持久化，下次启动还原
                 SettingsStore.Save(_settings);
+                SyncCredentialBox(kind);
                 LogDetail("[耗时] provider.写配置 " + swLogin.ElapsedMilliseconds + "ms");
                 swLogin.Restart();
                 // 本次跑通的账号存进档案（含头像、上次使用时间）
@@ -381,7 +382,7 @@ namespace AllaVel
         {
             try
             {
-                PanKind[] order = { PanKind.Quark, PanKind.Baidu, PanKind.Aliyun, PanKind.Xunlei };
+                PanKind[] order = { PanKind.Quark, PanKind.UC, PanKind.Aliyun, PanKind.Xunlei };
                 // 只刷已登录或有凭证的平台。
                 var tasks = new List<Task>();
                 foreach (PanKind k in order)
@@ -542,6 +543,7 @@ namespace AllaVel
             if (!string.IsNullOrEmpty(at)) _settings.AliyunAccessToken = at;
             if (!string.IsNullOrEmpty(rt)) _settings.AliyunRefreshToken = rt;
             SettingsStore.Save(_settings);
+            SyncCredentialBox(PanKind.Aliyun);
             Log("阿里云盘新令牌已保存（当前账号保持不变）。");
         }
 
