@@ -108,6 +108,8 @@ namespace AllaVel.DownloadEngine.Framework
             using (ChunkResponse resp = await _transport.OpenAsync(req, cancel).ConfigureAwait(false))
             {
                 int status = resp.StatusCode;
+                // An empty file has no byte 0 (416, "bytes */0"): the one-byte chunk planned for it shrinks to nothing.
+                if (status == 416 && from == 0 && resp.TotalLength == 0) { _chunk.End = from - 1; return; }
                 if (RetryPolicy.IsRetryableHttpStatus(status)) throw new RetryableStatusException(status);
                 if (status >= 300)
                     throw new HttpRequestException($"HTTP {status}：分片 [{from}, {end}] 请求被拒绝", null, (HttpStatusCode)status);

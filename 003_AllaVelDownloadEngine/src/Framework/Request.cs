@@ -105,10 +105,13 @@ namespace AllaVel.DownloadEngine.Framework
                 ChunkRequest probe = NewChunkRequest(0, 0, Configuration.Timeout, 1);
                 using (ChunkResponse resp = await _transport.OpenAsync(probe, CancellationToken.None).ConfigureAwait(false))
                 {
+                    // An empty file has no byte 0: its range is refused (416, "bytes */0"); it is size 0.
+                    if (resp.StatusCode == 416 && resp.TotalLength == 0)
+                        _size = 0;
                     // Link problems surface as "HTTP nnn" so the caller can refresh the link.
-                    if (resp.StatusCode >= 400)
+                    else if (resp.StatusCode >= 400)
                         throw new HttpRequestException("HTTP " + resp.StatusCode + "：获取文件信息失败", null, (System.Net.HttpStatusCode)resp.StatusCode);
-                    if (resp.StatusCode == 206)
+                    else if (resp.StatusCode == 206)
                     {
                         _ranges = true;
                         _size = resp.TotalLength;
