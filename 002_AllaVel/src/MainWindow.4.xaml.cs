@@ -539,7 +539,8 @@ namespace AllaVel
                     ShareRelDir = p.ShareRelDir,
                     PanKind = p.PanKindValue,
                     // 过期重取时活客户端判定用"这条任务属于哪个账号"。
-                    AccountTag = p.AccountTag
+                    AccountTag = p.AccountTag,
+                    ShareUrl = p.ShareUrl, SavedFid = p.SavedFid
                 }
             };
             // The refresher lambda needs the finished job, so it is assigned after the
