@@ -376,7 +376,7 @@ namespace AllaVel
                     ti.LinkSpeeds = u.Progress.LinkSpeeds;
                     ti.TrackPeak(u.Progress.DisplaySpeed);   // 记录速度峰值
                 }
-                if (!stillPausing) ti.Total = u.Progress.Total;
+                if (!stillPausing && u.Progress.Total > 0) ti.Total = u.Progress.Total;
                 if (becameKnown) _pendingLightSig = -1;
                 // Still applied while a pause is pending, so the phase text clears as soon as a
                 // non-Running state arrives.
