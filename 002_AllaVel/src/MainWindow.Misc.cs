@@ -129,12 +129,10 @@ namespace AllaVel
                 return;
             }
 
-            if (_panAccount.Client == null)
-            {
-                return;
-            }
-
-            if (!OwnIsQuarkLike)
+            // The copies are in the drive that saved them: the transit client (the share's own
+            // client when the active account is another drive).
+            var cli = TransitClient ?? _panAccount.Client;
+            if (cli == null)
             {
                 return;
             }
@@ -143,8 +141,8 @@ namespace AllaVel
             {
                 // The purge follows the delete and reuses the same fids. A failure in either step
                 // is only logged and does not affect downloads.
-                await _panAccount.Client.DeleteAsync(fids);
-                await _panAccount.Client.PurgeRecycleAsync(fids);
+                await cli.DeleteAsync(fids);
+                await cli.PurgeRecycleAsync(fids);
                 LogDetail("已清理网盘转存文件 " + fids.Count + " 个");
             }
             catch (Exception ex)
