@@ -247,5 +247,23 @@ namespace AllaVel.Tests.Jobs
             Assert.Equal((JobState.Complete, null), Last(job));
             Assert.Equal(data, File.ReadAllBytes(job.Dest));
         }
+
+        [Fact]
+        public async Task RunningTask_Deleted_StopsAndLeavesNoResumeRecord()
+        {
+            byte[] data = StandInServer.Generate(2 * Size, 97);
+            var job = JobFor(new DownloadLink { Fid = "del", DownloadUrl = Server.Publish("del.bin", data) }, PanKind.Quark, Path.Combine(_dir, "del.bin"), data.Length);
+            job.MaxTotalSpeedBytes = 2 * Size;
+            // OnTaskDeleteLocal on a live row: DeleteAndRemoveRequested, then CancelJob.
+            await RunAsync(new[] { job }, u =>
+            {
+                if (u.Job != job || u.State != JobState.Running || !(u.Progress?.Done > 0) || job.DeleteAndRemoveRequested) return;
+                job.DeleteAndRemoveRequested = true;
+                job.CancelJob();
+            });
+
+            Assert.Equal(JobState.Cancelled, Last(job).Item1);
+            Assert.False(File.Exists(AllaVel.DownloadEngine.Resume.FileResumeStore.StatePathOf(job.Dest)));
+        }
     }
 }
