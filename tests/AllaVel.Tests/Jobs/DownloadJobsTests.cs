@@ -109,6 +109,7 @@ namespace AllaVel.Tests.Jobs
 
         [Theory]
         [InlineData(PanKind.Quark)]
+        [InlineData(PanKind.Uc)]
         [InlineData(PanKind.Aliyun)]
         [InlineData(PanKind.Xunlei)]
         public async Task OwnDrive_FileLinkedThroughItsDrivesRoute_Downloaded(PanKind kind)
@@ -117,7 +118,7 @@ namespace AllaVel.Tests.Jobs
             string fid;
             QuarkClient quark = null;
             IPanProvider provider = null;
-            if (kind == PanKind.Quark)
+            if (!LinkRoutePolicy.IsProviderKind(kind))
             {
                 var acc = Server.AddQuarkAccount("自有");
                 fid = acc.Root.File("own.bin", data).Fid;
@@ -152,13 +153,14 @@ namespace AllaVel.Tests.Jobs
 
         [Theory]
         [InlineData(PanKind.Quark)]
+        [InlineData(PanKind.Uc)]
         [InlineData(PanKind.Aliyun)]
         public async Task Share_NoSave_LinkedStraightFromTheShareAndDownloaded(PanKind kind)
         {
             byte[] data = StandInServer.Generate(Size, 80 + (int)kind);
             LinkTarget target;
             Func<IList<LinkTarget>, Task<List<DownloadLink>>> batch;
-            if (kind == PanKind.Quark)
+            if (!LinkRoutePolicy.IsProviderKind(kind))
             {
                 var acc = Server.AddQuarkAccount("免转存");
                 var share = Server.AddQuarkShare("免转存");
@@ -180,7 +182,7 @@ namespace AllaVel.Tests.Jobs
                 batch = b => LinkFetchGateway.FetchProviderShareAsync(provider, shareRef, b);
             }
 
-            Assert.Equal(kind == PanKind.Quark ? LinkFetchRoute.QuarkShare : LinkFetchRoute.ProviderShare,
+            Assert.Equal(!LinkRoutePolicy.IsProviderKind(kind) ? LinkFetchRoute.QuarkShare : LinkFetchRoute.ProviderShare,
                 LinkRoutePolicy.Decide(false, true, true, kind, PanKind.Quark));
             var links = await Links(new[] { target }, batch);
             var job = JobFor(links[target.Fid], kind, Path.Combine(_dir, "s.bin"), Size);
