@@ -353,7 +353,6 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
             // comparison ignores case, so "a.txt" and "A.txt" cannot claim the same path.
             var takenDests = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int queued = 0;
-            bool loopCompleted = false;
             SetIslandChainProgress(0, files.Count, null);
             // The counter nests, so overlapping batches share it; only the caller that brings it
             // back to zero rebuilds the pending view once, in the finally block.
@@ -410,7 +409,6 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
                 // downloads. Pacing comes only from WaitForWatermarkAsync.
                 RunJobsCoreAsync(cs, chain);
             }
-            loopCompleted = true;
             }
             finally
             {
@@ -423,12 +421,9 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
                     SyncPending();        // single final rebuild
                 }
                 ClearIslandChainProgress();
-                // 批次非正常跑完（中途异常/取消）才兜底结算剩下的 job。
-                if (!loopCompleted)
-                {
-                    if (chain.AbortRemaining())
-                        await FinishBatchAsync(chain.AllJobs).ConfigureAwait(true);
-                }
+                // 批次非正常跑完（中途异常/取消），或末尾的块都被跳过、已没有在跑的块来收尾时，兜底结算剩下的 job。
+                if (chain.AbortRemaining())
+                    await FinishBatchAsync(chain.AllJobs).ConfigureAwait(true);
             }
 
             // This happens when every chunk produced no jobs. The message depends on whether the
