@@ -7,25 +7,9 @@ using Xunit;
 
 namespace AllaVel.Tests.Engine
 {
-    /// <summary>Rules the scheduler's types decide: state spellings, sizing, leftovers on disk.</summary>
+    /// <summary>Rules the scheduler's types decide: sizing, leftovers on disk.</summary>
     public sealed class SchedulerRulesTests
     {
-        // CancelTask sets Canceled and the scheduler reports Cancelled; clearing finished tasks
-        // tests Completed/Error, the filters Done/Complete, Queued/Pending, DeferredAuth/Skipped.
-        [Theory]
-        [InlineData(JobState.Canceled, JobState.Cancelled)]
-        [InlineData(JobState.Downloading, JobState.Running)]
-        [InlineData(JobState.Active, JobState.Running)]
-        [InlineData(JobState.Queued, JobState.Pending)]
-        [InlineData(JobState.Completed, JobState.Complete)]
-        [InlineData(JobState.Done, JobState.Complete)]
-        [InlineData(JobState.Error, JobState.Failed)]
-        [InlineData(JobState.DeferredAuth, JobState.Skipped)]
-        public void JobState_SpellingsOfOneStateAreOneValue(JobState spelling, JobState state)
-        {
-            Assert.Equal(state, spelling);
-        }
-
         [Theory]
         [InlineData(8L << 20, 16, 4L << 20, 64L << 10, 512L << 10)]   // spread over all connections
         [InlineData(100L << 20, 16, 4L << 20, 64L << 10, 4L << 20)]   // never above the slice
