@@ -45,15 +45,7 @@ namespace AllaVel
                 {
                     if (!File.Exists(path)) return new SettingsAccess();
                     var s = JsonSerializer.Deserialize<SettingsAccess>(File.ReadAllText(path), Json) ?? new SettingsAccess();
-                    s.Cookie = SecretProtector.UnprotectField(s.Cookie);
-                    s.UcCookie = SecretProtector.UnprotectField(s.UcCookie);
-                    s.AliyunRefreshToken = SecretProtector.UnprotectField(s.AliyunRefreshToken);
-                    s.AliyunAccessToken = SecretProtector.UnprotectField(s.AliyunAccessToken);
-                    s.AliyunDevicePrivateKey = SecretProtector.UnprotectField(s.AliyunDevicePrivateKey);
-                    s.XunleiPanToken = SecretProtector.UnprotectField(s.XunleiPanToken);
-                    s.XunleiRefreshToken = SecretProtector.UnprotectField(s.XunleiRefreshToken);
-                    s.XunleiWebRefreshToken = SecretProtector.UnprotectField(s.XunleiWebRefreshToken);
-                    s.XunleiCaptchaToken = SecretProtector.UnprotectField(s.XunleiCaptchaToken);
+                    ConvertSecrets(s, SecretProtector.UnprotectField);
                     return s;
                 }
                 catch (Exception ex)
@@ -70,6 +62,20 @@ namespace AllaVel
             }
         }
 
+        /// <summary>凭证类字段逐个过一遍 convert（落盘加密 / 读回解密）。</summary>
+        private static void ConvertSecrets(SettingsAccess s, Func<string, string> convert)
+        {
+            s.Cookie = convert(s.Cookie);
+            s.UcCookie = convert(s.UcCookie);
+            s.AliyunRefreshToken = convert(s.AliyunRefreshToken);
+            s.AliyunAccessToken = convert(s.AliyunAccessToken);
+            s.AliyunDevicePrivateKey = convert(s.AliyunDevicePrivateKey);
+            s.XunleiPanToken = convert(s.XunleiPanToken);
+            s.XunleiRefreshToken = convert(s.XunleiRefreshToken);
+            s.XunleiWebRefreshToken = convert(s.XunleiWebRefreshToken);
+            s.XunleiCaptchaToken = convert(s.XunleiCaptchaToken);
+        }
+
         /// <summary>原子写入设置；失败只记日志，不抛给界面。</summary>
         public static void Save(SettingsAccess settings)
         {
@@ -79,15 +85,7 @@ namespace AllaVel
                 try
                 {
                     var s = settings.Copy();
-                    s.Cookie = SecretProtector.ProtectField(s.Cookie);
-                    s.UcCookie = SecretProtector.ProtectField(s.UcCookie);
-                    s.AliyunRefreshToken = SecretProtector.ProtectField(s.AliyunRefreshToken);
-                    s.AliyunAccessToken = SecretProtector.ProtectField(s.AliyunAccessToken);
-                    s.AliyunDevicePrivateKey = SecretProtector.ProtectField(s.AliyunDevicePrivateKey);
-                    s.XunleiPanToken = SecretProtector.ProtectField(s.XunleiPanToken);
-                    s.XunleiRefreshToken = SecretProtector.ProtectField(s.XunleiRefreshToken);
-                    s.XunleiWebRefreshToken = SecretProtector.ProtectField(s.XunleiWebRefreshToken);
-                    s.XunleiCaptchaToken = SecretProtector.ProtectField(s.XunleiCaptchaToken);
+                    ConvertSecrets(s, SecretProtector.ProtectField);
                     byte[] data = JsonSerializer.SerializeToUtf8Bytes(s, Json);
                     Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                     if (!AllaVel.Core.Storage.AtomicFile.Write(FilePath, fs => fs.Write(data, 0, data.Length), out var failure))
