@@ -30,14 +30,7 @@ namespace AllaVel
 
         public static Action<string> LogSink { get; set; }
 
-        private static string StatePath
-        {
-            get
-            {
-                try { return Path.Combine(Path.GetDirectoryName(SettingsStore.FilePath), "AllaVel.advisor.json"); }
-                catch { return Path.Combine(Util.GetLocalAppDataDir(), "AllaVel.advisor.json"); }
-            }
-        }
+        private static string StatePath => SettingsStore.BesideSettings("AllaVel.advisor.json");
 
         public static void RecordSample(AdvisorSample sample)
         {

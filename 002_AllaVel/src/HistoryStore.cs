@@ -26,14 +26,7 @@ namespace AllaVel
 
         public static Action<string> LogSink { get; set; }
 
-        private static string StatePath
-        {
-            get
-            {
-                try { return Path.Combine(Path.GetDirectoryName(SettingsStore.FilePath), "AllaVel.history.json"); }
-                catch { return Path.Combine(Util.GetLocalAppDataDir(), "AllaVel.history.json"); }
-            }
-        }
+        private static string StatePath => SettingsStore.BesideSettings("AllaVel.history.json");
 
         private static string Now() { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"); }
 
@@ -51,9 +44,8 @@ namespace AllaVel
             {
                 try
                 {
-                    string dest = StatePath + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                    if (!File.Exists(dest)) File.Move(StatePath, dest);
-                    LogSink?.Invoke("历史记录读不动（" + ex.GetType().Name + "），已留档为 " + Path.GetFileName(dest) + "，本次重新开始。");
+                    string kept = SettingsStore.SetAsideBroken(StatePath);
+                    LogSink?.Invoke("历史记录读不动（" + ex.GetType().Name + "），已留档为 " + kept + "，本次重新开始。");
                 }
                 catch { }
             }

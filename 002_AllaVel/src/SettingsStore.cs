@@ -35,6 +35,21 @@ namespace AllaVel
             }
         }
 
+        /// <summary>设置文件同目录下的另一个数据文件（定不下设置目录时退到 AppData\Local\AllaVel）。</summary>
+        internal static string BesideSettings(string fileName)
+        {
+            try { return Path.Combine(Path.GetDirectoryName(FilePath), fileName); }
+            catch { return Path.Combine(Util.GetLocalAppDataDir(), fileName); }
+        }
+
+        /// <summary>读不动的数据文件改名留档（同名留档已在就不动），让下次保存盖不掉它；返回留档的文件名。</summary>
+        internal static string SetAsideBroken(string path)
+        {
+            string dest = path + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            if (!File.Exists(dest)) File.Move(path, dest);
+            return Path.GetFileName(dest);
+        }
+
         /// <summary>读设置；文件不存在或读不动时返回默认设置（读不动的文件改名留档，不被下次保存覆盖）。</summary>
         public static SettingsAccess Load()
         {
@@ -52,9 +67,8 @@ namespace AllaVel
                 {
                     try
                     {
-                        string dest = path + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                        if (!File.Exists(dest)) File.Move(path, dest);
-                        LogStore.Append("[settings] 设置文件读不动（" + ex.GetType().Name + "），已留档为 " + Path.GetFileName(dest) + "，按默认设置启动");
+                        string kept = SetAsideBroken(path);
+                        LogStore.Append("[settings] 设置文件读不动（" + ex.GetType().Name + "），已留档为 " + kept + "，按默认设置启动");
                     }
                     catch { }
                     return new SettingsAccess();
