@@ -119,11 +119,7 @@ namespace AllaVel.Providers.Aliyun
                 }
                 int expiresIn = root.TryGetProperty("expires_in", out var e) && e.TryGetInt32(out int s) ? s : 7200;
                 _accessExpiresUtc = DateTime.UtcNow.AddSeconds(Math.Max(60, expiresIn - 120));
-                _userId = Str(root, "user_id") ?? _userId;
-                _driveId = Str(root, "default_drive_id") ?? _driveId;
-                _nick = Str(root, "nick_name") ?? _nick;
-                AvatarUrl = Str(root, "avatar") ?? AvatarUrl;
-                AccountName = Str(root, "user_name") ?? AccountName;
+                TakeUser(root);
                 return true;
             }
             finally { _tokenGate.Release(); }
@@ -234,13 +230,19 @@ namespace AllaVel.Providers.Aliyun
             if (string.IsNullOrEmpty(_driveId) || string.IsNullOrEmpty(_userId))
             {
                 var me = await CallAsync(UserApi + "/v2/user/get", new { }, ct).ConfigureAwait(false);
-                _driveId = Str(me, "default_drive_id") ?? _driveId;
-                _userId = Str(me, "user_id") ?? _userId;
-                _nick = Str(me, "nick_name") ?? _nick;
-                AvatarUrl = Str(me, "avatar") ?? AvatarUrl;
-                AccountName = Str(me, "user_name") ?? AccountName;
+                TakeUser(me);
             }
             return _driveId;
+        }
+
+        /// <summary>换令牌与 /v2/user/get 的应答都带这几项用户信息；应答里没有的项保持原值。</summary>
+        private void TakeUser(JsonElement root)
+        {
+            _userId = Str(root, "user_id") ?? _userId;
+            _driveId = Str(root, "default_drive_id") ?? _driveId;
+            _nick = Str(root, "nick_name") ?? _nick;
+            AvatarUrl = Str(root, "avatar") ?? AvatarUrl;
+            AccountName = Str(root, "user_name") ?? AccountName;
         }
 
         private static List<QuarkFileEntry> Entries(JsonElement root)
