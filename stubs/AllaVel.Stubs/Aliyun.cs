@@ -114,20 +114,10 @@ namespace AllaVel.Stubs
         private static IResult AliError(int status, string code, string message)
             => Results.Json(new { code, message }, statusCode: status);
 
-        private static async Task<JsonElement> AliBody(HttpContext ctx)
-        {
-            try { return (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone(); }
-            catch (JsonException) { return default; }
-        }
-
-        private static string AliStr(JsonElement e, string name)
-            => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-
         /// <summary>The account behind the bearer token, or an error result.</summary>
         private (AliyunState.Account acct, IResult error) AliAuth(HttpContext ctx, bool needSession)
         {
-            string auth = ctx.Request.Headers["Authorization"];
-            string at = auth != null && auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : "";
+            string at = BearerOf(ctx);
             (AliyunState.Account acct, DateTime until) hit;
             lock (Aliyun.AccessTokens)
             {
@@ -171,7 +161,7 @@ namespace AllaVel.Stubs
         /// <summary>One page of a folder: limit entries from the marker (an index).</summary>
         private static object AliPage(List<AliyunState.Item> items, JsonElement body, string driveId)
         {
-            int start = int.TryParse(AliStr(body, "marker"), out int m) ? m : 0;
+            int start = int.TryParse(Field(body, "marker"), out int m) ? m : 0;
             int limit = body.TryGetProperty("limit", out var l) && l.TryGetInt32(out int n) && n > 0 ? n : 100;
             var page = items.Skip(start).Take(limit).Select(i => AliItem(i, driveId)).ToList();
             return new { items = page, next_marker = start + limit < items.Count ? (start + limit).ToString() : "" };
@@ -181,11 +171,11 @@ namespace AllaVel.Stubs
         {
             app.MapPost("/auth.alipan.com/v2/account/token", async (HttpContext ctx) =>
             {
-                var body = await AliBody(ctx);
-                string rt = AliStr(body, "refresh_token");
+                var body = await BodyOf(ctx);
+                string rt = Field(body, "refresh_token");
                 AliyunState.Account a;
                 lock (Aliyun.Accounts) a = Aliyun.Accounts.FirstOrDefault(x => !string.IsNullOrEmpty(rt) && x.RefreshToken == rt);
-                if (AliStr(body, "grant_type") != "refresh_token" || a == null)
+                if (Field(body, "grant_type") != "refresh_token" || a == null)
                     return AliError(400, "InvalidParameter.RefreshToken", "The input parameter refresh_token is not valid.");
                 lock (Aliyun.Accounts) a.RefreshToken = "rt." + Guid.NewGuid().ToString("N");
                 System.Threading.Interlocked.Increment(ref Aliyun.Refreshes);
@@ -205,8 +195,8 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = AliAuth(ctx, false);
                 if (a == null) return err;
-                var body = await AliBody(ctx);
-                string dev = ctx.Request.Headers["x-device-id"], pub = AliStr(body, "pubKey") ?? "";
+                var body = await BodyOf(ctx);
+                string dev = ctx.Request.Headers["x-device-id"], pub = Field(body, "pubKey") ?? "";
                 if (!AliVerify(pub, dev, a.UserId, ctx.Request.Headers["x-signature"]))
                     return AliError(400, "InvalidParameter.Signature", "signature is invalid");
                 lock (a.Sessions)
@@ -221,8 +211,8 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = AliAuth(ctx, true);
                 if (a == null) return err;
-                var body = await AliBody(ctx);
-                string parent = AliStr(body, "parent_file_id") ?? "root";
+                var body = await BodyOf(ctx);
+                string parent = Field(body, "parent_file_id") ?? "root";
                 if (parent != "root" && a.Find(parent) == null) return AliError(404, "NotFound.File", "The resource file cannot be found.");
                 return Results.Json(AliPage(a.Children(parent), body, a.DriveId));
             });
@@ -236,7 +226,7 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = AliAuth(ctx, true);
                 if (a == null) return err;
-                var it = a.Find(AliStr(await AliBody(ctx), "file_id"));
+                var it = a.Find(Field(await BodyOf(ctx), "file_id"));
                 if (it == null) return AliError(404, "NotFound.File", "The resource file cannot be found.");
                 it.Trashed = true;
                 return Results.StatusCode(204);
@@ -245,7 +235,7 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = AliAuth(ctx, true);
                 if (a == null) return err;
-                var it = a.Find(AliStr(await AliBody(ctx), "file_id"));
+                var it = a.Find(Field(await BodyOf(ctx), "file_id"));
                 if (it == null || it.IsDir) return AliError(404, "NotFound.File", "The resource file cannot be found.");
                 return Results.Json(new
                 {
@@ -255,12 +245,12 @@ namespace AllaVel.Stubs
             });
             app.MapPost("/api.alipan.com/v2/share_link/get_share_token", async (HttpContext ctx) =>
             {
-                var body = await AliBody(ctx);
-                string id = AliStr(body, "share_id");
+                var body = await BodyOf(ctx);
+                string id = Field(body, "share_id");
                 AliyunState.Share s;
                 lock (Aliyun.Shares) s = Aliyun.Shares.FirstOrDefault(x => x.ShareId == id);
                 if (s == null) return AliError(404, "ShareLink.Cancelled", "share link cancelled");
-                if (s.Pwd != (AliStr(body, "share_pwd") ?? "")) return AliError(400, "InvalidResource.SharePwd", "share pwd is not valid");
+                if (s.Pwd != (Field(body, "share_pwd") ?? "")) return AliError(400, "InvalidResource.SharePwd", "share pwd is not valid");
                 string token = "st." + Guid.NewGuid().ToString("N");
                 lock (Aliyun.ShareTokens) Aliyun.ShareTokens[token] = s;
                 return Results.Json(new { share_token = token, expires_in = 7200 });
@@ -269,8 +259,8 @@ namespace AllaVel.Stubs
             {
                 var (s, err) = AliShare(ctx);
                 if (s == null) return err;
-                var body = await AliBody(ctx);
-                string parent = AliStr(body, "parent_file_id") ?? "root";
+                var body = await BodyOf(ctx);
+                string parent = Field(body, "parent_file_id") ?? "root";
                 List<AliyunState.Item> items;
                 if (parent == "root") items = s.RootIds.Select(s.Owner.Find).Where(i => i != null).ToList();
                 else
@@ -287,7 +277,7 @@ namespace AllaVel.Stubs
                 if (a == null) return err;
                 var (s, err2) = AliShare(ctx);
                 if (s == null) return err2;
-                var it = s.Owner.Find(AliStr(await AliBody(ctx), "file_id"));
+                var it = s.Owner.Find(Field(await BodyOf(ctx), "file_id"));
                 if (it == null || it.IsDir || !AliyunState.InShare(s, it)) return AliError(404, "NotFound.File", "The resource file cannot be found.");
                 string url = Publish(it.Name, it.Data, TimeSpan.FromMinutes(10));
                 return Results.Json(new { download_url = url, url, size = it.Data.LongLength, expiration = DateTime.UtcNow.AddMinutes(10).ToString("o") });

@@ -157,12 +157,6 @@ namespace AllaVel.Stubs
             return puus == null ? null : QuarkAccounts.FirstOrDefault(a => a.Puus == puus && !a.Dead);
         }
 
-        private static async Task<JsonElement> BodyOf(HttpContext ctx)
-        {
-            using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
-            return doc.RootElement.Clone();
-        }
-
         private static List<string> Strings(JsonElement body, string name)
         {
             var list = new List<string>();
@@ -170,9 +164,6 @@ namespace AllaVel.Stubs
                 foreach (var e in arr.EnumerateArray()) list.Add(e.GetString());
             return list;
         }
-
-        private static string Field(JsonElement body, string name)
-            => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
         private static object Item(QuarkNode n, string token = null) => new
         {

@@ -5,10 +5,12 @@
 // to {base}/HOST/PATH. Each area lives in its own partial file and maps its routes in Map*.
 using System;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -47,6 +49,24 @@ namespace AllaVel.Stubs
         partial void MapAliyun(WebApplication app);
         partial void MapXunlei(WebApplication app);
         partial void MapReleaseFeed(WebApplication app);
+
+        /// <summary>The request's JSON body (default when it is not JSON); every area reads bodies through it.</summary>
+        private static async Task<JsonElement> BodyOf(HttpContext ctx)
+        {
+            try { return (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone(); }
+            catch (JsonException) { return default; }
+        }
+
+        /// <summary>A string field of a JSON object, or null.</summary>
+        private static string Field(JsonElement e, string name)
+            => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+        /// <summary>The token of an "Authorization: Bearer ..." header, or "".</summary>
+        private static string BearerOf(HttpContext ctx)
+        {
+            string auth = ctx.Request.Headers["Authorization"];
+            return auth != null && auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : "";
+        }
 
         public async ValueTask DisposeAsync()
         {

@@ -107,8 +107,7 @@ namespace AllaVel.Stubs
         /// <summary>The account behind the bearer token; the drive also wants a live captcha token for the calling device.</summary>
         private (XunleiState.Account acct, IResult error) XlAuth(HttpContext ctx, bool drive)
         {
-            string auth = ctx.Request.Headers["Authorization"];
-            string at = auth != null && auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : "";
+            string at = BearerOf(ctx);
             XunleiState.Account a;
             lock (Xunlei.AccessTokens) Xunlei.AccessTokens.TryGetValue(at, out a);
             if (a == null) return (null, XlError(401, "unauthenticated", 16, "token is invalid or expired"));
@@ -147,20 +146,20 @@ namespace AllaVel.Stubs
         {
             app.MapPost("/xluser-ssl.xunlei.com/v1/auth/token", async (HttpContext ctx) =>
             {
-                var body = await AliBody(ctx);
-                string rt = AliStr(body, "refresh_token");
+                var body = await BodyOf(ctx);
+                string rt = Field(body, "refresh_token");
                 XunleiState.Account a;
                 lock (Xunlei.Accounts) a = Xunlei.Accounts.FirstOrDefault(x => !string.IsNullOrEmpty(rt) && x.RefreshToken == rt);
-                if (AliStr(body, "grant_type") != "refresh_token" || a == null)
+                if (Field(body, "grant_type") != "refresh_token" || a == null)
                     return XlError(400, "invalid_grant", 4126, "refresh token is invalid");
                 lock (Xunlei.Accounts) a.RefreshToken = "xr." + Guid.NewGuid().ToString("N");
                 return Results.Json(new { token_type = "Bearer", access_token = Xunlei.IssueAccessToken(a), refresh_token = a.RefreshToken, expires_in = 43200, sub = a.Sub });
             });
             app.MapPost("/xluser-ssl.xunlei.com/v1/shield/captcha/init", async (HttpContext ctx) =>
             {
-                var body = await AliBody(ctx);
-                string dev = AliStr(body, "device_id");
-                if (string.IsNullOrEmpty(dev) || string.IsNullOrEmpty(AliStr(body, "client_id")))
+                var body = await BodyOf(ctx);
+                string dev = Field(body, "device_id");
+                if (string.IsNullOrEmpty(dev) || string.IsNullOrEmpty(Field(body, "client_id")))
                     return XlError(400, "invalid_argument", 3, "device_id and client_id are required");
                 return Results.Json(new { captcha_token = Xunlei.IssueCaptchaToken(dev), expires_in = 300 });
             });
@@ -199,7 +198,7 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = XlAuth(ctx, true);
                 if (a == null) return err;
-                var body = await AliBody(ctx);
+                var body = await BodyOf(ctx);
                 if (body.TryGetProperty("ids", out var ids))
                     foreach (var id in ids.EnumerateArray()) { var it = a.Find(id.GetString()); if (it != null) it.Trashed = true; }
                 return Results.Json(new { });
@@ -231,15 +230,15 @@ namespace AllaVel.Stubs
             {
                 var (a, err) = XlAuth(ctx, true);
                 if (a == null) return err;
-                var body = await AliBody(ctx);
-                var s = XlShare(AliStr(body, "share_id"));
-                if (s == null || s.PassCodeToken != AliStr(body, "pass_code_token")) return XlError(403, "permission_denied", 7, "pass code token is invalid");
+                var body = await BodyOf(ctx);
+                var s = XlShare(Field(body, "share_id"));
+                if (s == null || s.PassCodeToken != Field(body, "pass_code_token")) return XlError(403, "permission_denied", 7, "pass code token is invalid");
                 var trace = new Dictionary<string, string>();
                 foreach (var id in body.GetProperty("file_ids").EnumerateArray())
                 {
                     var it = s.Owner.Find(id.GetString());
                     if (it == null || !XunleiState.InShare(s, it)) return XlError(404, "file_not_found", 5, "file not found");
-                    trace[it.Id] = a.Add(AliStr(body, "parent_id"), it.Name, it.IsDir, it.Data);
+                    trace[it.Id] = a.Add(Field(body, "parent_id"), it.Name, it.IsDir, it.Data);
                 }
                 string task = "VT" + Guid.NewGuid().ToString("N").Substring(0, 18);
                 lock (Xunlei.Tasks) Xunlei.Tasks[task] = trace;
