@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using AllaVel.Providers.Shared;
 using AllaVel.Providers.Xunlei;
 
 namespace AllaVel.Core.Support
@@ -36,10 +37,10 @@ namespace AllaVel.Core.Support
                 {
                     req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
                     req.Headers.TryAddWithoutValidation("x-device-id", deviceId);
-                    var (status, root) = await XunleiProtocol.ReadAsync(Http, req, ct).ConfigureAwait(false);
+                    var (status, root) = await JsonReply.ReadAsync(Http, req, ct).ConfigureAwait(false);
                     // 应答里带 url 表示要人机验证（滑块），后台拿不到令牌。
-                    if (status != 200 || !string.IsNullOrEmpty(XunleiProtocol.Str(root, "url"))) return null;
-                    return XunleiProtocol.Str(root, "captcha_token");
+                    if (status != 200 || !string.IsNullOrEmpty(JsonReply.Str(root, "url"))) return null;
+                    return JsonReply.Str(root, "captcha_token");
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

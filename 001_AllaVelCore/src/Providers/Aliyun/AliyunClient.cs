@@ -110,8 +110,8 @@ namespace AllaVel.Providers.Aliyun
                     LastError = "refresh_token 无效或已过期：" + ErrorOf(status, root);
                     return false;
                 }
-                AccessToken = Str(root, "access_token") ?? "";
-                string rotated = Str(root, "refresh_token");
+                AccessToken = JsonReply.Str(root, "access_token") ?? "";
+                string rotated = JsonReply.Str(root, "refresh_token");
                 if (!string.IsNullOrEmpty(rotated) && rotated != RefreshToken)
                 {
                     RefreshToken = rotated;
@@ -146,7 +146,7 @@ namespace AllaVel.Providers.Aliyun
                 DeviceSessionNote = null;
                 return;
             }
-            DeviceSessionNote = status == 200 ? "create_session result=false：" + (Str(root, "message") ?? "") : ErrorOf(status, root);
+            DeviceSessionNote = status == 200 ? "create_session result=false：" + (JsonReply.Str(root, "message") ?? "") : ErrorOf(status, root);
             Diag("设备会话未建立：" + DeviceSessionNote);
         }
 
@@ -163,16 +163,7 @@ namespace AllaVel.Providers.Aliyun
                 req.Headers.TryAddWithoutValidation("x-device-id", DeviceId);
                 if (!string.IsNullOrEmpty(signature)) req.Headers.TryAddWithoutValidation("x-signature", signature);
                 if (!string.IsNullOrEmpty(shareToken)) req.Headers.TryAddWithoutValidation("x-share-token", shareToken);
-                using (var resp = await _http.SendAsync(req, ct).ConfigureAwait(false))
-                {
-                    string text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                    JsonElement root = default;
-                    if (!string.IsNullOrWhiteSpace(text))
-                    {
-                        try { root = JsonDocument.Parse(text).RootElement.Clone(); } catch (JsonException) { }
-                    }
-                    return ((int)resp.StatusCode, root);
-                }
+                return await JsonReply.ReadAsync(_http, req, ct).ConfigureAwait(false);
             }
         }
 
@@ -184,7 +175,7 @@ namespace AllaVel.Providers.Aliyun
             var (status, root) = await SendAsync(url, body, AccessToken, _signature, ct, shareToken).ConfigureAwait(false);
             if (status == 401)
             {
-                string code = Str(root, "code") ?? "";
+                string code = JsonReply.Str(root, "code") ?? "";
                 if (code.IndexOf("DeviceSession", StringComparison.OrdinalIgnoreCase) >= 0) _signature = null;
                 else if (RefreshToken.Length == 0)
                 {
@@ -203,23 +194,10 @@ namespace AllaVel.Providers.Aliyun
             return root;
         }
 
-        private static string Str(JsonElement root, string name)
-        {
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(name, out var v)) return null;
-            return v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Number ? v.GetRawText() : null;
-        }
-
-        private static long Long(JsonElement root, string name)
-        {
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(name, out var v)) return 0;
-            if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long n)) return n;
-            return v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), out n) ? n : 0;
-        }
-
         private static string ErrorOf(int status, JsonElement root)
         {
-            string code = Str(root, "code");
-            string msg = Str(root, "message");
+            string code = JsonReply.Str(root, "code");
+            string msg = JsonReply.Str(root, "message");
             return "HTTP " + status + (string.IsNullOrEmpty(code) ? "" : " " + code) + (string.IsNullOrEmpty(msg) ? "" : "：" + msg);
         }
 
@@ -238,11 +216,11 @@ namespace AllaVel.Providers.Aliyun
         /// <summary>换令牌与 /v2/user/get 的应答都带这几项用户信息；应答里没有的项保持原值。</summary>
         private void TakeUser(JsonElement root)
         {
-            _userId = Str(root, "user_id") ?? _userId;
-            _driveId = Str(root, "default_drive_id") ?? _driveId;
-            _nick = Str(root, "nick_name") ?? _nick;
-            AvatarUrl = Str(root, "avatar") ?? AvatarUrl;
-            AccountName = Str(root, "user_name") ?? AccountName;
+            _userId = JsonReply.Str(root, "user_id") ?? _userId;
+            _driveId = JsonReply.Str(root, "default_drive_id") ?? _driveId;
+            _nick = JsonReply.Str(root, "nick_name") ?? _nick;
+            AvatarUrl = JsonReply.Str(root, "avatar") ?? AvatarUrl;
+            AccountName = JsonReply.Str(root, "user_name") ?? AccountName;
         }
 
         private static List<QuarkFileEntry> Entries(JsonElement root)
@@ -253,10 +231,10 @@ namespace AllaVel.Providers.Aliyun
             {
                 list.Add(new QuarkFileEntry
                 {
-                    Fid = Str(it, "file_id"),
-                    Name = Str(it, "name"),
-                    Size = Long(it, "size"),
-                    IsDir = Str(it, "type") == "folder",
+                    Fid = JsonReply.Str(it, "file_id"),
+                    Name = JsonReply.Str(it, "name"),
+                    Size = JsonReply.Long(it, "size"),
+                    IsDir = JsonReply.Str(it, "type") == "folder",
                 });
             }
             return list;
@@ -271,7 +249,7 @@ namespace AllaVel.Providers.Aliyun
             {
                 var root = await CallAsync(url, body(marker), ct, shareToken).ConfigureAwait(false);
                 all.AddRange(Entries(root));
-                marker = Str(root, "next_marker") ?? "";
+                marker = JsonReply.Str(root, "next_marker") ?? "";
             } while (marker.Length > 0);
             return all;
         }
@@ -326,7 +304,7 @@ namespace AllaVel.Providers.Aliyun
             try
             {
                 var root = await CallAsync(DriveApi + "/adrive/v1/user/driveCapacityDetails", new { }, default).ConfigureAwait(false);
-                return new PanSpace { Total = Long(root, "drive_total_size"), Used = Long(root, "drive_used_size") };
+                return new PanSpace { Total = JsonReply.Long(root, "drive_total_size"), Used = JsonReply.Long(root, "drive_used_size") };
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
@@ -358,9 +336,9 @@ namespace AllaVel.Providers.Aliyun
                     {
                         Fid = f.Fid,
                         Name = f.Name,
-                        DownloadUrl = Str(root, "url"),
-                        Size = Long(root, "size"),
-                        Sha1 = Str(root, "content_hash"),
+                        DownloadUrl = JsonReply.Str(root, "url"),
+                        Size = JsonReply.Long(root, "size"),
+                        Sha1 = JsonReply.Str(root, "content_hash"),
                     });
                 }
                 catch (QuarkApiException ex) { LastError = ex.Message; Diag("取直链失败 " + f.Fid + "：" + ex.Message); }
@@ -379,7 +357,7 @@ namespace AllaVel.Providers.Aliyun
                 if (!fresh && _shareTokens.TryGetValue(key, out var cached)) return cached;
             }
             var root = await CallAsync(DriveApi + "/v2/share_link/get_share_token", new { share_id = id, share_pwd = share.Passcode ?? "" }, ct).ConfigureAwait(false);
-            string token = Str(root, "share_token");
+            string token = JsonReply.Str(root, "share_token");
             if (string.IsNullOrEmpty(token)) throw new QuarkApiException("没拿到分享令牌（share_token）");
             lock (_shareTokens) _shareTokens[key] = token;
             return token;
@@ -411,8 +389,8 @@ namespace AllaVel.Providers.Aliyun
                     {
                         Fid = f.Fid,
                         Name = f.Name,
-                        DownloadUrl = Str(root, "download_url") ?? Str(root, "url"),
-                        Size = Long(root, "size"),
+                        DownloadUrl = JsonReply.Str(root, "download_url") ?? JsonReply.Str(root, "url"),
+                        Size = JsonReply.Long(root, "size"),
                     });
                 }
                 catch (QuarkApiException ex) { LastError = ex.Message; Diag("分享取直链失败 " + f.Fid + "：" + ex.Message); }

@@ -77,10 +77,10 @@ namespace AllaVel.Providers.Xunlei
                     req.Headers.TryAddWithoutValidation("x-captcha-token", _captchaToken);
                     req.Headers.TryAddWithoutValidation("x-device-id", _deviceId);
                     req.Headers.TryAddWithoutValidation("x-client-id", XunleiProtocol.WebClientId);
-                    (status, root) = await XunleiProtocol.ReadAsync(_http, req, ct).ConfigureAwait(false);
+                    (status, root) = await JsonReply.ReadAsync(_http, req, ct).ConfigureAwait(false);
                 }
                 if (status >= 200 && status < 300) return root;
-                string error = XunleiProtocol.Str(root, "error") ?? "";
+                string error = JsonReply.Str(root, "error") ?? "";
                 if (!captchaRetried && error.StartsWith("captcha", StringComparison.OrdinalIgnoreCase) && CaptchaRefresher != null)
                 {
                     captchaRetried = true;
@@ -123,10 +123,10 @@ namespace AllaVel.Providers.Xunlei
             {
                 list.Add(new QuarkFileEntry
                 {
-                    Fid = XunleiProtocol.Str(f, "id"),
-                    Name = XunleiProtocol.Str(f, "name"),
-                    Size = XunleiProtocol.Long(f, "size"),
-                    IsDir = XunleiProtocol.Str(f, "kind") == "drive#folder",
+                    Fid = JsonReply.Str(f, "id"),
+                    Name = JsonReply.Str(f, "name"),
+                    Size = JsonReply.Long(f, "size"),
+                    IsDir = JsonReply.Str(f, "kind") == "drive#folder",
                 });
             }
             return list;
@@ -141,7 +141,7 @@ namespace AllaVel.Providers.Xunlei
             {
                 var root = await CallAsync(HttpMethod.Get, urlOf(page), null, ct).ConfigureAwait(false);
                 all.AddRange(Entries(root));
-                page = XunleiProtocol.Str(root, "next_page_token") ?? "";
+                page = JsonReply.Str(root, "next_page_token") ?? "";
             } while (page.Length > 0);
             return all;
         }
@@ -161,9 +161,9 @@ namespace AllaVel.Providers.Xunlei
             try
             {
                 var me = await CallAsync(HttpMethod.Get, XunleiProtocol.UserApi + "/v1/user/me", null, ct).ConfigureAwait(false);
-                AccountId = XunleiProtocol.Str(me, "sub") ?? AccountId;
-                _nick = XunleiProtocol.Str(me, "name") ?? "";
-                AvatarUrl = XunleiProtocol.Str(me, "picture");
+                AccountId = JsonReply.Str(me, "sub") ?? AccountId;
+                _nick = JsonReply.Str(me, "name") ?? "";
+                AvatarUrl = JsonReply.Str(me, "picture");
                 LastError = null;
                 LoginState = null;
                 return (true, _nick);
@@ -193,7 +193,7 @@ namespace AllaVel.Providers.Xunlei
             {
                 var root = await CallAsync(HttpMethod.Get, XunleiProtocol.DriveApi + "/drive/v1/about", null, default).ConfigureAwait(false);
                 if (!root.TryGetProperty("quota", out var quota)) return null;
-                return new PanSpace { Total = XunleiProtocol.Long(quota, "limit"), Used = XunleiProtocol.Long(quota, "usage") };
+                return new PanSpace { Total = JsonReply.Long(quota, "limit"), Used = JsonReply.Long(quota, "usage") };
             }
             catch (Exception ex) when (!(ex is OperationCanceledException))
             {
@@ -212,16 +212,16 @@ namespace AllaVel.Providers.Xunlei
         private async Task<DownloadLink> FileLinkAsync(string fid, CancellationToken ct)
         {
             var f = await CallAsync(HttpMethod.Get, XunleiProtocol.DriveApi + "/drive/v1/files/" + Q(fid) + "?usage=FETCH", null, ct).ConfigureAwait(false);
-            string url = XunleiProtocol.Str(f, "web_content_link");
+            string url = JsonReply.Str(f, "web_content_link");
             if (string.IsNullOrEmpty(url) && f.TryGetProperty("medias", out var medias) && medias.ValueKind == JsonValueKind.Array)
             {
                 foreach (var m in medias.EnumerateArray())
                 {
-                    if (m.TryGetProperty("link", out var link)) url = XunleiProtocol.Str(link, "url");
+                    if (m.TryGetProperty("link", out var link)) url = JsonReply.Str(link, "url");
                     if (!string.IsNullOrEmpty(url)) break;
                 }
             }
-            return new DownloadLink { Fid = fid, Name = XunleiProtocol.Str(f, "name"), DownloadUrl = url, Size = XunleiProtocol.Long(f, "size") };
+            return new DownloadLink { Fid = fid, Name = JsonReply.Str(f, "name"), DownloadUrl = url, Size = JsonReply.Long(f, "size") };
         }
 
         public async Task<List<DownloadLink>> GetOwnDownloadLinksAsync(List<PanFileEntry> files, CancellationToken ct)
@@ -242,13 +242,13 @@ namespace AllaVel.Providers.Xunlei
         {
             var root = await CallAsync(HttpMethod.Get, XunleiProtocol.DriveApi + "/drive/v1/share?share_id=" + Q(share.ShareId)
                 + "&pass_code=" + Q(share.Passcode) + "&limit=100&page_token=" + Q(page), null, ct).ConfigureAwait(false);
-            string status = XunleiProtocol.Str(root, "share_status");
+            string status = JsonReply.Str(root, "share_status");
             if (status != "OK")
             {
-                LastError = "分享不可用：" + status + " " + (XunleiProtocol.Str(root, "share_status_text") ?? "");
+                LastError = "分享不可用：" + status + " " + (JsonReply.Str(root, "share_status_text") ?? "");
                 throw new QuarkApiException(LastError);
             }
-            lock (_passCodeTokens) _passCodeTokens[ShareKey(share)] = XunleiProtocol.Str(root, "pass_code_token") ?? "";
+            lock (_passCodeTokens) _passCodeTokens[ShareKey(share)] = JsonReply.Str(root, "pass_code_token") ?? "";
             return root;
         }
 
@@ -275,7 +275,7 @@ namespace AllaVel.Providers.Xunlei
                 {
                     var root = await ShareRootPageAsync(share, page, ct).ConfigureAwait(false);
                     all.AddRange(Entries(root));
-                    page = XunleiProtocol.Str(root, "next_page_token") ?? "";
+                    page = JsonReply.Str(root, "next_page_token") ?? "";
                 } while (page.Length > 0);
                 return all;
             }
@@ -296,16 +296,16 @@ namespace AllaVel.Providers.Xunlei
             {
                 parent_id = "", share_id = share.ShareId, pass_code_token = pct, file_ids = ids, ancestor_ids = new string[0],
             }, ct).ConfigureAwait(false);
-            string taskId = XunleiProtocol.Str(restore, "restore_task_id");
+            string taskId = JsonReply.Str(restore, "restore_task_id");
             // 转存是异步任务：等它完成，从 trace_file_ids（分享内 id → 新 id 的 JSON 串）里找出新文件。
             Dictionary<string, string> trace = null;
             for (int i = 0; i < 20 && trace == null; i++)
             {
                 var task = await CallAsync(HttpMethod.Get, XunleiProtocol.DriveApi + "/drive/v1/tasks/" + Q(taskId), null, ct).ConfigureAwait(false);
-                string phase = XunleiProtocol.Str(task, "phase");
-                if (phase == "PHASE_TYPE_ERROR") { LastError = "转存失败：" + XunleiProtocol.Str(task, "message"); return links; }
+                string phase = JsonReply.Str(task, "phase");
+                if (phase == "PHASE_TYPE_ERROR") { LastError = "转存失败：" + JsonReply.Str(task, "message"); return links; }
                 if (phase == "PHASE_TYPE_COMPLETE" && task.TryGetProperty("params", out var p))
-                    trace = JsonSerializer.Deserialize<Dictionary<string, string>>(XunleiProtocol.Str(p, "trace_file_ids") ?? "{}");
+                    trace = JsonSerializer.Deserialize<Dictionary<string, string>>(JsonReply.Str(p, "trace_file_ids") ?? "{}");
                 else await Task.Delay(500, ct).ConfigureAwait(false);
             }
             if (trace == null) { LastError = "转存任务没有完成"; return links; }

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using AllaVel.Core.Support;
+using AllaVel.Providers.Shared;
 
 namespace AllaVel.Providers.Xunlei
 {
@@ -59,8 +60,8 @@ namespace AllaVel.Providers.Xunlei
                     req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
                     req.Headers.TryAddWithoutValidation("x-device-id", deviceId);
                     req.Headers.TryAddWithoutValidation("x-client-id", clientId);
-                    var (status, root) = await XunleiProtocol.ReadAsync(_http, req, ct).ConfigureAwait(false);
-                    string access = XunleiProtocol.Str(root, "access_token");
+                    var (status, root) = await JsonReply.ReadAsync(_http, req, ct).ConfigureAwait(false);
+                    string access = JsonReply.Str(root, "access_token");
                     if (status != 200 || string.IsNullOrEmpty(access))
                     {
                         LastError = XunleiProtocol.ErrorOf(status, root);
@@ -71,7 +72,7 @@ namespace AllaVel.Providers.Xunlei
                     {
                         Ok = true,
                         AccessToken = access,
-                        RefreshToken = XunleiProtocol.Str(root, "refresh_token") ?? refreshToken,
+                        RefreshToken = JsonReply.Str(root, "refresh_token") ?? refreshToken,
                     };
                 }
             }

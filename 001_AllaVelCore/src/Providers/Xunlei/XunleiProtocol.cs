@@ -1,8 +1,6 @@
 using System;
-using System.Net.Http;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
+using AllaVel.Providers.Shared;
 
 namespace AllaVel.Providers.Xunlei
 {
@@ -41,40 +39,14 @@ namespace AllaVel.Providers.Xunlei
             return true;
         }
 
-        internal static string Str(JsonElement root, string name)
-        {
-            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(name, out var v)) return null;
-            return v.ValueKind == JsonValueKind.String ? v.GetString() : v.ValueKind == JsonValueKind.Number ? v.GetRawText() : null;
-        }
-
-        internal static long Long(JsonElement root, string name)
-        {
-            long.TryParse(Str(root, name), out long n);
-            return n;
-        }
-
         /// <summary>"HTTP 400 invalid_grant：说明"——调用方按 "HTTP 400" / "invalid_grant" 判断是否被服务端拒绝。</summary>
         internal static string ErrorOf(int status, JsonElement root)
         {
-            string code = Str(root, "error");
-            string msg = Str(root, "error_description") ?? Str(root, "details");
+            string code = JsonReply.Str(root, "error");
+            string msg = JsonReply.Str(root, "error_description") ?? JsonReply.Str(root, "details");
             return "HTTP " + status + (string.IsNullOrEmpty(code) ? "" : " " + code) + (string.IsNullOrEmpty(msg) ? "" : "：" + msg);
         }
 
         internal static string NewDeviceId() => Guid.NewGuid().ToString("N");
-
-        internal static async Task<(int status, JsonElement root)> ReadAsync(HttpClient http, HttpRequestMessage req, CancellationToken ct)
-        {
-            using (var resp = await http.SendAsync(req, ct).ConfigureAwait(false))
-            {
-                string text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                JsonElement root = default;
-                if (!string.IsNullOrWhiteSpace(text))
-                {
-                    try { root = JsonDocument.Parse(text).RootElement.Clone(); } catch (JsonException) { }
-                }
-                return ((int)resp.StatusCode, root);
-            }
-        }
     }
 }
