@@ -152,33 +152,28 @@ namespace AllaVel
             var kind = _panAccount.ActiveKind;
             var client = _panAccount.Client;
             var provider = _panAccount.OwnProvider;
+            bool drop = incoming == kind || _panAccount.LoginExpired;
             if (client != null)
             {
                 client.LoginExpired -= _cachedLoginExpiredHandler;
                 client.CookieChanged -= _cachedCookieChangedHandler;
-                if (incoming == kind || _panAccount.LoginExpired)
-                {
-                    if (_panAccount.QuarkCache.TryGetValue(kind, out var cached) && ReferenceEquals(cached, client)) _panAccount.QuarkCache.Remove(kind);
-                    try { client.Dispose(); } catch { }
-                }
-                else
-                {
-                    if (_panAccount.QuarkCache.TryGetValue(kind, out var old) && old != null && !ReferenceEquals(old, client)) { try { old.Dispose(); } catch { } }
-                    _panAccount.QuarkCache[kind] = client;
-                }
+                ParkInto(_panAccount.QuarkCache, kind, client, drop);
             }
-            if (provider != null)
+            if (provider != null) ParkInto(_panAccount.ProviderCache, kind, provider, drop);
+        }
+
+        /// <summary>把实例停进它那家的缓存（被顶掉的旧实例释放）；drop 时不停，直接释放（缓存里正是它就一并移除）。</summary>
+        private static void ParkInto<T>(Dictionary<PanKind, T> cache, PanKind kind, T current, bool drop) where T : class, IDisposable
+        {
+            if (drop)
             {
-                if (incoming == kind || _panAccount.LoginExpired)
-                {
-                    if (_panAccount.ProviderCache.TryGetValue(kind, out var cached) && ReferenceEquals(cached, provider)) _panAccount.ProviderCache.Remove(kind);
-                    try { provider.Dispose(); } catch { }
-                }
-                else
-                {
-                    if (_panAccount.ProviderCache.TryGetValue(kind, out var old) && old != null && !ReferenceEquals(old, provider)) { try { old.Dispose(); } catch { } }
-                    _panAccount.ProviderCache[kind] = provider;
-                }
+                if (cache.TryGetValue(kind, out var cached) && ReferenceEquals(cached, current)) cache.Remove(kind);
+                try { current.Dispose(); } catch { }
+            }
+            else
+            {
+                if (cache.TryGetValue(kind, out var old) && old != null && !ReferenceEquals(old, current)) { try { old.Dispose(); } catch { } }
+                cache[kind] = current;
             }
         }
 
