@@ -7,7 +7,6 @@ using System.Windows.Media;
 using AllaVel.DownloadEngine;
 using System.Windows.Shapes;
 using Application = System.Windows.Application;
-using AllaVel.DownloadEngine;
 
 namespace AllaVel;
 
