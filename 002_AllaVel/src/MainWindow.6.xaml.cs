@@ -840,12 +840,9 @@ namespace AllaVel
                 SyncSpeedTierRadios();
                 try
                 {
-                    UcCookieBox.Text = _settings.UcCookie ?? "";
-                    // A refresh token takes precedence. Otherwise the access token is shown with
-                    // an "at:" prefix, and the box is empty when neither is set.
-                    AliyunTokenBox.Text = !string.IsNullOrEmpty(_settings.AliyunRefreshToken) ? _settings.AliyunRefreshToken
-                        : !string.IsNullOrEmpty(_settings.AliyunAccessToken) ? "at:" + _settings.AliyunAccessToken : "";
-                    XunleiTokenBox.Text = _settings.XunleiPanToken ?? "";
+                    SyncCredentialBox(PanKind.Uc);
+                    SyncCredentialBox(PanKind.Aliyun);
+                    SyncCredentialBox(PanKind.Xunlei);
                 }
                 catch { }
                 RefreshUcRuntimeStatus();

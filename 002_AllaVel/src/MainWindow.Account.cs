@@ -58,12 +58,14 @@ namespace AllaVel
         }
 
         /// <summary>
-        /// 登录页的凭证框跟着设置走：ApplySettings 把框里的文字存回设置，框里留着换号或续期前的凭证，
-        /// 下一次改任何设置就会把新凭证盖回旧的。
+        /// 登录页的凭证框跟着设置走（设置页载入时也由它填框）：ApplySettings 把框里的文字存回设置，
+        /// 框里留着换号或续期前的凭证，下一次改任何设置就会把新凭证盖回旧的。
         /// </summary>
         private void SyncCredentialBox(PanKind kind)
         {
             if (kind == PanKind.Uc && UcCookieBox != null) UcCookieBox.Text = _settings.UcCookie ?? "";
+            // A refresh token takes precedence. Otherwise the access token is shown with
+            // an "at:" prefix, and the box is empty when neither is set.
             else if (kind == PanKind.Aliyun && AliyunTokenBox != null)
                 AliyunTokenBox.Text = !string.IsNullOrEmpty(_settings.AliyunRefreshToken) ? _settings.AliyunRefreshToken
                     : !string.IsNullOrEmpty(_settings.AliyunAccessToken) ? "at:" + _settings.AliyunAccessToken : "";
