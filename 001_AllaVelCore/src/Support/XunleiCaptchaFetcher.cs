@@ -27,7 +27,7 @@ namespace AllaVel.Core.Support
             try { if (IsBlocked != null && IsBlocked()) return null; } catch { }
             if (string.IsNullOrEmpty(deviceId))
             {
-                deviceId = Guid.NewGuid().ToString("N");
+                deviceId = XunleiProtocol.NewDeviceId();
                 try { DeviceIdSink?.Invoke(deviceId); } catch { }
             }
             try
