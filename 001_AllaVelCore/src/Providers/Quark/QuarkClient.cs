@@ -377,7 +377,7 @@ namespace AllaVel.Providers.Quark
         {
             try
             {
-                string url = FirstUrl(await GetShareDownloadAsync(pwdId, stoken, new[] { fid }, new[] { token ?? "" }, ct).ConfigureAwait(false));
+                string url = LinkPick.FirstUsable(await GetShareDownloadAsync(pwdId, stoken, new[] { fid }, new[] { token ?? "" }, ct).ConfigureAwait(false))?.DownloadUrl;
                 if (url != null) return new ShareLinkResolution { Url = url };
             }
             catch (QuarkApiException ex)
@@ -400,7 +400,7 @@ namespace AllaVel.Providers.Quark
                 onReResolved?.Invoke(fresh, hit.Token);
                 return new ShareLinkResolution
                 {
-                    Url = FirstUrl(await GetShareDownloadAsync(pwdId, fresh, new[] { fid }, new[] { hit.Token ?? "" }, ct).ConfigureAwait(false)),
+                    Url = LinkPick.FirstUsable(await GetShareDownloadAsync(pwdId, fresh, new[] { fid }, new[] { hit.Token ?? "" }, ct).ConfigureAwait(false))?.DownloadUrl,
                     ReResolved = true,
                 };
             }
@@ -410,12 +410,6 @@ namespace AllaVel.Providers.Quark
                 log?.Invoke("重新解析分享失败：" + ex.Message);
                 return new ShareLinkResolution();
             }
-        }
-
-        private static string FirstUrl(List<DownloadLink> links)
-        {
-            DownloadLink l = links.FirstOrDefault(x => !string.IsNullOrEmpty(x.DownloadUrl));
-            return l?.DownloadUrl;
         }
 
         public void Dispose()
