@@ -101,7 +101,6 @@ namespace AllaVel
                     var s = settings.Copy();
                     ConvertSecrets(s, SecretProtector.ProtectField);
                     byte[] data = JsonSerializer.SerializeToUtf8Bytes(s, Json);
-                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                     if (!AllaVel.Core.Storage.AtomicFile.Write(FilePath, fs => fs.Write(data, 0, data.Length), out var failure))
                         LogStore.Append("[settings] 保存失败: " + (failure == null ? "未知原因" : failure.GetType().Name + " " + failure.Message));
                 }
