@@ -35,6 +35,21 @@ namespace AllaVel
             }
         }
 
+        /// <summary>设置文件同目录下的另一个数据文件（定不下设置目录时退到 AppData\Local\AllaVel）。</summary>
+        internal static string BesideSettings(string fileName)
+        {
+            try { return Path.Combine(Path.GetDirectoryName(FilePath), fileName); }
+            catch { return Path.Combine(Util.GetLocalAppDataDir(), fileName); }
+        }
+
+        /// <summary>读不动的数据文件改名留档（同名留档已在就不动），让下次保存盖不掉它；返回留档的文件名。</summary>
+        internal static string SetAsideBroken(string path)
+        {
+            string dest = path + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            if (!File.Exists(dest)) File.Move(path, dest);
+            return Path.GetFileName(dest);
+        }
+
         /// <summary>读设置；文件不存在或读不动时返回默认设置（读不动的文件改名留档，不被下次保存覆盖）。</summary>
         public static SettingsAccess Load()
         {
@@ -45,29 +60,34 @@ namespace AllaVel
                 {
                     if (!File.Exists(path)) return new SettingsAccess();
                     var s = JsonSerializer.Deserialize<SettingsAccess>(File.ReadAllText(path), Json) ?? new SettingsAccess();
-                    s.Cookie = SecretProtector.UnprotectField(s.Cookie);
-                    s.UcCookie = SecretProtector.UnprotectField(s.UcCookie);
-                    s.AliyunRefreshToken = SecretProtector.UnprotectField(s.AliyunRefreshToken);
-                    s.AliyunAccessToken = SecretProtector.UnprotectField(s.AliyunAccessToken);
-                    s.AliyunDevicePrivateKey = SecretProtector.UnprotectField(s.AliyunDevicePrivateKey);
-                    s.XunleiPanToken = SecretProtector.UnprotectField(s.XunleiPanToken);
-                    s.XunleiRefreshToken = SecretProtector.UnprotectField(s.XunleiRefreshToken);
-                    s.XunleiWebRefreshToken = SecretProtector.UnprotectField(s.XunleiWebRefreshToken);
-                    s.XunleiCaptchaToken = SecretProtector.UnprotectField(s.XunleiCaptchaToken);
+                    ConvertSecrets(s, SecretProtector.UnprotectField);
                     return s;
                 }
                 catch (Exception ex)
                 {
                     try
                     {
-                        string dest = path + ".broken-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                        if (!File.Exists(dest)) File.Move(path, dest);
-                        LogStore.Append("[settings] 设置文件读不动（" + ex.GetType().Name + "），已留档为 " + Path.GetFileName(dest) + "，按默认设置启动");
+                        string kept = SetAsideBroken(path);
+                        LogStore.Append("[settings] 设置文件读不动（" + ex.GetType().Name + "），已留档为 " + kept + "，按默认设置启动");
                     }
                     catch { }
                     return new SettingsAccess();
                 }
             }
+        }
+
+        /// <summary>凭证类字段逐个过一遍 convert（落盘加密 / 读回解密）。</summary>
+        private static void ConvertSecrets(SettingsAccess s, Func<string, string> convert)
+        {
+            s.Cookie = convert(s.Cookie);
+            s.UcCookie = convert(s.UcCookie);
+            s.AliyunRefreshToken = convert(s.AliyunRefreshToken);
+            s.AliyunAccessToken = convert(s.AliyunAccessToken);
+            s.AliyunDevicePrivateKey = convert(s.AliyunDevicePrivateKey);
+            s.XunleiPanToken = convert(s.XunleiPanToken);
+            s.XunleiRefreshToken = convert(s.XunleiRefreshToken);
+            s.XunleiWebRefreshToken = convert(s.XunleiWebRefreshToken);
+            s.XunleiCaptchaToken = convert(s.XunleiCaptchaToken);
         }
 
         /// <summary>原子写入设置；失败只记日志，不抛给界面。</summary>
@@ -79,17 +99,8 @@ namespace AllaVel
                 try
                 {
                     var s = settings.Copy();
-                    s.Cookie = SecretProtector.ProtectField(s.Cookie);
-                    s.UcCookie = SecretProtector.ProtectField(s.UcCookie);
-                    s.AliyunRefreshToken = SecretProtector.ProtectField(s.AliyunRefreshToken);
-                    s.AliyunAccessToken = SecretProtector.ProtectField(s.AliyunAccessToken);
-                    s.AliyunDevicePrivateKey = SecretProtector.ProtectField(s.AliyunDevicePrivateKey);
-                    s.XunleiPanToken = SecretProtector.ProtectField(s.XunleiPanToken);
-                    s.XunleiRefreshToken = SecretProtector.ProtectField(s.XunleiRefreshToken);
-                    s.XunleiWebRefreshToken = SecretProtector.ProtectField(s.XunleiWebRefreshToken);
-                    s.XunleiCaptchaToken = SecretProtector.ProtectField(s.XunleiCaptchaToken);
+                    ConvertSecrets(s, SecretProtector.ProtectField);
                     byte[] data = JsonSerializer.SerializeToUtf8Bytes(s, Json);
-                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                     if (!AllaVel.Core.Storage.AtomicFile.Write(FilePath, fs => fs.Write(data, 0, data.Length), out var failure))
                         LogStore.Append("[settings] 保存失败: " + (failure == null ? "未知原因" : failure.GetType().Name + " " + failure.Message));
                 }
