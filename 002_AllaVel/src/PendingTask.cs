@@ -151,14 +151,7 @@ namespace AllaVel
         private static List<PendingTask> _current = new List<PendingTask>();
         private static string _lastJson;
 
-        private static string StatePath
-        {
-            get
-            {
-                try { return Path.Combine(Path.GetDirectoryName(SettingsStore.FilePath), "AllaVel.pending.json"); }
-                catch { return Path.Combine(Util.GetLocalAppDataDir(), "AllaVel.pending.json"); }
-            }
-        }
+        private static string StatePath => SettingsStore.BesideSettings("AllaVel.pending.json");
 
         /// <summary>调用方持有 Gate。第一次用到时读上次留下的记录。</summary>
         private static void EnsureLoaded()
