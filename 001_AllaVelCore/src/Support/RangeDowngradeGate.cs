@@ -11,8 +11,6 @@ namespace AllaVel.Core.Support
     {
         private int _downgraded;
 
-        public bool IsDowngraded => Volatile.Read(ref _downgraded) != 0;
-
         /// <summary>True only for the call that downgrades the round.</summary>
         public bool Downgrade()
         {
