@@ -22,7 +22,6 @@ namespace AllaVel
         {
             Job = job;
             Name = name;
-            TaskGroupId = taskGroupId;
             TaskGroupName = taskGroupName ?? "";
             LastProgressUtc = DateTime.UtcNow;
         }
@@ -31,7 +30,6 @@ namespace AllaVel
 
         public DownloadJob Job { get; }
         public string Name { get; }
-        public string TaskGroupId { get; }
         public string TaskGroupName { get; }
         public string PanGroup => Job == null ? "" : PanUrlParser.DisplayNameOf((PanKind)Job.PanKind);
 

@@ -63,16 +63,11 @@ namespace AllaVel.Services
     public sealed class GitHubRelease
     {
         public UpdateVersion Version { get; set; }
-        public string TagName { get; set; }
-        public string Name { get; set; }
         /// <summary>更新说明（Markdown，ReleaseNotes.Render 渲染）。</summary>
         public string Body { get; set; }
         /// <summary>release 页面地址。</summary>
         public string HtmlUrl { get; set; }
-        public DateTime? PublishedAt { get; set; }
-        /// <summary>Windows 安装包（UpdateAsset.PickPackageName 挑出来的那个）；没有时为 null / 0。</summary>
-        public string AssetName { get; set; }
-        public string AssetUrl { get; set; }
+        /// <summary>Windows 安装包（UpdateAsset.PickPackageName 挑出来的那个）的大小；没有时为 0。</summary>
         public long AssetSize { get; set; }
     }
 
@@ -145,14 +140,9 @@ namespace AllaVel.Services
                 var rel = new GitHubRelease
                 {
                     Version = ver,
-                    TagName = tag,
-                    Name = Str(root, "name"),
                     Body = Str(root, "body"),
                     HtmlUrl = Str(root, "html_url"),
                 };
-                if (DateTime.TryParse(Str(root, "published_at"), System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AdjustToUniversal, out var published))
-                    rel.PublishedAt = published;
                 if (root.TryGetProperty("assets", out var assets) && assets.ValueKind == JsonValueKind.Array)
                 {
                     var names = new List<string>();
@@ -161,8 +151,6 @@ namespace AllaVel.Services
                     foreach (var a in assets.EnumerateArray())
                     {
                         if (pick == null || Str(a, "name") != pick) continue;
-                        rel.AssetName = pick;
-                        rel.AssetUrl = Str(a, "browser_download_url");
                         rel.AssetSize = a.TryGetProperty("size", out var size) && size.TryGetInt64(out var n) ? n : 0;
                         break;
                     }

@@ -152,7 +152,7 @@ namespace AllaVel.DownloadEngine.Framework
                 int live = Volatile.Read(ref _liveWorkers);
                 if (live <= 0 && _parallelSemaphore != null)
                     live = Math.Max(0, Options.ParallelCount - _parallelSemaphore.CurrentCount);
-                args = new DownloadProgressChangedEventArgs(null)
+                args = new DownloadProgressChangedEventArgs
                 {
                     TotalBytesToReceive = pkg.TotalFileSize,
                     ReceivedBytesSize = received,

@@ -183,11 +183,10 @@ namespace AllaVel.DownloadEngine.Framework
                 _options.LinkCounter?.Add(link, n);
                 windowBytes += n;
 
-                DownloadProgressChanged?.Invoke(this, new DownloadProgressChangedEventArgs(_chunk.Id)
+                DownloadProgressChanged?.Invoke(this, new DownloadProgressChangedEventArgs
                 {
                     TotalBytesToReceive = _chunk.Length,
-                    ReceivedBytesSize = _chunk.Position,
-                    ProgressedByteSize = n
+                    ReceivedBytesSize = _chunk.Position
                 });
 
                 long nowMs = clock.ElapsedMilliseconds;

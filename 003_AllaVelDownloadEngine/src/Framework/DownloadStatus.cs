@@ -7,7 +7,6 @@ namespace AllaVel.DownloadEngine.Framework
     public enum DownloadStatus
     {
         None = 0,
-        Created,
         Running,
         Paused,
         Stopped,
@@ -28,20 +27,13 @@ namespace AllaVel.DownloadEngine.Framework
     }
 
     /// <summary>
-    /// Progress of one chunk (raised by ChunkDownloader, ProgressId = chunk id) or of the whole
+    /// Progress of one chunk (raised by ChunkDownloader) or of the whole
     /// download (raised by the service).
     /// </summary>
     public class DownloadProgressChangedEventArgs : EventArgs
     {
-        public DownloadProgressChangedEventArgs(string id)
-        {
-            ProgressId = id;
-        }
-
-        public string ProgressId { get; }
         public long TotalBytesToReceive { get; set; }
         public long ReceivedBytesSize { get; set; }
-        public long ProgressedByteSize { get; set; }
         /// <summary>Bytes per second since the previous report.</summary>
         public double BytesPerSecondSpeed { get; set; }
         /// <summary>Smoothed speed for display.</summary>

@@ -4,8 +4,6 @@ namespace AllaVel.DownloadEngine.Planning
 {
     public interface IChunkPlanner
     {
-        string Name { get; }
-        bool SupportsDynamicResplit { get; }
         Chunk[] Plan(long totalFileSize, DownloadConfiguration config);
     }
 }

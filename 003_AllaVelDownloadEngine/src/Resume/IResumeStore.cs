@@ -5,7 +5,6 @@ namespace AllaVel.DownloadEngine.Resume
 {
     public interface IResumeStore
     {
-        string Name { get; }
         /// <summary>Null when nothing is stored for the key.</summary>
         Task<ResumeState> LoadAsync(string key, CancellationToken cancel);
         Task SaveAsync(string key, ResumeState state, CancellationToken cancel);

@@ -50,8 +50,6 @@ namespace AllaVel.DownloadEngine.Storage
 
         public string Name => "fragment-merge";
 
-        public bool CanWrite => !_disposed;
-
         /// <summary>Bytes merged into the destination, all from offset 0.</summary>
         public long Length => Interlocked.Read(ref _merged);
 

@@ -10,7 +10,6 @@ namespace AllaVel.DownloadEngine.Storage
     public interface IChunkStorage
     {
         string Name { get; }
-        bool CanWrite { get; }
         long Length { get; }
         Task WriteAsync(long position, byte[] bytes, int length, bool fireAndForget = true);
         /// <summary>True when everything accepted so far is written.</summary>

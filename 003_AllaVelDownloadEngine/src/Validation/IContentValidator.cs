@@ -9,7 +9,6 @@ namespace AllaVel.DownloadEngine.Validation
     /// </summary>
     public interface IContentValidator
     {
-        string Name { get; }
         string Capture(ChunkResponse response);
         void Guard(ChunkRequest request, string validator);
         ChunkGuardResult GuardChunk(ChunkRequest request, ChunkResponse response);

@@ -31,7 +31,7 @@ namespace AllaVel.Tests.Core
         [Theory]
         [InlineData(PanKind.Quark, LinkChannel.QuarkWire, true)]
         [InlineData(PanKind.UcDrive, LinkChannel.Quark, true)]
-        [InlineData(PanKind.Alipan, LinkChannel.Provider, true)]
+        [InlineData(PanKind.Aliyun, LinkChannel.Provider, true)]
         [InlineData(PanKind.Thunder, LinkChannel.Provider, false)]
         [InlineData(PanKind.Pan115, LinkChannel.Quark, false)]
         public void ChannelAndNoSaveSupport_PerKind(PanKind kind, LinkChannel channel, bool noSave)

@@ -32,8 +32,8 @@ namespace AllaVel.Providers.Qr
     {
         private const string CasBase = "https://uop.quark.cn/cas/ajax/";
         private const string ClientId = "532";
-        // 轮询应答的 status：成功、等待扫码、二维码过期、已扫码待确认。
-        private const int StatusOk = 2000000, StatusWaiting = 50004001, StatusExpired = 50004002, StatusScanned = 50004003;
+        // 轮询应答的 status：成功、等待扫码、已扫码待确认。
+        private const int StatusOk = 2000000, StatusWaiting = 50004001, StatusScanned = 50004003;
 
         private readonly HttpClient _http = QuarkSession.NewHttp();
 
