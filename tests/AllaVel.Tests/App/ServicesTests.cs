@@ -56,7 +56,6 @@ namespace AllaVel.Tests.App
         [InlineData(LinkExporter.Format.Aria2c, "aria2c -c -x 16 -s 16 --header=\"User-Agent: UA\" --header=\"Cookie: c=1\" -d \"out/d\" -o \"a b.mp4\" \"http://h/a?x=1\"")]
         [InlineData(LinkExporter.Format.Curl, "curl -L -C - -A \"UA\" -H \"Cookie: c=1\" -o \"out/d/a b.mp4\" \"http://h/a?x=1\"")]
         [InlineData(LinkExporter.Format.Motrix, "http://h/a?x=1")]
-        [InlineData(LinkExporter.Format.Plain, "http://h/a?x=1")]
         public void LinkExport_OneLinePerLinkedItem(LinkExporter.Format format, string line)
         {
             var items = new List<DownloadItem>

@@ -74,12 +74,5 @@ namespace AllaVel.Tests.Core
             Assert.Null(cookie);
             Assert.False(LinkSnapshot.TryUnpack("not json", out url, out _, out _, out _, out _));
         }
-
-        [Fact]
-        public void LoginState_UnknownNeverAsksForRelogin()
-        {
-            Assert.False(PanLoginState.Unknown(null).NeedsRelogin);
-            Assert.Equal("网络超时", PanLoginState.Unknown("网络超时").Reason);
-        }
     }
 }

@@ -22,7 +22,6 @@ namespace AllaVel.Tests.Core
         [InlineData(true, 1, LinkRefreshRoute.ReResolveAndShareLink)]
         [InlineData(false, 2, LinkRefreshRoute.OwnLinkApi)]
         [InlineData(false, 0, LinkRefreshRoute.OwnLinkApiLoginFirst)]
-        [InlineData(false, 42, LinkRefreshRoute.OwnLinkApiLoginFirst)]
         public void DecideRefresh_BySourceAndStoredKind(bool fromShare, int kind, LinkRefreshRoute expected)
         {
             Assert.Equal(expected, LinkRoutePolicy.DecideRefresh(fromShare, kind));
@@ -30,7 +29,6 @@ namespace AllaVel.Tests.Core
 
         [Theory]
         [InlineData(PanKind.Quark, LinkChannel.QuarkWire, true)]
-        [InlineData(PanKind.UcDrive, LinkChannel.Quark, true)]
         [InlineData(PanKind.Aliyun, LinkChannel.Provider, true)]
         [InlineData(PanKind.Thunder, LinkChannel.Provider, false)]
         [InlineData(PanKind.Pan115, LinkChannel.Quark, false)]

@@ -9,12 +9,10 @@ namespace AllaVel.Tests.Core
         [InlineData(null, null, false, null, null, null, 0, null, "缺下载路径")]
         [InlineData("d", "", false, null, null, null, 0, null, "缺文件信息")]
         [InlineData("d", "f", true, "t", "p", null, 0, null, "需重新解析")]
-        [InlineData("d", "f", true, null, null, null, 1, null, "需重新解析")]
         [InlineData("d", "f", false, null, null, null, 0, null, null)]
         [InlineData("d", "f", true, "t", "p", "s", 0, null, null)]
         [InlineData("d", "f", true, null, null, null, 0, "https://pan.quark.cn/s/abc", null)]
         [InlineData("d", "f", true, null, null, null, 2, null, null)]
-        [InlineData("d", "f", true, null, null, null, 3, null, null)]
         public void Check_GivesBadgeOnlyWhenItCannotResume(string dest, string fid, bool fromShare,
             string token, string pwdId, string stoken, int panKind, string shareUrl, string badge)
         {

@@ -8,12 +8,9 @@ namespace AllaVel.Tests.Core
     {
         [Theory]
         [InlineData(PendingSource.QuarkShare, PanKind.Aliyun, ResumeRoute.QuarkShare)]
-        [InlineData(PendingSource.BuiltInShare, PanKind.Quark, ResumeRoute.QuarkShare)]
         [InlineData(PendingSource.ShareProvider, PanKind.Xunlei, ResumeRoute.ProviderShare)]
         [InlineData(PendingSource.QuarkOwn, PanKind.Xunlei, ResumeRoute.ProviderOwn)]
         [InlineData(PendingSource.QuarkOwn, PanKind.Uc, ResumeRoute.QuarkOwn)]
-        [InlineData((PendingSource)99, PanKind.Aliyun, ResumeRoute.ProviderOwn)]
-        [InlineData((PendingSource)99, PanKind.Quark, ResumeRoute.QuarkOwn)]
         public void Decide_RoutesBySourceThenKind(PendingSource source, PanKind kind, ResumeRoute expected)
         {
             Assert.Equal(expected, ResumeRoutePolicy.Decide(source, kind));

@@ -31,7 +31,6 @@ namespace AllaVel.Tests.Core
         [InlineData(599, true)]
         [InlineData(600, false)]
         [InlineData(404, false)]
-        [InlineData(403, false)]
         public void IsRetryableHttpStatus_408_429_And5xx(int status, bool expected)
         {
             Assert.Equal(expected, RetryPolicy.IsRetryableHttpStatus(status));

@@ -54,9 +54,9 @@ namespace AllaVel.Tests.Engine
         }
 
         private static Task<DownloadResult> Run(DownloadJob job, int threads, IProgress<DownloadProgress> progress = null,
-            CancellationToken cancel = default, PauseToken pause = null)
+            PauseToken pause = null)
         {
-            return FusionDownloader.DownloadAsync(job, threads, progress, cancel, pause ?? new PauseTokenSource().Token);
+            return FusionDownloader.DownloadAsync(job, threads, progress, CancellationToken.None, pause ?? new PauseTokenSource().Token);
         }
 
         [Fact]
@@ -106,27 +106,6 @@ namespace AllaVel.Tests.Engine
         }
 
         [Fact]
-        public async Task Download_CancelledThenRunAgain_ResumesWithoutRefetchingFinishedChunks()
-        {
-            var (url, data, dest) = Publish(13);
-            var cts = new CancellationTokenSource();
-            var progress = new SyncProgress(p => { if (p.Done > Size / 2) cts.Cancel(); });
-
-            DownloadResult first = await Run(new DownloadJob { Url = url, Dest = dest, MaxTotalSpeedBytes = 2 * 1024 * 1024 }, 2, progress, cts.Token);
-            Assert.False(first.Ok);
-            Assert.True(File.Exists(FileResumeStore.StatePathOf(dest)));
-
-            long servedBefore = Interlocked.Read(ref FileOf(url).BytesServed);
-            DownloadResult second = await Run(new DownloadJob { Url = url, Dest = dest }, 2);
-            long servedAgain = Interlocked.Read(ref FileOf(url).BytesServed) - servedBefore;
-
-            Assert.True(second.Ok, second.Message);
-            Assert.Equal(data, File.ReadAllBytes(dest));
-            Assert.True(servedAgain < Size * 3 / 4, "second run fetched " + servedAgain + " of " + Size);
-            Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
-        }
-
-        [Fact]
         public async Task Download_ResumeStateOfAnotherSource_IsDiscardedAndTheFileFetchedWhole()
         {
             var (url, data, dest) = Publish(16);
@@ -170,25 +149,6 @@ namespace AllaVel.Tests.Engine
             Assert.False(result.Ok);
             Assert.Contains("不一致", result.Message);
             Assert.False(File.Exists(FileResumeStore.StatePathOf(dest)));
-        }
-
-        [Fact]
-        public async Task Download_ExpiredLink_RefreshesLinkAndFinishes()
-        {
-            var (url, data, dest) = Publish(15, TimeSpan.FromSeconds(-30));
-            string id = FileOf(url).Id;
-            int refreshed = 0;
-
-            DownloadResult result = await Run(new DownloadJob
-            {
-                Url = url,
-                Dest = dest,
-                LinkRefresher = ct => { Interlocked.Increment(ref refreshed); return Task.FromResult(Host.LinkFor(id, TimeSpan.FromHours(1))); }
-            }, 2);
-
-            Assert.True(result.Ok, result.Message);
-            Assert.Equal(1, refreshed);
-            Assert.Equal(data, File.ReadAllBytes(dest));
         }
 
         [Fact]

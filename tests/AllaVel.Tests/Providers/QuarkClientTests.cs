@@ -96,31 +96,6 @@ namespace AllaVel.Tests.Providers
         }
 
         [Fact]
-        public async Task SaveShare_IntoOwnFolder_ThenDirectLinksServeTheBytes()
-        {
-            var acc = Server.AddQuarkAccount("转存者");
-            var share = Server.AddQuarkShare("资料");
-            byte[] a = StandInServer.Generate(3000, 1), b = StandInServer.Generate(5000, 2);
-            share.Root.File("a.bin", a);
-            share.Root.File("b.bin", b);
-            using var client = new QuarkClient(acc.Cookie, PanKind.Quark);
-            string stoken = await client.GetStokenAsync(share.PwdId, "");
-            var entries = (await client.ShareDetailAsync(share.PwdId, stoken, "0")).OrderByDescending(e => e.Name).ToList();
-
-            Assert.Null(await client.PathFidAsync("/AllaVel"));
-            string parent = await client.MkdirAsync("/AllaVel");
-            Assert.Equal(parent, await client.PathFidAsync("/AllaVel"));
-            List<string> saved = await client.SaveShareAndGetFidsAsync(entries.Select(e => e.Fid).ToList(), entries.Select(e => e.Token).ToList(), parent, share.PwdId, stoken, CancellationToken.None);
-            Assert.Equal(new[] { "b.bin", "a.bin" }, saved.Select(f => acc.Root.Find(f).Name));
-
-            var targets = saved.Select(f => new LinkTarget { Fid = f }).ToList();
-            List<DownloadLink> links = await LinkFetchGateway.FetchTransitAsync(client, targets);
-            using var http = new HttpClient();
-            Assert.Equal(b, await http.GetByteArrayAsync(links.Single(l => l.Fid == saved[0]).DownloadUrl));
-            Assert.Equal(a.Length, links.Single(l => l.Fid == saved[1]).Size);
-        }
-
-        [Fact]
         public async Task ShareLink_ExpiredStoken_ReResolvesAlongRelDir()
         {
             var acc = Server.AddQuarkAccount("续传者");

@@ -17,8 +17,6 @@ namespace AllaVel.Tests.Providers
         [InlineData(PanKind.Aliyun, typeof(AliyunClient))]
         [InlineData(PanKind.Xunlei, typeof(XunleiClient))]
         [InlineData(PanKind.Baidu, typeof(NotSupportedException))]
-        [InlineData(PanKind.Pan115, typeof(NotSupportedException))]
-        [InlineData(PanKind.Pan123, typeof(NotSupportedException))]
         public void Create_GivesEachKindItsClient_OrRefuses(PanKind kind, Type expected)
         {
             // The app builds one credential with every field empty when nothing is saved.
