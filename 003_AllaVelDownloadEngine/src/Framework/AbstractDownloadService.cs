@@ -50,8 +50,6 @@ namespace AllaVel.DownloadEngine.Framework
 
         public event EventHandler<DownloadProgressChangedEventArgs> DownloadProgressChanged;
 
-        public event EventHandler<DownloadStartedEventArgs> DownloadStarted;
-
         public void AddLogger(ILogger logger)
         {
             _logger = logger;
@@ -100,7 +98,6 @@ namespace AllaVel.DownloadEngine.Framework
         protected void OnDownloadStarted(DownloadStartedEventArgs e)
         {
             Status = DownloadStatus.Running;
-            DownloadStarted?.Invoke(this, e);
         }
 
         protected void OnDownloadFileCompleted(AsyncCompletedEventArgs e)
