@@ -52,14 +52,6 @@ namespace AllaVel.Stubs
             return BaseUrl + "/dl/" + id + "/" + Uri.EscapeDataString(f.Name) + "?Expires=" + exp;
         }
 
-        /// <summary>Random bytes, the same for the same seed.</summary>
-        public static byte[] Generate(int length, int seed = 1)
-        {
-            var data = new byte[length];
-            new Random(seed).NextBytes(data);
-            return data;
-        }
-
         partial void MapDownloadHost(WebApplication app)
         {
             app.MapMethods("/dl/{id}/{name}", new[] { "GET", "HEAD" }, (Func<HttpContext, string, Task>)ServeFile);

@@ -16,5 +16,13 @@ namespace AllaVel.Tests
         }, LazyThreadSafetyMode.ExecutionAndPublication);
 
         public static StandInServer Server => Instance.Value;
+
+        /// <summary>Random bytes, the same for the same seed.</summary>
+        public static byte[] Generate(int length, int seed = 1)
+        {
+            var data = new byte[length];
+            new Random(seed).NextBytes(data);
+            return data;
+        }
     }
 }

@@ -35,7 +35,7 @@ namespace AllaVel.Tests.App
         {
             var server = StandIn.Server;
             var owner = server.Xunlei.AddAccount("cl.o." + Guid.NewGuid().ToString("N"), "分享者");
-            string file = owner.AddFile("", "e01.mp4", StandInServer.Generate(1024, 5));
+            string file = owner.AddFile("", "e01.mp4", StandIn.Generate(1024, 5));
             string shareId = server.Xunlei.AddShare(owner, "pw", file);
             var me = server.Xunlei.AddAccount("cl.me." + Guid.NewGuid().ToString("N"), "我");
             using var p = PanProviderRegistry.Create(PanKind.Xunlei, new PanCredential { PanToken = server.Xunlei.IssueAccessToken(me), DeviceId = "dev-cl" });

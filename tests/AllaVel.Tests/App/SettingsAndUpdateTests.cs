@@ -47,7 +47,7 @@ namespace AllaVel.Tests.App
             server.Releases.TryRemove("app/downloader", out _);
             Assert.Null(await UpdateService.CheckNowAsync());
 
-            byte[] pkg = StandInServer.Generate(4096, 7);
+            byte[] pkg = StandIn.Generate(4096, 7);
             server.PublishRelease("app/downloader", "v999.1.0", "## 新功能", "AllaVel-v999.1.0-win-x64.zip", pkg);
             var settings = new SettingsAccess();
             UpdateService.Attach(settings);

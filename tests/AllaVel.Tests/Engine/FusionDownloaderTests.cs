@@ -48,7 +48,7 @@ namespace AllaVel.Tests.Engine
 
         private (string url, byte[] data, string dest) Publish(int seed, TimeSpan? ttl = null)
         {
-            byte[] data = StandInServer.Generate(Size, seed);
+            byte[] data = StandIn.Generate(Size, seed);
             string name = "f" + seed + ".bin";
             return (Host.Publish(name, data, ttl), data, Path.Combine(_dir, name));
         }
@@ -138,7 +138,7 @@ namespace AllaVel.Tests.Engine
             // mismatch finds the local copy differing from the server.
             var progress = new SyncProgress(p =>
             {
-                if (p.Total > 0 && p.Done >= p.Total) hosted.Data = StandInServer.Generate(Size, 99);
+                if (p.Total > 0 && p.Done >= p.Total) hosted.Data = StandIn.Generate(Size, 99);
             });
 
             DownloadResult result = await Run(new DownloadJob

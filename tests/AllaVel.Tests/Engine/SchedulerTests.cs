@@ -48,7 +48,7 @@ namespace AllaVel.Tests.Engine
 
         private (DownloadJob job, byte[] data) NewJob(int seed)
         {
-            byte[] data = StandInServer.Generate(Size, seed);
+            byte[] data = StandIn.Generate(Size, seed);
             string name = "s" + seed + ".bin";
             string url = StandIn.Server.Publish(name, data);
             var job = new DownloadJob

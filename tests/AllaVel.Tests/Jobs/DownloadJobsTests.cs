@@ -82,7 +82,7 @@ namespace AllaVel.Tests.Jobs
         {
             var acc = Server.AddQuarkAccount("转存下载");
             var share = Server.AddQuarkShare("合集");
-            byte[] data = StandInServer.Generate(Size, 61);
+            byte[] data = StandIn.Generate(Size, 61);
             share.Root.File("a.bin", data);
             share.Root.File("空.txt", new byte[0]);
             using var client = new QuarkClient(acc.Cookie, PanKind.Quark);
@@ -114,7 +114,7 @@ namespace AllaVel.Tests.Jobs
         [InlineData(PanKind.Xunlei)]
         public async Task OwnDrive_FileLinkedThroughItsDrivesRoute_Downloaded(PanKind kind)
         {
-            byte[] data = StandInServer.Generate(Size, 70 + (int)kind);
+            byte[] data = StandIn.Generate(Size, 70 + (int)kind);
             string fid;
             QuarkClient quark = null;
             IPanProvider provider = null;
@@ -157,7 +157,7 @@ namespace AllaVel.Tests.Jobs
         [InlineData(PanKind.Aliyun)]
         public async Task Share_NoSave_LinkedStraightFromTheShareAndDownloaded(PanKind kind)
         {
-            byte[] data = StandInServer.Generate(Size, 80 + (int)kind);
+            byte[] data = StandIn.Generate(Size, 80 + (int)kind);
             LinkTarget target;
             Func<IList<LinkTarget>, Task<List<DownloadLink>>> batch;
             if (!LinkRoutePolicy.IsProviderKind(kind))
@@ -196,7 +196,7 @@ namespace AllaVel.Tests.Jobs
         public async Task Pending_WrittenReadBackAndResumedThroughItsRoute_FetchesOnlyTheRest()
         {
             var acc = Server.AddQuarkAccount("续传");
-            byte[] data = StandInServer.Generate(2 * Size, 90);
+            byte[] data = StandIn.Generate(2 * Size, 90);
             string fid = acc.Root.File("续传.bin", data).Fid;
             using var client = new QuarkClient(acc.Cookie, PanKind.Quark);
             var link = (await Links(Targets(fid), b => LinkFetchGateway.FetchQuarkOwnAsync(client, b)))[fid];
@@ -230,7 +230,7 @@ namespace AllaVel.Tests.Jobs
             var acc = Server.AddQuarkAccount("换链");
             var share = Server.AddQuarkShare("换链", "k9k9");
             var dir = share.Root.Folder("季");
-            byte[] data = StandInServer.Generate(Size, 95);
+            byte[] data = StandIn.Generate(Size, 95);
             string fid = dir.File("e.bin", data).Fid;
             using var client = new QuarkClient(acc.Cookie, PanKind.Quark);
             string stoken = await client.GetStokenAsync(share.PwdId, "k9k9");
@@ -253,7 +253,7 @@ namespace AllaVel.Tests.Jobs
         [Fact]
         public async Task RunningTask_Deleted_StopsAndLeavesNoResumeRecord()
         {
-            byte[] data = StandInServer.Generate(2 * Size, 97);
+            byte[] data = StandIn.Generate(2 * Size, 97);
             var job = JobFor(new DownloadLink { Fid = "del", DownloadUrl = Server.Publish("del.bin", data) }, PanKind.Quark, Path.Combine(_dir, "del.bin"), data.Length);
             job.MaxTotalSpeedBytes = 2 * Size;
             // OnTaskDeleteLocal on a live row: DeleteAndRemoveRequested, then CancelJob.

@@ -23,7 +23,7 @@ namespace AllaVel.Tests.Providers
             var server = StandIn.Server;
             var acct = server.Aliyun.AddAccount("rt.own." + Guid.NewGuid().ToString("N"), "阿里用户");
             string folder = acct.AddFolder("root", "文档");
-            byte[] data = StandInServer.Generate(4096, 7);
+            byte[] data = StandIn.Generate(4096, 7);
             string file = acct.AddFile("root", "a.bin", data);
 
             var p = PanProviderRegistry.Create(PanKind.Aliyun, new PanCredential { RefreshToken = acct.RefreshToken });
@@ -57,7 +57,7 @@ namespace AllaVel.Tests.Providers
             var server = StandIn.Server;
             var owner = server.Aliyun.AddAccount("rt.owner." + Guid.NewGuid().ToString("N"), "分享者");
             string dir = owner.AddFolder("root", "合集");
-            byte[] data = StandInServer.Generate(3000, 9);
+            byte[] data = StandIn.Generate(3000, 9);
             string file = owner.AddFile(dir, "b.mkv", data);
             owner.AddFile("root", "不在分享里.txt", new byte[3]);
             string shareId = server.Aliyun.AddShare(owner, "ab12", dir);

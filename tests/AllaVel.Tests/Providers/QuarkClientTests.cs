@@ -100,7 +100,7 @@ namespace AllaVel.Tests.Providers
         {
             var acc = Server.AddQuarkAccount("续传者");
             var share = Server.AddQuarkShare("续传", "r5t6");
-            byte[] data = StandInServer.Generate(1234, 7);
+            byte[] data = StandIn.Generate(1234, 7);
             var dir = share.Root.Folder("一级").Folder("二级");
             var file = dir.File("v.bin", data);
             using var client = new QuarkClient(acc.Cookie, PanKind.Quark);

@@ -54,7 +54,7 @@ namespace AllaVel.Tests.Providers
             var server = StandIn.Server;
             var owner = server.Xunlei.AddAccount("xr.o." + Guid.NewGuid().ToString("N"), "分享者");
             string dir = owner.AddFolder("", "剧集");
-            byte[] data = StandInServer.Generate(2048, 3);
+            byte[] data = StandIn.Generate(2048, 3);
             string file = owner.AddFile(dir, "e01.mp4", data);
             string shareId = server.Xunlei.AddShare(owner, "pw88", dir);
             var me = server.Xunlei.AddAccount("xr.me." + Guid.NewGuid().ToString("N"), "我");
