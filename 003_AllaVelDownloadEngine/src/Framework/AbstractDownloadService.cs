@@ -50,6 +50,8 @@ namespace AllaVel.DownloadEngine.Framework
 
         public event EventHandler<DownloadProgressChangedEventArgs> DownloadProgressChanged;
 
+        public event EventHandler<DownloadStartedEventArgs> DownloadStarted;
+
         public void AddLogger(ILogger logger)
         {
             _logger = logger;
@@ -98,6 +100,7 @@ namespace AllaVel.DownloadEngine.Framework
         protected void OnDownloadStarted(DownloadStartedEventArgs e)
         {
             Status = DownloadStatus.Running;
+            DownloadStarted?.Invoke(this, e);
         }
 
         protected void OnDownloadFileCompleted(AsyncCompletedEventArgs e)

@@ -18,7 +18,12 @@ namespace AllaVel.DownloadEngine.Framework
     {
         public DownloadStartedEventArgs(string fileName, long totalBytes)
         {
+            FileName = fileName;
+            TotalBytesToReceive = totalBytes;
         }
+
+        public string FileName { get; }
+        public long TotalBytesToReceive { get; }
     }
 
     /// <summary>
