@@ -10,6 +10,7 @@ namespace AllaVel.Core.Api
         UcNetdisk = Uc,
         Aliyun = 2,
         Ali = Aliyun,
+        Alipan = Aliyun,
         Xunlei = 3,
         Thunder = Xunlei,
         Baidu = 4,
