@@ -20,18 +20,11 @@ namespace AllaVel.Stubs
 
         public sealed class AliyunState
         {
-            public sealed class Item
-            {
-                public string Id, ParentId, Name;
-                public bool IsDir, Trashed;
-                public byte[] Data;
-            }
-
             public sealed class Account
             {
                 public string UserId, DriveId, Nick, UserName, RefreshToken;
                 public long Total = 100L << 30;
-                public readonly List<Item> Items = new List<Item>();
+                public readonly List<DriveItem> Items = new List<DriveItem>();
                 /// <summary>Device id → public key (hex) of each device session.</summary>
                 public readonly Dictionary<string, string> Sessions = new Dictionary<string, string>();
 
@@ -40,13 +33,13 @@ namespace AllaVel.Stubs
 
                 private string Add(string parentId, string name, bool dir, byte[] data)
                 {
-                    var it = new Item { Id = Guid.NewGuid().ToString("N").Substring(0, 24), ParentId = parentId, Name = name, IsDir = dir, Data = data };
+                    var it = new DriveItem { Id = Guid.NewGuid().ToString("N").Substring(0, 24), ParentId = parentId, Name = name, IsDir = dir, Data = data };
                     lock (Items) Items.Add(it);
                     return it.Id;
                 }
 
-                public Item Find(string id) { lock (Items) return Items.FirstOrDefault(i => i.Id == id && !i.Trashed); }
-                public List<Item> Children(string parentId) { lock (Items) return Items.Where(i => i.ParentId == parentId && !i.Trashed).OrderBy(i => i.Name, StringComparer.Ordinal).ToList(); }
+                public DriveItem Find(string id) { lock (Items) return Items.FirstOrDefault(i => i.Id == id && !i.Trashed); }
+                public List<DriveItem> Children(string parentId) { lock (Items) return Items.Where(i => i.ParentId == parentId && !i.Trashed).OrderBy(i => i.Name, StringComparer.Ordinal).ToList(); }
                 public long Used() { lock (Items) return Items.Where(i => !i.Trashed && i.Data != null).Sum(i => (long)i.Data.Length); }
             }
 
@@ -103,7 +96,7 @@ namespace AllaVel.Stubs
             }
 
             /// <summary>Is the item inside the share (one of its roots or below one)?</summary>
-            internal static bool InShare(Share s, Item it)
+            internal static bool InShare(Share s, DriveItem it)
             {
                 for (var cur = it; cur != null; cur = s.Owner.Find(cur.ParentId))
                     if (s.RootIds.Contains(cur.Id)) return true;
@@ -155,11 +148,11 @@ namespace AllaVel.Stubs
             catch (Exception) { return false; }
         }
 
-        private static object AliItem(AliyunState.Item i, string driveId)
+        private static object AliItem(DriveItem i, string driveId)
             => new { drive_id = driveId, file_id = i.Id, parent_file_id = i.ParentId, name = i.Name, type = i.IsDir ? "folder" : "file", size = i.Data?.LongLength ?? 0 };
 
         /// <summary>One page of a folder: limit entries from the marker (an index).</summary>
-        private static object AliPage(List<AliyunState.Item> items, JsonElement body, string driveId)
+        private static object AliPage(List<DriveItem> items, JsonElement body, string driveId)
         {
             int start = int.TryParse(Field(body, "marker"), out int m) ? m : 0;
             int limit = body.TryGetProperty("limit", out var l) && l.TryGetInt32(out int n) && n > 0 ? n : 100;
@@ -261,7 +254,7 @@ namespace AllaVel.Stubs
                 if (s == null) return err;
                 var body = await BodyOf(ctx);
                 string parent = Field(body, "parent_file_id") ?? "root";
-                List<AliyunState.Item> items;
+                List<DriveItem> items;
                 if (parent == "root") items = s.RootIds.Select(s.Owner.Find).Where(i => i != null).ToList();
                 else
                 {

@@ -12,6 +12,14 @@ namespace AllaVel.Stubs
 {
     public sealed partial class StandInServer
     {
+        /// <summary>A file or folder in the Aliyun or Xunlei stand-in drive.</summary>
+        public sealed class DriveItem
+        {
+            public string Id, ParentId, Name;
+            public bool IsDir, Trashed;
+            public byte[] Data;
+        }
+
         public sealed class HostedFile
         {
             public string Id;

@@ -19,31 +19,24 @@ namespace AllaVel.Stubs
 
         public sealed class XunleiState
         {
-            public sealed class Item
-            {
-                public string Id, ParentId, Name;
-                public bool IsDir, Trashed;
-                public byte[] Data;
-            }
-
             public sealed class Account
             {
                 public string Sub, Name, RefreshToken;
                 public long Limit = 2L << 40;
-                public readonly List<Item> Items = new List<Item>();
+                public readonly List<DriveItem> Items = new List<DriveItem>();
 
                 public string AddFolder(string parentId, string name) => Add(parentId, name, true, null);
                 public string AddFile(string parentId, string name, byte[] data) => Add(parentId, name, false, data);
 
                 internal string Add(string parentId, string name, bool dir, byte[] data)
                 {
-                    var it = new Item { Id = "VN" + Guid.NewGuid().ToString("N").Substring(0, 20), ParentId = parentId ?? "", Name = name, IsDir = dir, Data = data };
+                    var it = new DriveItem { Id = "VN" + Guid.NewGuid().ToString("N").Substring(0, 20), ParentId = parentId ?? "", Name = name, IsDir = dir, Data = data };
                     lock (Items) Items.Add(it);
                     return it.Id;
                 }
 
-                public Item Find(string id) { lock (Items) return Items.FirstOrDefault(i => i.Id == id && !i.Trashed); }
-                public List<Item> Children(string parentId) { lock (Items) return Items.Where(i => i.ParentId == (parentId ?? "") && !i.Trashed).OrderBy(i => i.Name, StringComparer.Ordinal).ToList(); }
+                public DriveItem Find(string id) { lock (Items) return Items.FirstOrDefault(i => i.Id == id && !i.Trashed); }
+                public List<DriveItem> Children(string parentId) { lock (Items) return Items.Where(i => i.ParentId == (parentId ?? "") && !i.Trashed).OrderBy(i => i.Name, StringComparer.Ordinal).ToList(); }
             }
 
             public sealed class Share
@@ -93,7 +86,7 @@ namespace AllaVel.Stubs
                 return s.ShareId;
             }
 
-            internal static bool InShare(Share s, Item it)
+            internal static bool InShare(Share s, DriveItem it)
             {
                 for (var cur = it; cur != null; cur = s.Owner.Find(cur.ParentId))
                     if (s.RootIds.Contains(cur.Id)) return true;
@@ -121,7 +114,7 @@ namespace AllaVel.Stubs
             return (a, null);
         }
 
-        private static object XlFile(XunleiState.Item i, string link = null)
+        private static object XlFile(DriveItem i, string link = null)
             => new
             {
                 kind = i.IsDir ? "drive#folder" : "drive#file", id = i.Id, parent_id = i.ParentId, name = i.Name,
@@ -129,7 +122,7 @@ namespace AllaVel.Stubs
             };
 
         /// <summary>One page of entries: limit from page_token (an index).</summary>
-        private static (List<object> files, string next) XlPage(List<XunleiState.Item> items, HttpRequest req)
+        private static (List<object> files, string next) XlPage(List<DriveItem> items, HttpRequest req)
         {
             int start = int.TryParse(req.Query["page_token"], out int p) ? p : 0;
             int limit = int.TryParse(req.Query["limit"], out int l) && l > 0 ? l : 100;
