@@ -56,7 +56,7 @@ namespace AllaVel.Core.Support
                 {
                     try
                     {
-                        links = await fetchBatch(batch).ConfigureAwait(false);
+                        links = await fetchBatch(batch);
                         break;
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -72,7 +72,7 @@ namespace AllaVel.Core.Support
                             break;
                         }
                         logDetail?.Invoke("取直链第 " + attempt + " 次失败，稍后重试：" + ex.Message);
-                        await RetryPolicy.BackoffAsync(attempt, ct).ConfigureAwait(false);
+                        await RetryPolicy.BackoffAsync(attempt, ct);
                     }
                 }
                 if (links == null) continue;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -59,6 +60,37 @@ namespace AllaVel.Tests.Core
                 null, null, CancellationToken.None);
             Assert.Equal(2, calls);
             Assert.True(r.Links.ContainsKey("f0"));
+        }
+
+        private sealed class SingleThreadContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<(SendOrPostCallback, object)> _queue = new BlockingCollection<(SendOrPostCallback, object)>();
+            public readonly Thread Thread;
+            public SingleThreadContext()
+            {
+                Thread = new Thread(() => { SetSynchronizationContext(this); foreach (var (d, state) in _queue.GetConsumingEnumerable()) d(state); }) { IsBackground = true };
+                Thread.Start();
+            }
+            public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
+        }
+
+        [Fact]
+        public async Task RetriesAndLaterBatches_RunOnTheCallersContext()
+        {
+            var ctx = new SingleThreadContext();
+            var threads = new List<int>();
+            var started = new TaskCompletionSource<Task<LinkFetchResult>>();
+            ctx.Post(_ => started.SetResult(LinkFetchPipeline.FetchAsync(Targets(LinkFetchPipeline.BatchSize + 1), null, null,
+                b =>
+                {
+                    threads.Add(Environment.CurrentManagedThreadId);
+                    return threads.Count == 1 ? throw new HttpRequestException("reset") : Task.FromResult(LinksFor(b));
+                },
+                null, null, CancellationToken.None)), null);
+            var r = await await started.Task;
+            Assert.Equal(3, threads.Count);
+            Assert.All(threads, id => Assert.Equal(ctx.Thread.ManagedThreadId, id));
+            Assert.Equal(LinkFetchPipeline.BatchSize + 1, r.Links.Count);
         }
 
         [Fact]
