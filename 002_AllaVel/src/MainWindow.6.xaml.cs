@@ -486,7 +486,7 @@ namespace AllaVel
                 byte[] bgr = AllaVel.Providers.Qr.QrEncoder.EncodeToBgr(
                     content, scale, 4, out px, out h, out stride);
 
-                var bmp = new Bitmap(px, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                using var bmp = new Bitmap(px, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 var bd = bmp.LockBits(
                     new Rectangle(0, 0, px, h),
                     System.Drawing.Imaging.ImageLockMode.WriteOnly,
@@ -621,9 +621,12 @@ namespace AllaVel
         {
             ct.ThrowIfCancellationRequested();
             string shareDir = CurrentShareRelDir();
-	                // The passcode and start folder are read before the link fetch awaits.
+	                // The passcode, start folder and share are read before the link fetch awaits, so
+	                // a share opened meanwhile does not mix into these items.
 	                string passcode = _share.Passcode;
 	                string startFid = _share.StartFid;
+	                string shareUrl = _share.ShareUrl, pwdId = _share.PwdId, stoken = _share.Stoken;
+	                PanKind kind = _share.Kind;
 
             List<LinkTarget> targets = files.Select(f => new LinkTarget
             {
@@ -653,18 +656,18 @@ namespace AllaVel
                         Fid = f.Fid,
                         Token = f.Token,
                         FromShare = true,
-                        ShareUrl = _share.ShareUrl,
+                        ShareUrl = shareUrl,
                         SavedFid = link.StoredId,
                         Passcode = passcode,
                         StartFid = startFid,
                         ShareRelDir = Path.Combine(shareDir, f.RelDir ?? ""),
-                        StoredKind = _share.Kind,
-                        PwdId = _share.PwdId,
-                        Stoken = _share.Stoken,
-                        PanKind = _share.Kind,
-                        AccountKey = ComputeAccountTag((int)_share.Kind)
+                        StoredKind = kind,
+                        PwdId = pwdId,
+                        Stoken = stoken,
+                        PanKind = kind,
+                        AccountKey = ComputeAccountTag((int)kind)
                     };
-                    NoteStored(item, _share.Kind, link.StoredId);
+                    NoteStored(item, kind, link.StoredId);
                     items.Add(item);
                 }
                 else
@@ -679,6 +682,10 @@ namespace AllaVel
         {
             var items = new List<DownloadItem>();
             ct.ThrowIfCancellationRequested();
+            // The share is read before the first await, so a share opened meanwhile does not mix
+            // into these batches.
+            string pwdId = _share.PwdId, stoken = _share.Stoken, shareUrl = _share.ShareUrl;
+            PanKind kind = _share.Kind;
 
             // 目标网盘若不支持转存，直接走免转存
             var _transit = TransitClient;
@@ -702,7 +709,7 @@ namespace AllaVel
                 List<string> newFids;
                 try
                 {
-                    newFids = await _transit.SaveShareAndGetFidsAsync(fids, tokens, parent, _share.PwdId, _share.Stoken, ct);
+                    newFids = await _transit.SaveShareAndGetFidsAsync(fids, tokens, parent, pwdId, stoken, ct);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (QuarkApiException starCapEx) when (QuarkClient.IsCapacityMessage(starCapEx.Message))
@@ -736,11 +743,11 @@ namespace AllaVel
                     {
                         ct.ThrowIfCancellationRequested();
                         newFids = await ResolveSavedFidsAsync(parent, newFids);
-                        // This batch is neither downloaded nor added to failedBatches, so the
-                        // no-save fallback does not retry it.
+                        // This batch goes to failedBatches, so the no-save fallback retries it.
                         if (newFids.Count == 0)
                         {
-                            LogDetail("转存后校验：目标目录里找不到刚转存的文件，本批跳过");
+                            LogDetail("转存后校验：目标目录里找不到刚转存的文件，本批按转存失败处理");
+                            failedBatches.Add(batch);
                             continue;
                         }
                         var retry = new List<LinkTarget>();
@@ -767,10 +774,10 @@ namespace AllaVel
                                 Sha256 = link.Sha256,
                                 Fid = newFids[j],
                                 FromShare = false,
-                                ShareUrl = _share.ShareUrl,
+                                ShareUrl = shareUrl,
                                 SavedFid = newFids[j],
-                                PanKind = _share.Kind,
-                                AccountKey = ComputeAccountTag((int)_share.Kind)
+                                PanKind = kind,
+                                AccountKey = ComputeAccountTag((int)kind)
                             });
                         }
                         else
@@ -787,10 +794,10 @@ namespace AllaVel
             {
                 // Drives that cannot give a direct link without saving only get a message. Their
                 // failed files are not returned.
-                if (!LinkRoutePolicy.SupportsNoSaveDirectLink(_share.Kind))
+                if (!LinkRoutePolicy.SupportsNoSaveDirectLink(kind))
                 {
                     Log("这 " + failedBatches.Count + " 批转存失败："
-                        + PanUrlParser.DisplayNameOf(_share.Kind)
+                        + PanUrlParser.DisplayNameOf(kind)
                         + " 必须先转存才能下载，请检查空间与登录态后重试。");
                 }
                 else
