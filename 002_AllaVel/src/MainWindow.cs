@@ -546,7 +546,7 @@ private async Task<List<DownloadJob>> BuildJobs(List<DownloadItem> items, PanKin
                         else children = await ShareClient.ShareDetailAsync(_share.PwdId, _share.Stoken, it.Fid, default);
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch { continue; }
+                    catch (Exception ex) { Log("列出文件夹失败，已跳过「" + it.Name + "」: " + ex.Message); continue; }
                     // The share-detail call receives no token, so cancellation is checked again
                     // once it returns.
                     ct.ThrowIfCancellationRequested();
