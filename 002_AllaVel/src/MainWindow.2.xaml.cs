@@ -159,7 +159,7 @@ namespace AllaVel
                                         _settings.XunleiPanToken = r.AccessToken;
                                         // 换一把令牌重新建客户端校验，确保这个新令牌真能用。
                                         try { provider.Dispose(); } catch { }
-                                        provider = AttachXunleiCaptcha(new XunleiClient(r.AccessToken, _settings.XunleiCaptchaToken, null, xunleiDeviceId, null));
+                                        provider = AttachXunleiCaptcha(new XunleiClient(r.AccessToken, xunleiCaptcha, null, xunleiDeviceId, null));
                                         (valid, nick) = await provider.ValidateAsync().ConfigureAwait(true);
                                         Log(valid ? "迅雷令牌续期成功。" : "迅雷令牌续期后仍无效：" + provider.LastError);
                                     }
@@ -493,7 +493,13 @@ namespace AllaVel
                 {
                     // 阿里是当前入口才换号；否则只静默保存新令牌
                     if (_panAccount.ActiveKind == PanKind.Aliyun)
+                    {
+                        // A failed validation is handled inside the login routine and leaves the
+                        // previous provider in place; it is not a successful renewal.
+                        var before = _panAccount.OwnProvider;
                         await ApplyProviderLoginAsync(PanKind.Aliyun, capturedToken, false).ConfigureAwait(true);
+                        if (ReferenceEquals(_panAccount.OwnProvider, before)) throw new InvalidOperationException("新令牌校验未通过");
+                    }
                     else
                         SaveAliyunCredentialQuietly(capturedToken);
                     _panAccount.PanLive[PanKind.Aliyun] = true;
