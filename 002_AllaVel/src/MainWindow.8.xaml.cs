@@ -473,10 +473,14 @@ namespace AllaVel
         {
             var rows = TasksFromMenu(sender);
             if (rows.Count == 0) return;
-            bool allPaused = rows.All(x => x.State == JobState.Paused);
+            // The same unfinished rows as the menu label decide, so a finished row in the selection
+            // does not turn "恢复" into a pause.
+            var live = rows.Where(x => x.State == JobState.Running || x.State == JobState.Pending ||
+                                       x.State == JobState.Paused || x.State == JobState.DeletePending).ToList();
+            bool allPaused = live.Count > 0 && live.All(x => x.State == JobState.Paused);
             foreach (var ti in rows)
             {
-                if (allPaused) ResumeTask(ti);
+                if (allPaused) { if (ti.State == JobState.Paused) ResumeTask(ti); }
                 else if (ti.State != JobState.Complete && ti.State != JobState.Failed && ti.State != JobState.Cancelled && ti.State != JobState.Skipped)
                     PauseTask(ti);
             }
