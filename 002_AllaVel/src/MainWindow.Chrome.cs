@@ -519,7 +519,9 @@ namespace AllaVel
                     Text = "还没有解析记录。\n解析过的分享会留在这里，下次点一下就能重新打开。",
                     Style = (Style)FindResource("HistoryEmptyText"),
                 });
-                // An empty history shows only the hint text and starts no validity probe.
+                // An empty history shows only the hint text and starts no validity probe. The
+                // earlier list is dropped so a later scroll reveals none of its rows.
+                _historyItems = items;
                 return;
             }
             _historyItems = items;
