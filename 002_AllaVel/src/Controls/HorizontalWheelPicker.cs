@@ -103,7 +103,7 @@ namespace AllaVel.Controls
             _scroll.PreviewMouseMove += OnMouseMove;
             _scroll.PreviewMouseLeftButtonUp += OnMouseUp;
             _scroll.PreviewMouseWheel += OnWheel;
-            _scroll.PreviewKeyDown += OnKeyDown;
+            PreviewKeyDown += OnKeyDown;
             // A resize recalculates the spacers and re-centres the selected item.
             SizeChanged += (s, e) => UpdateSpacers();
             Loaded += (s, e) =>
@@ -176,6 +176,7 @@ namespace AllaVel.Controls
             // With no labels this gives 0, not −1. No SelectedIndexChanged is raised while
             // rebuilding.
             _selected = Math.Max(0, Math.Min(_itemBorders.Count - 1, selectedIndex));
+            if (_itemTexts.Count > 0) _itemTexts[_selected].FontWeight = FontWeights.SemiBold;
             // Syncs the tick tracker to the start position so the initial scroll does not click.
             _lastTickedIndex = _selected;
 
@@ -765,7 +766,9 @@ namespace AllaVel.Controls
             {
                 // 简单点击：命中了哪一项就滚到它那里
                 int idx = HitTestIndex(e.GetPosition(_panel).X);
+                // A click on a spacer has stopped any running snap, so it settles on the nearest item.
                 if (idx >= 0) AnimateTo(idx * Step, () => SetSelected(idx, true));
+                else SnapToNearest();
             }
         }
 
@@ -776,7 +779,7 @@ namespace AllaVel.Controls
             double pad = _headSpacer.Width;
             // Panel coordinates move with the content, so the scroll offset is not needed.
             // Example: pad 158 and x = 300 give (300 − 158 − 42) / 84 ≈ 1.19, which is item 1. A
-            // click on a spacer gives −1 and is ignored.
+            // click on a spacer gives −1, and the caller snaps to the nearest item instead.
             double rel = (contentX - pad - Step / 2) / Step;
             int idx = (int)Math.Round(rel);
             if (idx < 0 || idx >= _itemBorders.Count) return -1;
