@@ -330,8 +330,9 @@ namespace AllaVel
                 ApplyDirView(entry);
                 LogDetail("目录加载完成: 本页 " + entry.Items.Count + " 项" + (entry.HasMore ? "，下面还有（往下滑继续加载）" : ""));
             }
-            catch (Exception ex) { Log("加载目录失败: " + ex.Message); try { _files.Clear(); if (FileEmptyText != null) FileEmptyText.Text = "目录加载失败：" + ErrorText.Describe(ex) + "，可以点右上角「刷新」重试。"; } catch { } }
-            finally { _loadingDir = false; SetBusy(false); UpdateEmptyStates(); }
+            catch (Exception ex) { if (token != _dirLoadToken) return; Log("加载目录失败: " + ex.Message); try { _files.Clear(); if (FileEmptyText != null) FileEmptyText.Text = "目录加载失败：" + ErrorText.Describe(ex) + "，可以点右上角「刷新」重试。"; } catch { } }
+            // A superseded load leaves the flags to the newer one.
+            finally { if (token == _dirLoadToken) { _loadingDir = false; SetBusy(false); UpdateEmptyStates(); } }
         }
 
         // 目录大小缓存的键：分享模式带分享 ID（切分享后不串），网盘模式带账号标识 + 目录 ID（切账号后不串）

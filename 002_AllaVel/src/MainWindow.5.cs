@@ -481,7 +481,10 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 // The web login device id wins when present.
                 string deviceId = !string.IsNullOrEmpty(_settings.XunleiWebDeviceId) ? _settings.XunleiWebDeviceId : _settings.XunleiDeviceId;
                 IPanProvider probe = AttachXunleiCaptcha(new XunleiClient(newToken, _settings.XunleiCaptchaToken, null, deviceId, null));
-                var (ok, nick) = await probe.ValidateAsync(default).ConfigureAwait(true);
+                bool ok; string nick;
+                // A validation that throws still releases the probe before the error goes on.
+                try { (ok, nick) = await probe.ValidateAsync(default).ConfigureAwait(true); }
+                catch { try { ((IDisposable)probe).Dispose(); } catch { } throw; }
                 newNick = nick ?? "";
                 if (ok)
                 {

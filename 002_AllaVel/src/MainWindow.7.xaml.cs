@@ -87,7 +87,7 @@ namespace AllaVel
                 ? SpeedTier.VisiblePresets(XunleiThreadPresets, _settings.SpeedTier)
                 : SpeedTier.VisiblePresets(ThreadPresets, _settings.SpeedTier);
 
-            var body = new StackPanel { Margin = new Thickness(0, QueueLeadSeconds, 0, 0) };
+            var body = new StackPanel { Margin = new Thickness(0, 20, 0, 0) };
             var header = new Grid();
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -449,9 +449,10 @@ namespace AllaVel
                     };
                     // FillBehavior.Stop drops the animated value when the fade ends. The
                     // completion handler then restores the resource reference so theme changes
-                    // apply again.
+                    // apply again, unless another tier has put its own brush on the thumb meanwhile.
                     back.Completed += (s, args) =>
                     {
+                        if (!ReferenceEquals(SpeedThumb.Background, current)) return;
                         SpeedThumb.BeginAnimation(Border.BackgroundProperty, null);
                         SpeedThumb.SetResourceReference(Border.BackgroundProperty, "SpeedStandardThumbBrush");
                     };

@@ -458,6 +458,7 @@ namespace AllaVel
             }
             _panAccount.PanLive.Clear();
             _panAccount.PanNick.Clear();
+            _panAccount.PanNeedRenew.Clear();
             _panAccount.PanUsed.Clear();
             _panAccount.PanTotal.Clear();
             // Marks that no validation round has finished since the results were cleared.
@@ -782,6 +783,9 @@ namespace AllaVel
             {
                 Action apply = () =>
                 {
+                    // A reveal that ends after a later pick leaves that pick's setting in place.
+                    if (want != (ThemeDarkRadio.IsChecked == true ? AppTheme.Dark
+                                 : ThemeSystemRadio.IsChecked == true ? AppTheme.System : AppTheme.Light)) return;
                     _settings.Theme = want;
                     SettingsStore.Save(_settings);
                     UpdateThemeHint();

@@ -488,7 +488,7 @@ public partial class MainWindow
                 var n = 0;
                 foreach (var t in _tasks)
                 {
-                    if (n >= SleepGuardTickSec)
+                    if (n >= 30)
                         break;
                     if (t is null)
                         continue;
