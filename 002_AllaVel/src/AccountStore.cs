@@ -392,7 +392,7 @@ namespace AllaVel
                                 // and is overwritten under the same key.
                                 if (!sameAccount && !string.IsNullOrEmpty(oldFp) && oldFp != fp)
                                 {
-                                    string newKey = key + "-" + ShortFingerprint(fp);
+                                    string newKey = SuffixedKey(key, "-" + ShortFingerprint(fp));
                                     int n = 2;
                                     while (File.Exists(ProfilePath(panKind, newKey)))
                                     {
@@ -400,7 +400,7 @@ namespace AllaVel
                                         if (ex != null &&
                                             StableCookieFingerprint(SecretProtector.Unprotect(ex.Cookie)) == fp)
                                             break; // 同一身份的档已经在这个 Key 下
-                                        newKey = key + "-" + ShortFingerprint(fp) + "-" + n;
+                                        newKey = SuffixedKey(key, "-" + ShortFingerprint(fp) + "-" + n);
                                         n++;
                                     }
                                     key = newKey;
@@ -565,6 +565,14 @@ namespace AllaVel
                 h *= 16777619;
             }
             return h.ToString("x8");
+        }
+
+        /// <summary>Key 加上后缀：Key 先截短，让后缀在 SafeKey 截到 40 位后仍留在文件名里。</summary>
+        private static string SuffixedKey(string key, string suffix)
+        {
+            int cut = Math.Min(key.Length, 40 - suffix.Length);
+            if (cut > 0 && char.IsHighSurrogate(key[cut - 1])) cut--;
+            return key.Substring(0, cut) + suffix;
         }
 
         // ---------- 查询 ----------

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using AllaVel.Core.Api;
 using AllaVel.Core.Support;
 using AllaVel.Providers.Uc;
@@ -58,6 +60,32 @@ namespace AllaVel.Tests.Jobs
             {
                 AccountStore.Remove((int)PanKind.Quark, a, out _);
                 AccountStore.Remove((int)PanKind.Quark, b, out _);
+            }
+        }
+
+        /// <summary>
+        /// A key of 40 or more characters whose file holds another account: Save moves to a suffixed key (SafeKey cuts
+        /// names at 40), and the other account's file keeps its cookie. The other file is written by hand, as a
+        /// plain-text cookie never reaches DPAPI.
+        /// </summary>
+        [Fact]
+        public void AccountArchive_LongKeyHeldByAnotherAccount_SavedBesideIt()
+        {
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string key = id + "-" + new string('长', 40);
+            string dir = AccountStore.KindDirPath((int)PanKind.Quark);
+            Directory.CreateDirectory(dir);
+            using (var fs = File.Create(Path.Combine(dir, AccountStore.SafeKey(key) + ".xml")))
+                new XmlSerializer(typeof(AccountProfile)).Serialize(fs, new AccountProfile { Key = key, Nick = "乙", Cookie = "__puus=" + id });
+            try
+            {
+                Assert.True(Task.Run(() => AccountStore.Save(key, "甲", "", (int)PanKind.Quark, "a" + id)).Wait(TimeSpan.FromSeconds(10)));
+                var mine = AccountStore.LoadAll(PanKind.Quark).Where(p => p.Key.StartsWith(id)).OrderBy(p => p.Nick, StringComparer.Ordinal);
+                Assert.Equal(new[] { ("乙", "__puus=" + id), ("甲", "") }, mine.Select(p => (p.Nick, p.Cookie)));
+            }
+            finally
+            {
+                foreach (var f in Directory.GetFiles(dir, id + "*")) File.Delete(f);
             }
         }
 
