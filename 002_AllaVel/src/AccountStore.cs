@@ -414,7 +414,7 @@ namespace AllaVel
                     // 纯 raw 指纹（没有账号身份）时，阿里云/迅雷按昵称归到已有档，主账号档优先。
                     if (fp.StartsWith("raw:", StringComparison.Ordinal))
                     {
-                        if (panKind == (int)PanKind.Aliyun || panKind == (int)PanKind.Xunlei)
+                        if ((panKind == (int)PanKind.Aliyun || panKind == (int)PanKind.Xunlei) && !string.IsNullOrEmpty(nick))
                         {
                             try
                             {
@@ -432,8 +432,8 @@ namespace AllaVel
                                             continue;
 
                                         // The first candidate is taken and is replaced only once,
-                                        // by the first primary one seen. With an empty nick every
-                                        // profile in the folder is a candidate.
+                                        // by the first primary one seen. An empty nick skips this
+                                        // merge, as it skips the nick merge above.
                                         if (match == null || (p.IsPrimary && !matchIsPrimary))
                                         {
                                             match = p.Key;

@@ -89,6 +89,32 @@ namespace AllaVel.Tests.Jobs
             }
         }
 
+        /// <summary>
+        /// An Aliyun login with a raw credential and no nick while another account's profile exists: it is saved under
+        /// its own key and the other profile keeps its cookie. The credential comes already protected, so no DPAPI runs.
+        /// </summary>
+        [Fact]
+        public void AccountArchive_RawCredentialWithoutNick_LeavesTheOtherAccountsProfile()
+        {
+            string id = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var ser = new XmlSerializer(typeof(AccountProfile));
+            string dir = AccountStore.KindDirPath((int)PanKind.Aliyun), other = Path.Combine(dir, id + "-乙.xml");
+            Directory.CreateDirectory(dir);
+            using (var fs = File.Create(other))
+                ser.Serialize(fs, new AccountProfile { Key = id + "-乙", Nick = "乙", Cookie = "rt-" + id, IsPrimary = true });
+            try
+            {
+                AccountStore.Save(id + "-甲", "", "enc:v1:" + id, (int)PanKind.Aliyun);
+                Assert.True(File.Exists(Path.Combine(dir, id + "-甲.xml")));
+                using (var fs = File.OpenRead(other))
+                    Assert.Equal("rt-" + id, ((AccountProfile)ser.Deserialize(fs)).Cookie);
+            }
+            finally
+            {
+                foreach (var f in Directory.GetFiles(dir, id + "*")) File.Delete(f);
+            }
+        }
+
         /// <summary>An "xlrt:" seed (startup, RunXunleiAutoRenewAsync): refresh, then a new client on the renewed token.</summary>
         [Fact]
         public async Task XunleiSeed_RenewedThenValidated_WithTheRotatedRefreshTokenKept()
