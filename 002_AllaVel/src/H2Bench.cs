@@ -236,7 +236,7 @@ namespace AllaVel
             };
             foreach (var p in phases)
             {
-                var r = await RunPhaseAsync(p, link.DownloadUrl, acc.Cookie, profile, seconds, ips).ConfigureAwait(false);
+                var r = await RunPhaseAsync(p, link.DownloadUrl, link.Size, acc.Cookie, profile, seconds, ips).ConfigureAwait(false);
                 Append(string.Format("RESULT phase={0} MBps={1:F2} bytes={2} secs={3:F2} conns={4} errs={5} ver={6} status={7}",
                     p.Name, r.MegaBytesPerSecond, r.Bytes, r.Seconds, r.MaxConnections, r.Errors, r.Version, r.Status));
             }
@@ -277,6 +277,8 @@ namespace AllaVel
         private sealed class PhaseCounters
         {
             public long Cursor;
+            /// <summary>The file's size, where the cursor wraps back to 0.</summary>
+            public long Size;
             public long Bytes;
             public int Errors;
             public int BadStatus;
@@ -292,7 +294,7 @@ namespace AllaVel
         /// Runs one phase for the given seconds, then cancels, waits up to 10 s for workers and 2 s
         /// for the sampler, and disposes the h2 clients.
         /// </summary>
-        private static async Task<PhaseResult> RunPhaseAsync(Phase phase, string url, string cookie, PanClientProfile.Profile profile, int seconds, HashSet<string> ips)
+        private static async Task<PhaseResult> RunPhaseAsync(Phase phase, string url, long size, string cookie, PanClientProfile.Profile profile, int seconds, HashSet<string> ips)
         {
             Dictionary<string, string> extra = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             PanClientProfile.ApplyHeaders(PanKind.Quark, extra);
@@ -301,7 +303,7 @@ namespace AllaVel
             extra.Remove("Cookie"); extra.Remove("Accept");
             Append("extraHeaders=" + string.Join(",", extra.Keys));
             CancellationTokenSource cts = new CancellationTokenSource();
-            PhaseCounters counters = new PhaseCounters();
+            PhaseCounters counters = new PhaseCounters { Size = size };
             // h1 phases always report 1.1, while h2 phases take the version from their responses.
             if (phase.Mode == "h1") counters.Version = "1.1";
 
@@ -384,8 +386,9 @@ namespace AllaVel
             {
                 try
                 {
-                    // Every claim is unique across all workers of the phase.
-                    long start = NextStart(ref counters.Cursor);
+                    // Claims are unique across all workers of the phase until the file is covered,
+                    // and then start again from 0.
+                    long start = NextStart(ref counters.Cursor, counters.Size);
                     // End is inclusive, giving 4,194,304 bytes per slice.
                     var req = new ChunkRequest { Url = url, Start = start, End = start + SliceBytes - 1, UserAgent = profile.DownloadUserAgent, Referer = profile.Referer, Origin = profile.Origin, Cookie = cookie, ConnectionLimit = conc, TimeoutMs = 20000, ExtraHeaders = extra };
                     using (var resp = await HttpChunkTransport.Instance.OpenAsync(req, cts.Token).ConfigureAwait(false))
@@ -408,7 +411,7 @@ namespace AllaVel
             {
                 try
                 {
-                    long start = NextStart(ref counters.Cursor);
+                    long start = NextStart(ref counters.Cursor, counters.Size);
                     HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url);
                     // HTTP/2 is requested here, but the version actually used is read from the
                     // response.
@@ -458,11 +461,11 @@ namespace AllaVel
 
         /// <summary>
         /// Atomically reserves one slice by moving the cursor 4 MiB and returning the old value, so
-        /// successive calls get 0, 4194304, 8388608.
+        /// successive calls get 0, 4194304, 8388608, wrapping at the file size.
         /// </summary>
-        private static long NextStart(ref long cursor)
+        private static long NextStart(ref long cursor, long size)
         {
-            return Interlocked.Add(ref cursor, SliceBytes) - SliceBytes;
+            return (Interlocked.Add(ref cursor, SliceBytes) - SliceBytes) % size;
         }
 
         /// <summary>
