@@ -400,7 +400,7 @@ namespace AllaVel
                             Interlocked.Add(ref counters.Bytes, n);
                     }
                 }
-                catch (Exception ex) { if (Interlocked.Increment(ref counters.Errors) <= 3) Append("h1err " + ex.GetType().Name + ": " + ex.Message); }
+                catch (Exception ex) { if (!cts.IsCancellationRequested && Interlocked.Increment(ref counters.Errors) <= 3) Append("h1err " + ex.GetType().Name + ": " + ex.Message); }
             }
         }
 
@@ -455,7 +455,7 @@ namespace AllaVel
                         }
                     }
                 }
-                catch (Exception ex) { if (Interlocked.Increment(ref counters.Errors) <= 3) Append("h2err " + ex.GetType().Name + ": " + ex.Message); }
+                catch (Exception ex) { if (!cts.IsCancellationRequested && Interlocked.Increment(ref counters.Errors) <= 3) Append("h2err " + ex.GetType().Name + ": " + ex.Message); }
             }
         }
 
