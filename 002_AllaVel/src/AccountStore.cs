@@ -928,8 +928,7 @@ namespace AllaVel
                     // A null remark clears the field. The file is rewritten even when the value is
                     // unchanged.
                     p.Remark = (remark ?? "").Trim();
-                    WriteRaw(path, p);
-                    return true;
+                    return WriteRaw(path, p);
                 }
                 catch (Exception ex) { WriteAccountErrorLog(panKind, key, "改备注", ex); return false; }
             }
