@@ -673,10 +673,10 @@ namespace AllaVel
             deduped.Sort(delegate(AccountProfile a, AccountProfile b) { return b.LastUsedUtc.CompareTo(a.LastUsedUtc); });
 
             // 主账号：列表里最近登录的那份作为主账号；
-            // 已有别的主账号就把标记转到它身上，没有主账号就直接设它。
+            // 同一网盘已有别的主账号就把标记转到它身上，没有主账号就直接设它。
             if (deduped.Count > 1)
             {
-                var existingPrimary = deduped.FirstOrDefault(x => x.IsPrimary);
+                var existingPrimary = deduped.FirstOrDefault(x => x.IsPrimary && x.PanKind == deduped[0].PanKind);
                 if (existingPrimary != null && !object.ReferenceEquals(existingPrimary, deduped[0]))
                 {
                     existingPrimary.IsPrimary = false;
