@@ -89,7 +89,7 @@ namespace AllaVel
             }
 
             var ioException = ex as InvalidOperationException ?? FindInner<InvalidOperationException>(ex);
-            if (ioException != null && ex.GetType().Name == "InvalidOperationException")
+            if (ioException != null && ioException.GetType().Name == "InvalidOperationException")
             {
                 return "当前状态不允许这个操作，请重试";
             }
