@@ -282,9 +282,9 @@ namespace AllaVel
             // 同时排除隐藏文件：文件名以 '.' 开头的点不单位分隔扩展名
             if (dot == 0) return "";
             var ext = fileName.Substring(dot + 1);
-            // Any extension longer than 8 characters is treated as none. For example,
-            // "a.final-draft" (11 characters) gives "".
-            if (ext.Length > 8) return "";
+            // Any extension longer than 12 characters, the longest in the table ("editorconfig"),
+            // is treated as none. For example, "a.final-draft-v2" (14 characters) gives "".
+            if (ext.Length > 12) return "";
             // Lower-casing lets "PHOTO.JPG" match "jpg". Only the text after the last dot counts,
             // so "x.tar.gz" gives "gz".
             return ext.ToLowerInvariant();
