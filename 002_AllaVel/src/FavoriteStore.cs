@@ -241,7 +241,8 @@ namespace AllaVel
                 // With 200 stored, adding one makes 201 and Trim drops the single oldest. The new
                 // entry carries the latest ticks, so it survives.
                 Trim(st);
-                Save(st);
+                // A failed save throws, so the caller reports the favourite as not stored.
+                if (!Save(st)) throw new IOException("收藏夹写入失败");
                 return true;
             }
         }

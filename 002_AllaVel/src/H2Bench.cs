@@ -461,11 +461,12 @@ namespace AllaVel
 
         /// <summary>
         /// Atomically reserves one slice by moving the cursor 4 MiB and returning the old value, so
-        /// successive calls get 0, 4194304, 8388608, wrapping at the file size.
+        /// successive calls get 0, 4194304, 8388608, wrapping at the file size when it is known.
         /// </summary>
         private static long NextStart(ref long cursor, long size)
         {
-            return (Interlocked.Add(ref cursor, SliceBytes) - SliceBytes) % size;
+            long start = Interlocked.Add(ref cursor, SliceBytes) - SliceBytes;
+            return size > 0 ? start % size : start;
         }
 
         /// <summary>
