@@ -86,10 +86,11 @@ namespace AllaVel.DownloadEngine.Resume
                     {
                         // 合并相互重叠的两个分片。position 的基准是 Start，
                         // 所以这里要同步移动 position，并且封在长度之内。
+                        // c's bytes count only where they continue cur's received prefix.
                         long shift = cur.Position;
-                        long curShift = c.Position;
+                        long curShift = c.Start <= cur.Start + shift ? c.Start - cur.Start + c.Position : 0;
                         cur.End = c.End;
-                        long npos = shift + curShift;
+                        long npos = Math.Max(shift, curShift);
                         long cap = cur.Length;
                         cur.Position = npos > cap ? cap : npos;
                     }

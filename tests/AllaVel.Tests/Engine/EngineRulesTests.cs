@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using AllaVel.DownloadEngine;
 using AllaVel.DownloadEngine.Framework;
 using AllaVel.DownloadEngine.Planning;
@@ -99,6 +100,22 @@ namespace AllaVel.Tests.Engine
 
             Assert.True(state.IsUsable());
             Assert.Equal(150, state.ReceivedBytes);
+        }
+
+        [Theory]
+        [InlineData("0-99@100 150-199@20 200-299@30", "0-149@100 150-299@20")] // the next chunk's bytes lie past a partial prefix
+        public void NormalizeGaps_KeepsEachChunksReceivedPrefix(string before, string after)
+        {
+            var state = new ResumeState
+            {
+                TotalBytes = 300,
+                Chunks = before.Split(' ').Select(c => c.Split('-', '@').Select(long.Parse).ToArray())
+                    .Select(n => new ResumeChunk { Start = n[0], End = n[1], Position = n[2] }).ToArray()
+            };
+
+            state.NormalizeGaps();
+
+            Assert.Equal(after, string.Join(" ", state.Chunks.Select(c => c.ToString())));
         }
 
         public static TheoryData<long, string[], bool, bool, bool> VerifyCases => new TheoryData<long, string[], bool, bool, bool>
