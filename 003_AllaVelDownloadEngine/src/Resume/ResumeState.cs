@@ -98,11 +98,11 @@ namespace AllaVel.DownloadEngine.Resume
                 }
 
                 // Example: cur [0,99] and c [150,199] give a gap of 50. Under the default limit
-                // cur grows to [0,149] and c starts a new entry.
+                // cur grows to [0,149], keeping its position, and c starts a new entry.
                 long gap = c.Start - next;
                 if (gap <= maxGapBytes)
                 {
-                    long isFront = cur.Length;
+                    long isFront = cur.Position;
                     cur.End = c.Start - 1;
                     cur.Position = isFront;
                     filled++;

@@ -104,6 +104,7 @@ namespace AllaVel.Tests.Engine
 
         [Theory]
         [InlineData("0-99@100 150-199@20 200-299@30", "0-149@100 150-299@20")] // the next chunk's bytes lie past a partial prefix
+        [InlineData("0-99@50 150-299@0", "0-149@50 150-299@0")]                 // a partial chunk grown over a gap
         public void NormalizeGaps_KeepsEachChunksReceivedPrefix(string before, string after)
         {
             var state = new ResumeState
