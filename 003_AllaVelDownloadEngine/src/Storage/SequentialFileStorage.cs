@@ -24,6 +24,8 @@ namespace AllaVel.DownloadEngine.Storage
         /// drain loop writes to the file outside it.
         /// </summary>
         private readonly object _gate = new object();
+        /// <summary>Guards the stream's position and writes; taken inside _gate, never the other way.</summary>
+        private readonly object _fileGate = new object();
         /// <summary>
         /// Keyed by file offset. The drain looks up the block that starts exactly at _flushed, and
         /// the stale sweep stops at the first key at or past it.
@@ -325,10 +327,13 @@ namespace AllaVel.DownloadEngine.Storage
                     {
                         // Seeks explicitly because WriteBypass and EnsureLength also move the
                         // stream position.
-                        _file.Seek(start, SeekOrigin.Begin);
-                        for (int i = 0; i < flushable.Count; i++)
+                        lock (_fileGate)
                         {
-                            _file.Write(flushable[i], 0, flushable[i].Length);
+                            _file.Seek(start, SeekOrigin.Begin);
+                            for (int i = 0; i < flushable.Count; i++)
+                            {
+                                _file.Write(flushable[i], 0, flushable[i].Length);
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -416,7 +421,7 @@ namespace AllaVel.DownloadEngine.Storage
         {
             // Only grows the file. A smaller totalBytes is ignored.
             if (totalBytes <= 0) return;
-            lock (_gate)
+            lock (_gate) lock (_fileGate)
             {
                 if (_disposed || _file == null) return;
                 if (_file.Length >= totalBytes) return;
@@ -443,7 +448,7 @@ namespace AllaVel.DownloadEngine.Storage
         public void WriteBypass(long position, byte[] bytes, int length)
         {
             if (length <= 0 || bytes == null) return;
-            lock (_gate)
+            lock (_gate) lock (_fileGate)
             {
                 if (_disposed || _file == null) return;
                 if (_fault != null) return;
@@ -502,7 +507,7 @@ namespace AllaVel.DownloadEngine.Storage
             }
             // Flush(true) also asks the OS to write its buffers to disk, not only to empty the
             // FileStream buffer.
-            if (_file != null) _file.Flush(true);
+            if (_file != null) lock (_fileGate) _file.Flush(true);
             lock (_gate)
             {
                 // True only when the window is empty.

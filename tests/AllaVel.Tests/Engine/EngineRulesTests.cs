@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AllaVel.DownloadEngine;
 using AllaVel.DownloadEngine.Framework;
 using AllaVel.DownloadEngine.Planning;
 using AllaVel.DownloadEngine.Resume;
+using AllaVel.DownloadEngine.Storage;
 using AllaVel.DownloadEngine.Transport;
 using AllaVel.DownloadEngine.Validation;
 using Xunit;
@@ -117,6 +119,43 @@ namespace AllaVel.Tests.Engine
             state.NormalizeGaps();
 
             Assert.Equal(after, string.Join(" ", state.Chunks.Select(c => c.ToString())));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SequentialStorage_BypassWritesDuringDrains_LeaveTheDrainedBytesInPlace()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "allavel-seq-" + Guid.NewGuid().ToString("N"));
+            byte[] data = StandIn.Generate(32 << 20);
+            const int block = 64 * 1024;
+            int tail = data.Length - block, spins = 0;
+            byte[] end = data[tail..];
+            try
+            {
+                using (var storage = new SequentialFileStorage(path, data.Length, data.Length))
+                using (var stop = new CancellationTokenSource())
+                {
+                    // A moov-style bypass write at the end keeps running while the window drains.
+                    var bypass = System.Threading.Tasks.Task.Run(() =>
+                    {
+                        while (!stop.IsCancellationRequested) { storage.WriteBypass(tail, end, block); Interlocked.Increment(ref spins); }
+                    });
+                    SpinWait.SpinUntil(() => Volatile.Read(ref spins) > 0);
+                    // Each 4 MiB group arrives last block first, so its first block releases one full drain batch.
+                    for (int p = 0; p < data.Length; p += block)
+                    {
+                        int q = p ^ (63 * block);
+                        await storage.WriteAsync(q, data[q..(q + block)], block);
+                    }
+                    stop.Cancel();
+                    await bypass;
+                    Assert.True(await storage.FlushAsync(true));
+                }
+                Assert.True(data.AsSpan().SequenceEqual(File.ReadAllBytes(path)));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         public static TheoryData<long, string[], bool, bool, bool> VerifyCases => new TheoryData<long, string[], bool, bool, bool>
