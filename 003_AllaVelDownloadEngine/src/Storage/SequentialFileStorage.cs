@@ -350,8 +350,8 @@ namespace AllaVel.DownloadEngine.Storage
                         // _flushed moves only after the write succeeded, so Length never counts
                         // bytes that are still in flight.
                         _flushed = start + total;
-                        // Blocks lying wholly below the new flush point can never be reached by
-                        // the drain. They are dropped so they stop holding window space.
+                        // Blocks starting below the new flush point can never be reached by the
+                        // drain. They are dropped so they stop holding window space.
                         if (_pending.Count > 0)
                         {
                             List<long> stale = null;
@@ -360,13 +360,8 @@ namespace AllaVel.DownloadEngine.Storage
                                 // Keys are sorted, so the scan ends at the first key at or beyond
                                 // _flushed.
                                 if (item.Key >= _flushed) break;   // 按键有序，后面的都在落盘点之后
-                                // A block that straddles _flushed is kept. Only blocks ending at
-                                // or before it are dropped.
-                                if (item.Key + item.Value.Length <= _flushed)
-                                {
-                                    if (stale == null) stale = new List<long>();
-                                    stale.Add(item.Key);
-                                }
+                                if (stale == null) stale = new List<long>();
+                                stale.Add(item.Key);
                             }
                             if (stale != null)
                             {
@@ -376,6 +371,17 @@ namespace AllaVel.DownloadEngine.Storage
                                     {
                                         _pending.Remove(stale[i]);
                                         _pendingBytes -= buffer.Length;
+                                        // A block that straddles _flushed keeps its part past it, queued at
+                                        // _flushed, unless the block already there reaches as far.
+                                        int keep = (int)(stale[i] + buffer.Length - _flushed);
+                                        if (keep > 0 && (!_pending.TryGetValue(_flushed, out byte[] have) || have.Length < keep))
+                                        {
+                                            byte[] rest = ByteArrayPool.Rent(keep);
+                                            Buffer.BlockCopy(buffer, buffer.Length - keep, rest, 0, keep);
+                                            if (have != null) { _pendingBytes -= have.Length; ByteArrayPool.Return(have); }
+                                            _pending[_flushed] = rest;
+                                            _pendingBytes += keep;
+                                        }
                                         ByteArrayPool.Return(buffer);
                                     }
                                 }

@@ -158,6 +158,27 @@ namespace AllaVel.Tests.Engine
             }
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task SequentialStorage_BlockOverlappingTheFlushPoint_IsDrainedPastIt()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "allavel-seq-" + Guid.NewGuid().ToString("N"));
+            byte[] data = StandIn.Generate(300);
+            try
+            {
+                using (var storage = new SequentialFileStorage(path, data.Length))
+                {
+                    await storage.WriteAsync(150, data[150..], 150);
+                    await storage.WriteAsync(0, data[..200], 200);
+                    Assert.True(await storage.FlushAsync(true));
+                }
+                Assert.Equal(data, File.ReadAllBytes(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
         public static TheoryData<long, string[], bool, bool, bool> VerifyCases => new TheoryData<long, string[], bool, bool, bool>
         {
             // actual length, probes as "algo:expected:actual" (actual "-" = not computed), Ok, Skipped, HashMismatch
