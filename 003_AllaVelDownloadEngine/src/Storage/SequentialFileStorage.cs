@@ -405,11 +405,15 @@ namespace AllaVel.DownloadEngine.Storage
             }
             finally
             {
+                bool more;
                 lock (_gate)
                 {
                     // Cleared in finally so that a thrown write error cannot leave the flag set
                     // and block every later drain.
                     _flushBusy = false;
+                    // A block queued at _flushed after the last look found nothing was turned away
+                    // by the flag, so this drainer takes it.
+                    more = _fault == null && !_disposed && _pending.ContainsKey(_flushed);
                 }
                 // 落盘线程退出后再通知一次，让等待窗口的请求线程尽快重新检查。
                 try
@@ -419,6 +423,7 @@ namespace AllaVel.DownloadEngine.Storage
                     _spaceSignal.Release();
                 }
                 catch (SemaphoreFullException) { }
+                if (more) TryFlushDrain();
             }
         }
 
