@@ -561,7 +561,7 @@ namespace AllaVel.DownloadEngine
                     {
                         healFailStreak++;
                         log?.Invoke("降速自愈：没拿到新直链，保持原链继续。");
-                        cancelled = false;
+                        if (cancelled) continue;
                     }
                 }
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using AllaVel.DownloadEngine;
 using AllaVel.DownloadEngine.Framework;
 using AllaVel.DownloadEngine.Resume;
+using AllaVel.DownloadEngine.Transport;
 using AllaVel.Stubs;
 using Xunit;
 
@@ -100,6 +101,24 @@ namespace AllaVel.Tests.Engine
 
             pause.Resume();
             DownloadResult result = await run;
+
+            Assert.True(result.Ok, result.Message);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        [Fact]
+        public async Task Download_SlowdownHealFindsNoNewLink_ResumesTheRoundOnTheSameLink()
+        {
+            byte[] data = StandIn.Generate(8 * 1024 * 1024, 18);
+            string url = Host.Publish("heal.bin", data), dest = Path.Combine(_dir, "heal.bin");
+            int slowed = 0;
+            // Over the 1 MiB/s floor at first, then a crawl until the heal, finding no link, cancels the round.
+            var progress = new SyncProgress(p =>
+            {
+                if (p.Done > 3 * 1024 * 1024 && Interlocked.Exchange(ref slowed, 1) == 0) GlobalRateLimiter.Instance.SetRate(200 * 1024);
+            });
+
+            DownloadResult result = await Run(new DownloadJob { Url = url, Dest = dest, MaxTotalSpeedBytes = 3 * 512 * 1024 }, 2, progress);
 
             Assert.True(result.Ok, result.Message);
             Assert.Equal(data, File.ReadAllBytes(dest));
