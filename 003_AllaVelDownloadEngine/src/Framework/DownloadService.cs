@@ -1601,7 +1601,7 @@ namespace AllaVel.DownloadEngine.Framework
 
                 if (Package.TotalFileSize > 0)
                 {
-                    Options.RangeHigh = Math.Min(Package.TotalFileSize, Options.RangeHigh);
+                    Options.RangeHigh = Math.Min(Package.TotalFileSize - 1, Options.RangeHigh);
                 }
 
                 // The range is inclusive: RangeLow 100 and RangeHigh 199 give 100 bytes.

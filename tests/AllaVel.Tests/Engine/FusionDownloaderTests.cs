@@ -125,6 +125,23 @@ namespace AllaVel.Tests.Engine
         }
 
         [Fact]
+        public async Task RangeDownload_EndPastTheFile_StopsAtItsLastByte()
+        {
+            byte[] data = StandIn.Generate(100000, 19);
+            string url = Host.Publish("range.bin", data), dest = Path.Combine(_dir, "range.bin");
+            var service = new DownloadService(new DownloadConfiguration { RangeDownload = true, RangeLow = 0, RangeHigh = data.Length });
+            Exception error = null;
+            service.DownloadFileCompleted += (s, e) => error = e.Error;
+
+            using (var package = new DownloadPackage { FileName = dest })
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
+            using (await service.DownloadFileTaskAsync(package, url, timeout.Token)) { }
+
+            Assert.Null(error);
+            Assert.Equal(data, File.ReadAllBytes(dest));
+        }
+
+        [Fact]
         public async Task Download_ResumeStateOfAnotherSource_IsDiscardedAndTheFileFetchedWhole()
         {
             var (url, data, dest) = Publish(16);
