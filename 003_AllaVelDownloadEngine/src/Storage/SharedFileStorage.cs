@@ -121,7 +121,7 @@ namespace AllaVel.DownloadEngine.Storage
                 // 共享存储的落盘是异步入口；旁路写需同步等待落盘完成。
                 _inner.WriteAsync(position, bytes, length, false).GetAwaiter().GetResult();
             }
-            catch { }
+            catch (Exception ex) { throw new IOException("旁路写盘失败：" + ex.Message, ex); }
         }
 
         public void Dispose()

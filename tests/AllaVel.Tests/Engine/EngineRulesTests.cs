@@ -179,6 +179,16 @@ namespace AllaVel.Tests.Engine
             }
         }
 
+        [Fact]
+        public void SharedStorage_BypassWriteThatCannotLand_Throws()
+        {
+            // A memory storage holds nothing past 2 GiB, as a full disk holds nothing more.
+            using (var storage = new SharedFileStorage())
+            {
+                Assert.Throws<IOException>(() => storage.WriteBypass(3L << 30, new byte[16], 16));
+            }
+        }
+
         public static TheoryData<long, string[], bool, bool, bool> VerifyCases => new TheoryData<long, string[], bool, bool, bool>
         {
             // actual length, probes as "algo:expected:actual" (actual "-" = not computed), Ok, Skipped, HashMismatch
