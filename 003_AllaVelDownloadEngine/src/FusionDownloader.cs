@@ -122,7 +122,7 @@ namespace AllaVel.DownloadEngine
                 job.AlternateUrls = null;
             }
             string? sampleUrl = currentUrl;
-            int sampleStartTicks = Environment.TickCount;
+            long sampleStartTicks = Environment.TickCount64;
             double sampleSumBps = 0;
             int sampleCount = 0;
 
@@ -214,7 +214,7 @@ namespace AllaVel.DownloadEngine
                 double peakBps = 0;
                 double peakSmoothBps = 0;
                 long lastEvalTicks = 0;
-                long roundStartTicks = Environment.TickCount;
+                long roundStartTicks = Environment.TickCount64;
                 int lowStreak = 0;
                 var healAction = PanHealPolicy.ActionFor(job.PanKind);
 
@@ -262,7 +262,7 @@ namespace AllaVel.DownloadEngine
                             if (disp > peakSmoothBps) peakSmoothBps = disp;
                             if (inst > globalPeakBps) globalPeakBps = inst;
 
-                            long nowTicks = Environment.TickCount;
+                            long nowTicks = Environment.TickCount64;
                             // Heal checks and per-link sampling run at most once per 2000 ms.
                             // lastEvalTicks starts at 0, so the first event runs them.
                             if (nowTicks - lastEvalTicks >= 2000)
@@ -379,7 +379,7 @@ namespace AllaVel.DownloadEngine
                                                 double prevAvg = sampleCount > 0 ? sampleSumBps / sampleCount : 0;
                                                 currentUrl = freshUrl!;
                                                 sampleUrl = freshUrl!;
-                                                sampleStartTicks = Environment.TickCount;
+                                                sampleStartTicks = Environment.TickCount64;
                                                 sampleSumBps = 0; sampleCount = 0;
                                                 Interlocked.Increment(ref selfHealCount);
 
@@ -387,7 +387,7 @@ namespace AllaVel.DownloadEngine
                                                 // round's peak, streak and warm-up clock are reset
                                                 // so the new link is judged on its own speed.
                                                 int reconned = healService.RequestReconnectUnfinished();
-                                                roundStartTicks = Environment.TickCount;
+                                                roundStartTicks = Environment.TickCount64;
                                                 peakBps = 0; peakSmoothBps = 0;
                                                 lowStreak = 0; lastEvalTicks = 0;
 
