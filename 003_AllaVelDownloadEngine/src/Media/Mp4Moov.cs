@@ -104,7 +104,7 @@ namespace AllaVel.DownloadEngine.Media
                 }
 
                 long next = pos + size;
-                if (next > totalSize)
+                if (size > totalSize - pos)
                 {
                     // Box 自称超越了文件总长度，放弃解析
                     break;
