@@ -199,7 +199,7 @@ namespace AllaVel.DownloadEngine.Media
                 if (type == "moov")
                 {
                     long abs = tailStartOffset + pos;
-                    if (abs >= 0 && abs + size <= totalSize)
+                    if (abs >= 0 && size <= totalSize - abs)
                     {
                         info = new Mp4MoovInfo
                         {
@@ -215,7 +215,7 @@ namespace AllaVel.DownloadEngine.Media
 
                 // A box running past the buffer ends the walk, because the next header cannot be
                 // read.
-                if (next > tailLength)
+                if (size > tailLength - pos)
                 {
                     // 超出 tail，转入逐字节扫描。
                     break;
