@@ -2152,8 +2152,9 @@ namespace AllaVel.DownloadEngine.Framework
                 int now = Environment.TickCount;
                 int last = Volatile.Read(ref _extraRefreshedAtMs);
                 // Refreshes are throttled to once per 500 ms unless forced. The unchecked
-                // difference stays correct across a TickCount wrap.
-                if ((unchecked(now - last) < ExtraRefreshIntervalMs)) { return; }
+                // difference stays correct across a TickCount wrap; a last of 0 means none yet, as
+                // TickCount is negative after about 25 days of uptime.
+                if (last != 0 && (unchecked(now - last) < ExtraRefreshIntervalMs)) { return; }
                 Volatile.Write(ref _extraRefreshedAtMs, now);
             }
 
