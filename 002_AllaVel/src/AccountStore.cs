@@ -427,7 +427,7 @@ namespace AllaVel
                                     {
                                         var p = LoadRaw(f);
                                         if (p == null || string.IsNullOrEmpty(p.Key)) continue;
-                                        if (!string.IsNullOrEmpty(nick) && !string.IsNullOrEmpty(p.Nick) &&
+                                        if (!string.IsNullOrEmpty(p.Nick) &&
                                             !string.Equals(p.Nick, nick, StringComparison.Ordinal))
                                             continue;
 

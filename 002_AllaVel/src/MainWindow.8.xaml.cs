@@ -433,13 +433,17 @@ namespace AllaVel
             if (FindListBoxItem(e.OriginalSource as DependencyObject) == null) e.Handled = true;
         }
 
+        /// <summary>选中行里尚未结束的（运行、排队、暂停、删除中）：暂停/恢复的文字和动作都只看它们。</summary>
+        private static List<TaskItem> LiveRows(List<TaskItem> rows)
+            => rows.Where(x => x.State == JobState.Running || x.State == JobState.Pending ||
+                               x.State == JobState.Paused || x.State == JobState.DeletePending).ToList();
+
         /// <summary>菜单弹出时按选中行的状态切换暂停/恢复的文字与图标，并决定各项显隐</summary>
         private void OnTaskContextMenuOpened(object sender, RoutedEventArgs e)
         {
             var rows = TasksFromMenu(sender);
             if (rows.Count == 0) return;
-            var live = rows.Where(x => x.State == JobState.Running || x.State == JobState.Pending ||
-                                       x.State == JobState.Paused || x.State == JobState.DeletePending).ToList();
+            var live = LiveRows(rows);
             bool anyLive = live.Count > 0;
             // Only unfinished rows decide the label. A selection of only finished rows shows "暂停",
             // but that item is hidden.
@@ -475,8 +479,7 @@ namespace AllaVel
             if (rows.Count == 0) return;
             // The same unfinished rows as the menu label decide, so a finished row in the selection
             // does not turn "恢复" into a pause.
-            var live = rows.Where(x => x.State == JobState.Running || x.State == JobState.Pending ||
-                                       x.State == JobState.Paused || x.State == JobState.DeletePending).ToList();
+            var live = LiveRows(rows);
             bool allPaused = live.Count > 0 && live.All(x => x.State == JobState.Paused);
             foreach (var ti in rows)
             {

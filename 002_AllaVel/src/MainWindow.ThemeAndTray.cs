@@ -777,15 +777,15 @@ namespace AllaVel
             // Radio changes made while settings are being applied are ignored, so filling the form
             // neither saves nor animates.
             if (_applyingSettings) return;
-            AppTheme want = ThemeDarkRadio.IsChecked == true ? AppTheme.Dark
+            Func<AppTheme> picked = () => ThemeDarkRadio.IsChecked == true ? AppTheme.Dark
                            : ThemeSystemRadio.IsChecked == true ? AppTheme.System : AppTheme.Light;
+            AppTheme want = picked();
             try
             {
                 Action apply = () =>
                 {
                     // A reveal that ends after a later pick leaves that pick's setting in place.
-                    if (want != (ThemeDarkRadio.IsChecked == true ? AppTheme.Dark
-                                 : ThemeSystemRadio.IsChecked == true ? AppTheme.System : AppTheme.Light)) return;
+                    if (want != picked()) return;
                     _settings.Theme = want;
                     SettingsStore.Save(_settings);
                     UpdateThemeHint();
