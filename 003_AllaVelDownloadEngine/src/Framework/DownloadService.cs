@@ -2139,7 +2139,8 @@ namespace AllaVel.DownloadEngine.Framework
 
         protected override void OnChunkDownloadProgressChanged(Object sender, DownloadProgressChangedEventArgs e)
         {
-            RefreshExtraReceivedBytes();
+            // A finished chunk forces the refresh, as the report below is forced then too.
+            RefreshExtraReceivedBytes(force: e != null && e.ReceivedBytesSize >= e.TotalBytesToReceive);
             base.OnChunkDownloadProgressChanged(sender, e);
         }
 
