@@ -565,7 +565,7 @@ namespace AllaVel
             // The route follows the source stored on the record, not the account that is currently
             // active.
             var route = ResumeRoutePolicy.Decide(p.ResolveSource(), p.PanKindValue);
-            if (route == ResumeRoute.Share)
+            if (route == ResumeRoute.ProviderShare)
             {
                 // 分享态：分享 ID 补全 → 取链。
                 if (string.IsNullOrEmpty(p.PwdId))
@@ -622,7 +622,7 @@ namespace AllaVel
                     knownSizes[p] = sl.Size;
                 }
             }
-            else if (route == ResumeRoute.OwnQuark)
+            else if (route == ResumeRoute.ProviderOwn)
             {
                 // 自有文件：fid + token 取链。
                 var ownLink = await FetchOwnLinkForPendingAsync(kind, p.Fid, p.Token, ct).ConfigureAwait(false);

@@ -6,10 +6,8 @@ namespace AllaVel.Core.Api
         QuarkShare,
         /// <summary>云端盘（阿里/迅雷）的分享链接。</summary>
         ProviderShare,
-        Share = ProviderShare,
         /// <summary>云端盘（阿里/迅雷）自己网盘里的文件。</summary>
         ProviderOwn,
-        OwnQuark = ProviderOwn,
         QuarkOwn,
     }
 
