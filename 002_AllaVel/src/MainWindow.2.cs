@@ -219,7 +219,7 @@ namespace AllaVel
         {
             // Empty input returns an empty list without touching any client.
             if (files == null || files.Count == 0) return new List<DownloadLink>();
-            if (LinkRoutePolicy.ChannelOf(kind) == LinkChannel.QuarkWire)
+            if (LinkRoutePolicy.ChannelOf(kind) == LinkChannel.Quark)
             {
                 QuarkClient qc = ClientForKind(kind);
                 // A missing client or session gives an empty list, not null, so callers see "no

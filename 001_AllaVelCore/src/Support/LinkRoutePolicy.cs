@@ -6,7 +6,6 @@ namespace AllaVel.Core.Support
     public enum LinkChannel
     {
         Quark,
-        QuarkWire = Quark,
         Provider,
     }
 

@@ -28,7 +28,7 @@ namespace AllaVel.Tests.Core
         }
 
         [Theory]
-        [InlineData(PanKind.Quark, LinkChannel.QuarkWire, true)]
+        [InlineData(PanKind.Quark, LinkChannel.Quark, true)]
         [InlineData(PanKind.Aliyun, LinkChannel.Provider, true)]
         [InlineData(PanKind.Thunder, LinkChannel.Provider, false)]
         [InlineData(PanKind.Pan115, LinkChannel.Quark, false)]
