@@ -1,3 +1,5 @@
+using AllaVel.Core.Api;
+
 namespace AllaVel.Core.Models
 {
     /// <summary>
@@ -49,7 +51,7 @@ namespace AllaVel.Core.Models
             if (fromShare)
             {
                 // 云端盘分享（panKind 2 / 3）只需 fid 即可续传，直接放行。
-                if (panKind == 2 || panKind == 3) return new ResumeCheckResult { Can = true };
+                if (panKind == (int)PanKind.Aliyun || panKind == (int)PanKind.Xunlei) return new ResumeCheckResult { Can = true };
                 // token, pwdId and stoken must all be non-empty. If any one is missing, the check
                 // falls through to the share-link test.
                 if (!string.IsNullOrEmpty(token) && !string.IsNullOrEmpty(pwdId) && !string.IsNullOrEmpty(stoken))
