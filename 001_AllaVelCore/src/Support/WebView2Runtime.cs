@@ -81,9 +81,8 @@ namespace AllaVel.Core.Support
         public static bool IsValidVersionString(string v)
         {
             if (string.IsNullOrWhiteSpace(v)) return false;
-            Version parsed;
             // Version.TryParse needs 2 to 4 numeric parts: "147" fails, "147.0" passes.
-            return Version.TryParse(v.Trim(), out parsed);
+            return Version.TryParse(v.Trim(), out _);
         }
 
         /// <summary>解析成可比较的 Version；非法返回 null（由调用方处理 0.0.0.0 / 空串语义）。</summary>
