@@ -1,31 +1,4 @@
-using System.IO;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Policy;
-
-using System.Xml.Serialization;
-using System.Data.Common;
-using System.Net.Cache;
-using W = System.Windows;
-using WF = System.Windows.Forms;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Shapes;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Forms;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using AllaVel.Core.Api;
-using AllaVel.Core.Models;
-using AllaVel.Core.Support;
-using AllaVel.DownloadEngine.Transport;
-using AllaVel.Providers.Quark;
 
 namespace AllaVel
 {
