@@ -292,7 +292,7 @@ namespace AllaVel
                 // All h1 workers share one cursor and pass the worker count as the connection
                 // limit.
                 for (int i = 0; i < phase.Workers; i++)
-                    tasks.Add(Task.Run(() => Worker1(url, profile, cookie, phase.Workers, extra, cts, counters)));
+                    tasks.Add(Task.Run(() => H1WorkerAsync(url, profile, cookie, phase.Workers, extra, cts, counters)));
             }
             else
             {
@@ -315,7 +315,7 @@ namespace AllaVel
                 {
                     HttpClient client = clients[c];
                     for (int s = 0; s < perClient; s++)
-                        tasks.Add(Task.Run(async () => await WorkerN(client, url, profile, cookie, extra, cts, counters).ConfigureAwait(false)));
+                        tasks.Add(Task.Run(async () => await H2WorkerAsync(client, url, profile, cookie, extra, cts, counters).ConfigureAwait(false)));
                 }
             }
 
@@ -357,7 +357,7 @@ namespace AllaVel
         /// Claims slices from the shared cursor and reads each through the shared chunk transport
         /// until cancelled.
         /// </summary>
-        private static async Task Worker1(string url, PanClientProfile.Profile profile, string cookie, int conc, Dictionary<string, string> extra, CancellationTokenSource cts, PhaseCounters counters)
+        private static async Task H1WorkerAsync(string url, PanClientProfile.Profile profile, string cookie, int conc, Dictionary<string, string> extra, CancellationTokenSource cts, PhaseCounters counters)
         {
             byte[] buf = new byte[65536];
             while (!cts.IsCancellationRequested)
@@ -382,7 +382,7 @@ namespace AllaVel
             }
         }
 
-        private static async Task WorkerN(HttpClient client, string url, PanClientProfile.Profile profile, string cookie, Dictionary<string, string> extra, CancellationTokenSource cts, PhaseCounters counters)
+        private static async Task H2WorkerAsync(HttpClient client, string url, PanClientProfile.Profile profile, string cookie, Dictionary<string, string> extra, CancellationTokenSource cts, PhaseCounters counters)
         {
             byte[] buf = new byte[65536];
             while (!cts.IsCancellationRequested)
