@@ -88,8 +88,8 @@ namespace AllaVel
                 return "缺少运行库文件，请重新解压完整安装包后再试";
             }
 
-            var ioException = ex as InvalidOperationException ?? FindInner<InvalidOperationException>(ex);
-            if (ioException != null && ioException.GetType().Name == "InvalidOperationException")
+            var invalidOp = ex as InvalidOperationException ?? FindInner<InvalidOperationException>(ex);
+            if (invalidOp != null && invalidOp.GetType().Name == "InvalidOperationException")
             {
                 return "当前状态不允许这个操作，请重试";
             }
