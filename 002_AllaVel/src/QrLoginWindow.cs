@@ -14,10 +14,6 @@ internal sealed class QrLoginWindow : Window
     public TextBlock QrStatusText { get; }
     public Path QrStatusIcon { get; }
     public Button RefreshBtn { get; }
-    /// <summary>
-    /// Alias for RefreshBtn. Both names return the same button instance.
-    /// </summary>
-    public Button GetBtn => RefreshBtn;
 
     public QrLoginWindow()
     {
