@@ -396,9 +396,9 @@ namespace AllaVel
                                     int n = 2;
                                     while (File.Exists(ProfilePath(panKind, newKey)))
                                     {
-                                        var ex = LoadRaw(ProfilePath(panKind, newKey));
-                                        if (ex != null &&
-                                            StableCookieFingerprint(SecretProtector.Unprotect(ex.Cookie)) == fp)
+                                        var existing = LoadRaw(ProfilePath(panKind, newKey));
+                                        if (existing != null &&
+                                            StableCookieFingerprint(SecretProtector.Unprotect(existing.Cookie)) == fp)
                                             break; // 同一身份的档已经在这个 Key 下
                                         newKey = SuffixedKey(key, "-" + ShortFingerprint(fp) + "-" + n);
                                         n++;
