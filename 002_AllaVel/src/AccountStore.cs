@@ -453,13 +453,12 @@ namespace AllaVel
 
                     // The existing profile is loaded so Remark, AvatarUrl and IsPrimary survive a
                     // re-login.
-                    var p0 = LoadRaw(path);
-                    if (p0 == null)
+                    var profile = LoadRaw(path);
+                    if (profile == null)
                     {
-                        p0 = new AccountProfile();
-                        p0.Key = key;
+                        profile = new AccountProfile();
+                        profile.Key = key;
                     }
-                    var profile = p0;
                     profile.Key = key;
 
                     // An empty nick never clears the stored one.
