@@ -6,6 +6,14 @@ using AllaVel.Core.Api;
 
 namespace AllaVel
 {
+    internal interface IStoredCleanupHost
+    {
+        AllaVel.Core.Api.IPanProvider ResolveProvider(AllaVel.Core.Api.PanKind kind);
+        bool IsLoggedInAny { get; }
+        bool AutoClean { get; }
+        void LogDetail(string msg);
+    }
+
     /// <summary>
     /// 取直链时网盘为此转存进自己网盘的文件（DownloadLink.StoredId）：下载结束后按目标路径删掉；
     /// 取了链却没落成下载任务的，登录后由 SweepStaleStoredAsync 补删。设置里关掉「自动清理」就只记不删。
