@@ -15,8 +15,6 @@ namespace AllaVel
     /// </summary>
     internal static class ReleaseNotes
     {
-        private sealed class DocList : System.Windows.Documents.List { }
-
         public static FlowDocument Render(string markdown, double fontSize, Brush text, Brush muted, Brush border)
         {
             // A column width far wider than any viewer keeps the document in one column instead of
@@ -39,7 +37,7 @@ namespace AllaVel
             // list is the open list. Setting either to null ends it, so the next matching line
             // starts a new block.
             Paragraph? cur = null;
-            DocList? list = null;
+            List? list = null;
             bool curOrdered = false;
             bool inCode = false;
             var codeBuf = new StringBuilder();
@@ -174,11 +172,11 @@ namespace AllaVel
         /// unordered item right after an ordered one starts a separate list. ordered only means
         /// something while list is non-null.
         /// </summary>
-        static void AddToList(FlowDocument doc, ref DocList? list, ref bool ordered, string content, bool isOrdered, Brush muted, Brush border)
+        static void AddToList(FlowDocument doc, ref List? list, ref bool ordered, string content, bool isOrdered, Brush muted, Brush border)
         {
             if (list == null || ordered != isOrdered)
             {
-                list = new DocList
+                list = new List
                 {
                     MarkerStyle = isOrdered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc,
                     Margin = new Thickness(16, 0, 0, 6),
