@@ -544,11 +544,6 @@ namespace AllaVel
 
         public static string ExtractDeviceIdForDisplay(string credential)
         {
-            return ExtractDeviceId(credential);
-        }
-
-        private static string ExtractDeviceId(string credential)
-        {
             return AccountIdentity.DeviceIdFrom(credential);
         }
 
