@@ -297,9 +297,9 @@ namespace AllaVel
                         // 同网盘里指向当前账号的档，把 Key 改成那一份的 Key（覆盖同一份档，不新建、不重复）。
                         try
                         {
-                            string dir0 = KindDirPath(panKind);
-                            if (Directory.Exists(dir0))
-                                foreach (string f in Directory.GetFiles(dir0, "*.xml"))
+                            string dir = KindDirPath(panKind);
+                            if (Directory.Exists(dir))
+                                foreach (string f in Directory.GetFiles(dir, "*.xml"))
                                 {
                                     var p = LoadRaw(f);
                                     if (p == null || string.IsNullOrEmpty(p.Key)) continue;
@@ -585,19 +585,19 @@ namespace AllaVel
                     if (!Directory.Exists(dir)) return;
                     foreach (string f in Directory.GetFiles(dir, "*.xml"))
                     {
-                        var p0 = LoadRaw(f);
-                        if (p0 == null || string.IsNullOrEmpty(p0.Key)) continue;
-                        if (StableCookieFingerprint(SecretProtector.Unprotect(p0.Cookie)) != fp) continue;
+                        var p = LoadRaw(f);
+                        if (p == null || string.IsNullOrEmpty(p.Key)) continue;
+                        if (StableCookieFingerprint(SecretProtector.Unprotect(p.Cookie)) != fp) continue;
                         // Only the first file with a matching fingerprint is touched. An unchanged
                         // nick means no write.
-                        if (string.Equals(p0.Nick, nick, StringComparison.Ordinal)) return;
-                        p0.Nick = nick;
+                        if (string.Equals(p.Nick, nick, StringComparison.Ordinal)) return;
+                        p.Nick = nick;
                         // Corrects the stored kind to the folder it sits in.
-                        p0.PanKind = panKind;
+                        p.PanKind = panKind;
                         string tmp = f + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
                         using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
-                            Ser.Serialize(fs, p0);
+                            Ser.Serialize(fs, p);
                             fs.Flush(true);
                         }
                         File.Replace(tmp, f, null);
@@ -883,12 +883,12 @@ namespace AllaVel
                     if (!Directory.Exists(dir)) return;
                     foreach (string f in Directory.GetFiles(dir, "*.xml"))
                     {
-                        var p0 = LoadRaw(f);
-                        if (p0 == null || string.IsNullOrEmpty(p0.Key)) continue;
+                        var p = LoadRaw(f);
+                        if (p == null || string.IsNullOrEmpty(p.Key)) continue;
                         // Keys compare ignoring case, matching file name behaviour. Only files
                         // whose flag changes are rewritten.
-                        bool want = string.Equals(p0.Key, key, StringComparison.OrdinalIgnoreCase);
-                        if (p0.IsPrimary != want) { p0.IsPrimary = want; WriteRaw(f, p0); }
+                        bool want = string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase);
+                        if (p.IsPrimary != want) { p.IsPrimary = want; WriteRaw(f, p); }
                     }
                 }
                 catch (Exception ex) { WriteAccountErrorLog(panKind, key, "设主账号", ex); }
@@ -948,8 +948,8 @@ namespace AllaVel
                 if (!Directory.Exists(dir)) return false;
                 foreach (string f in Directory.GetFiles(dir, "*.xml"))
                 {
-                    var p0 = LoadRaw(f);
-                    if (p0 != null && p0.IsPrimary) return true;
+                    var p = LoadRaw(f);
+                    if (p != null && p.IsPrimary) return true;
                 }
             }
             catch { }
