@@ -639,7 +639,7 @@ namespace AllaVel.Controls
             {
                 _programScroll = true;
                 try { _scroll.ScrollToHorizontalOffset(_snapTo); } finally { _programScroll = false; }
-                var d2 = _snapDone; _snapDone = null; d2?.Invoke();
+                var d = _snapDone; _snapDone = null; d?.Invoke();
                 UpdateVisuals();
                 return;
             }
