@@ -776,18 +776,18 @@ namespace AllaVel
                 bool removed = false, wasPrimary = false;
                 try
                 {
-                    string p = ProfilePath(panKind, key);
+                    string path = ProfilePath(panKind, key);
                     // The primary flag is read before deletion, because afterwards the file is
                     // gone.
-                    if (File.Exists(p))
+                    if (File.Exists(path))
                     {
-                        var pr = LoadRaw(p);
-                        wasPrimary = pr != null && pr.IsPrimary;
+                        var p = LoadRaw(path);
+                        wasPrimary = p != null && p.IsPrimary;
                     }
 
-                    if (File.Exists(p))
+                    if (File.Exists(path))
                     {
-                        System.IO.File.Delete(p);
+                        File.Delete(path);
                         removed = true;
                     }
 
