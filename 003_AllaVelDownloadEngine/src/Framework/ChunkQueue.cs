@@ -127,10 +127,10 @@ namespace AllaVel.DownloadEngine.Framework
             {
                 // This is counted before clearing, so the return value is the number of chunks
                 // discarded.
-                int th = _normal.Count + _priority.Count;
+                int count = _normal.Count + _priority.Count;
                 _normal.Clear();
                 _priority.Clear();
-                return th;
+                return count;
             }
         }
     }
