@@ -121,7 +121,7 @@ namespace AllaVel.DownloadEngine.Planning
                 finalSize = 1;
             }
 
-            var result = new List<(long Start, long End)>((int)Math.Min(segmentCount, (long)int.MaxValue));
+            var result = new List<(long Start, long End)>((int)Math.Min(segmentCount, int.MaxValue));
             for (long i = 0; i < segmentCount; i++)
             {
                 long start = i * finalSize;
@@ -137,81 +137,78 @@ namespace AllaVel.DownloadEngine.Planning
             //      让下载尽快出现进度；其余部分按统一块大小切分。 ----
             if (total >= 8L * 1024 * 1024)
             {
-                // tailBudget is at most a quarter of the file, and tailCount * tailFinalSize never
+                // fineBudget is at most a quarter of the file, and fineCount * fineSize never
                 // exceeds it. The fine pieces therefore stay within the first quarter.
-                long tailBudget = 64L * 1024 * 1024;
-                long tailCap = total / 4;
-                if (tailBudget > tailCap)
+                long fineBudget = 64L * 1024 * 1024;
+                long quarter = total / 4;
+                if (fineBudget > quarter)
                 {
-                    tailBudget = tailCap;
+                    fineBudget = quarter;
                 }
-                long tailFinalSize = 1L * 1024 * 1024;
-                long tailCount;
+                long fineSize = 1L * 1024 * 1024;
+                long fineCount;
                 if (zoomHead)
                 {
                     // The fine piece count follows the thread count, kept between 2 and 512.
                     // Example: 16 threads and a 64 MiB budget give 4 MiB, clamped to 1 MiB, so 16
                     // pieces.
-                    long crraf = realThreads;
-                    if (crraf > 512)
+                    long maxFineCount = realThreads;
+                    if (maxFineCount > 512)
                     {
-                        crraf = 512;
+                        maxFineCount = 512;
                     }
-                    if (crraf < 2)
+                    if (maxFineCount < 2)
                     {
-                        crraf = 2;
+                        maxFineCount = 2;
                     }
-                    tailFinalSize = tailBudget / crraf;
-                    if (tailFinalSize < 32L * 1024)
+                    fineSize = fineBudget / maxFineCount;
+                    if (fineSize < 32L * 1024)
                     {
-                        tailFinalSize = 32L * 1024;
+                        fineSize = 32L * 1024;
                     }
-                    if (tailFinalSize > 1L * 1024 * 1024)
+                    if (fineSize > 1L * 1024 * 1024)
                     {
-                        tailFinalSize = 1L * 1024 * 1024;
+                        fineSize = 1L * 1024 * 1024;
                     }
-                    tailCount = tailBudget / tailFinalSize;
-                    if (tailCount > crraf)
+                    fineCount = fineBudget / fineSize;
+                    if (fineCount > maxFineCount)
                     {
-                        tailCount = crraf;
+                        fineCount = maxFineCount;
                     }
-                    if (tailCount < 2)
+                    if (fineCount < 2)
                     {
-                        tailCount = 2;
+                        fineCount = 2;
                     }
                 }
                 else
                 {
                     // Non-sequential mode uses 1 MiB pieces, at most 256. For 1 GiB that is 64
                     // pieces, followed by 120 pieces of 8 MiB.
-                    tailCount = tailBudget / tailFinalSize;
-                    if (tailCount > 256)
+                    fineCount = fineBudget / fineSize;
+                    if (fineCount > 256)
                     {
-                        tailCount = 256;
+                        fineCount = 256;
                     }
                 }
-                long tailCovered = tailCount * tailFinalSize;
-                long tailRangeStart = tailCovered;
-                long tailRangeLen = total - tailRangeStart;
+                long restLength = total - fineCount * fineSize;
 
                 // 先放开头的细块（首块 start=0）：
-                if (tailCount >= 2 && tailRangeLen >= MinSegmentBytes)
+                if (fineCount >= 2 && restLength >= MinSegmentBytes)
                 {
-                    long headSize = finalSize;
                     // checked throws instead of wrapping if the capacity overflows int.
-                    var refined = new List<(long Start, long End)>(checked((int)(tailCount + segmentCount)));
+                    var refined = new List<(long Start, long End)>(checked((int)(fineCount + segmentCount)));
                     long pos = 0;
-                    for (long i = 0; i < tailCount; i++)
+                    for (long i = 0; i < fineCount; i++)
                     {
-                        refined.Add((pos, pos + tailFinalSize - 1));
-                        pos += tailFinalSize;
+                        refined.Add((pos, pos + fineSize - 1));
+                        pos += fineSize;
                     }
                     // 然后是统一大小的块：
                     while (pos < total)
                     {
                         // The uniform pieces continue from pos, so fine and uniform ranges stay
                         // contiguous, and the last piece is clipped to total - 1.
-                        long end = Math.Min(pos + headSize - 1, total - 1);
+                        long end = Math.Min(pos + finalSize - 1, total - 1);
                         refined.Add((pos, end));
                         pos = end + 1;
                     }
