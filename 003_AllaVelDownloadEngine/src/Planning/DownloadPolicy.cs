@@ -84,12 +84,11 @@ namespace AllaVel.DownloadEngine.Planning
         /// </summary>
         public int MaxParallelFor()
         {
-            int c = SpeedTier_Ceiling();
-            int ceil = 4096;
-            return c < ceil ? c : ceil;
+            int c = TierCeiling();
+            return c < ChunkSplitter.MaxRealConcurrency ? c : ChunkSplitter.MaxRealConcurrency;
         }
 
-        private int SpeedTier_Ceiling()
+        private int TierCeiling()
         {
             return AllaVel.Core.Support.SpeedTier.Ceiling(this.SpeedTier);
         }
