@@ -48,8 +48,7 @@ namespace AllaVel.DownloadEngine.Planning
                 {
                     window = DownloadSizing.SequentialWindowBytes(lane);
                 }
-                int inLane = lane > 0 ? lane : 1;
-                seqMaxSegBytes = window / inLane;
+                seqMaxSegBytes = window / lane;
             }
             var ranges = ChunkSplitter.Split(
                 totalFileSize,
