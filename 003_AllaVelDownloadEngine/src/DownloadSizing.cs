@@ -1,4 +1,5 @@
 using System;
+using AllaVel.Core.Api;
 
 namespace AllaVel.DownloadEngine
 {
@@ -38,7 +39,7 @@ namespace AllaVel.DownloadEngine
         /// </summary>
         public static bool TrustsExpectedHash(int panKind)
         {
-            return panKind == 0 || panKind == 1 || panKind == 2;
+            return panKind == (int)PanKind.Quark || panKind == (int)PanKind.Uc || panKind == (int)PanKind.Aliyun;
         }
 
         /// <summary>
