@@ -87,10 +87,10 @@ namespace AllaVel.DownloadEngine.Resume
                         // 合并相互重叠的两个分片。position 的基准是 Start，
                         // 所以这里要同步移动 position，并且封在长度之内。
                         // c's bytes count only where they continue cur's received prefix.
-                        long shift = cur.Position;
-                        long curShift = c.Start <= cur.Start + shift ? c.Start - cur.Start + c.Position : 0;
+                        long curPos = cur.Position;
+                        long joinedPos = c.Start <= cur.Start + curPos ? c.Start - cur.Start + c.Position : 0;
                         cur.End = c.End;
-                        long npos = Math.Max(shift, curShift);
+                        long npos = Math.Max(curPos, joinedPos);
                         long cap = cur.Length;
                         cur.Position = npos > cap ? cap : npos;
                     }
@@ -142,7 +142,7 @@ namespace AllaVel.DownloadEngine.Resume
 
             // Only the lowest Start and the highest End are compared against the file bounds.
             // Contiguity between chunks is checked by IsUsable.
-            long frontMost = -1;
+            long maxEnd = -1;
             foreach (var c in Chunks)
             {
                 if (c == null || c.Length <= 0)
@@ -157,9 +157,9 @@ namespace AllaVel.DownloadEngine.Resume
                 {
                     return false;
                 }
-                if (c.End > frontMost)
+                if (c.End > maxEnd)
                 {
-                    frontMost = c.End;
+                    maxEnd = c.End;
                 }
             }
 
@@ -172,7 +172,7 @@ namespace AllaVel.DownloadEngine.Resume
                     minStart = c.Start;
                 }
             }
-            return minStart == 0 && frontMost == TotalBytes - 1;
+            return minStart == 0 && maxEnd == TotalBytes - 1;
         }
 
         /// <summary>
