@@ -102,9 +102,7 @@ namespace AllaVel.DownloadEngine.Resume
                 long gap = c.Start - next;
                 if (gap <= maxGapBytes)
                 {
-                    long isFront = cur.Position;
                     cur.End = c.Start - 1;
-                    cur.Position = isFront;
                     filled++;
                     cur = CloneChunk(c);
                     merged.Add(cur);
