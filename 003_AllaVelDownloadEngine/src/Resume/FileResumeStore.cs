@@ -122,7 +122,7 @@ namespace AllaVel.DownloadEngine.Resume
             if (first.Length < 2 || first[0] != Magic) return null;
             if (!int.TryParse(first[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int version)) return null;
             // Only version 1 is accepted.
-            if (version != 1) return null;
+            if (version != ResumeState.CurrentVersion) return null;
 
             ResumeState state = new ResumeState { Version = version };
             List<ResumeChunk> chunks = new List<ResumeChunk>(Math.Max(16, lines.Length - 3));
