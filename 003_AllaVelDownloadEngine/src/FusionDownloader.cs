@@ -129,8 +129,8 @@ namespace AllaVel.DownloadEngine
             int linkSlots = 0;
             if (linkPool.Count > 1) linkSlots = linkPool.Count;
             var linkCounter = linkSlots > 0 ? new AllaVel.DownloadEngine.LinkByteCounter() : null;
-            var prevBytes = new long[8];
-            var speeds = new double[8];
+            var prevBytes = new long[LinkByteCounter.Slots];
+            var speeds = new double[LinkByteCounter.Slots];
             long prevTicks = 0;
 
             int healFailStreak = 0;
@@ -279,7 +279,7 @@ namespace AllaVel.DownloadEngine
                                         // to 0.
                                         if (dt >= 0.25)
                                         {
-                                            var snap = new long[8];
+                                            var snap = new long[LinkByteCounter.Slots];
                                             linkCounter.Sample(snap);
                                             for (int li = 0; li < speeds.Length; li++)
                                                 speeds[li] = Math.Max(0, (snap[li] - prevBytes[li]) / dt);
@@ -398,12 +398,12 @@ namespace AllaVel.DownloadEngine
                                                 if (prevAvg >= AbsoluteFloorBps)
                                                 {
                                                     healFutileStreak = 0;
-                                                    nextHealAllowedUtc = DateTime.UtcNow.AddSeconds(60);
+                                                    nextHealAllowedUtc = DateTime.UtcNow.AddSeconds(MinHealIntervalSeconds);
                                                 }
                                                 else
                                                 {
                                                     healFutileStreak++;
-                                                    nextHealAllowedUtc = DateTime.UtcNow.AddSeconds(300);
+                                                    nextHealAllowedUtc = DateTime.UtcNow.AddSeconds(LimitCooldownSeconds);
                                                     log?.Invoke("[诊断] 确认限速期：上一条均速 "
                                                         + (prevAvg / (1024.0 * 1024.0)).ToString("0.0")
                                                         + " MB/s 没回到 " + (AbsoluteFloorBps/(1024.0*1024.0)).ToString("0.0")
