@@ -208,7 +208,6 @@ namespace AllaVel.DownloadEngine
             while (true)
             {
                 Exception? failure = null;
-                long contentLength = 0;
                 bool cancelled = false;
 
                 double peakBps = 0;
@@ -791,7 +790,7 @@ namespace AllaVel.DownloadEngine
             bool hdd = DiskMedia.TreatsAsHdd(job.Dest);
             long bufferCap = DownloadSizing.MemoryBufferBytes(hdd);
 
-            var options = new DownloadConfiguration
+            return new DownloadConfiguration
             {
                 ParallelDownload = true,
                 ChunkCount = eff,
@@ -853,7 +852,6 @@ namespace AllaVel.DownloadEngine
                 LinkCounter = linkCounter,
                 LinkRefresher = job.LinkRefresher
             };
-            return options;
         }
 
         /// <summary>
