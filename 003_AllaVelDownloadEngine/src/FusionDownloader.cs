@@ -91,7 +91,7 @@ namespace AllaVel.DownloadEngine
             int quickFailStreak = 0;
             int healFutileStreak = 0;
             int selfHealCount = 0;
-            bool longCaptureWaitedOnce = false;
+            bool stallRefreshedOnce = false;
 
             string currentUrl = job.Url;
             long lastTotalBytes = 0;
@@ -642,21 +642,21 @@ namespace AllaVel.DownloadEngine
                 var reason = ClassifyLinkError(failure);
                 // A stall gets only one refresh. A second stall ends the download instead of
                 // refreshing again.
-                bool stallBug = failure is ChunkStalledException && longCaptureWaitedOnce;
+                bool repeatedStall = failure is ChunkStalledException && stallRefreshedOnce;
                 // Stops on errors that are not link-related, when no refresher exists, after three
                 // quick failures, when the budget is spent, or on a second stall.
                 if (reason == LinkRefreshReason.None
                     || job.LinkRefresher == null
                     || quickFailStreak >= MaxQuickFailStreak
                     || linkRefreshes >= maxLinkRefreshes
-                    || stallBug)
+                    || repeatedStall)
                 {
                     lastError = failure;
                     break;
                 }
 
                 linkRefreshes++;
-                if (failure is ChunkStalledException) longCaptureWaitedOnce = true;
+                if (failure is ChunkStalledException) stallRefreshedOnce = true;
                 if (log != null)
                     log(string.Format("直链{0}，正在重新取链（第 {1}/{2} 次）…",
                         DescribeRefreshReason(reason), linkRefreshes, maxLinkRefreshes));
