@@ -11,7 +11,6 @@ using AllaVel.DownloadEngine.Framework.Extensions.Helpers;
 
 using System.ComponentModel;
 using System.Diagnostics;
-using ResumeModel = AllaVel.DownloadEngine.Resume;
 using AllaVel.Core.Support;
 using AllaVel.DownloadEngine.Resume;
 using AllaVel.DownloadEngine.Storage;
@@ -120,7 +119,7 @@ namespace AllaVel.DownloadEngine.Framework
                 // In-memory downloads get no resume key. They never load or save resume state, and
                 // they get no stall detection either.
                 _resumeKey = Package.InMemoryStream ? null : Package.FileName;
-                ResumeModel.ResumeState resume = await LoadResumeAsync(Package.TotalFileSize, validatorValue, _globalCancellationTokenSource.Token).ConfigureAwait(false);
+                ResumeState resume = await LoadResumeAsync(Package.TotalFileSize, validatorValue, _globalCancellationTokenSource.Token).ConfigureAwait(false);
 
                 // -1 means no resume offset. Otherwise it is the end of the fully downloaded
                 // contiguous prefix, as computed by SafeResumeOffset.
@@ -859,13 +858,13 @@ namespace AllaVel.DownloadEngine.Framework
             return trimmed;
         }
 
-        private async Task<ResumeModel.ResumeState> LoadResumeAsync(long totalBytes, string validatorValue, CancellationToken cancel)
+        private async Task<ResumeState> LoadResumeAsync(long totalBytes, string validatorValue, CancellationToken cancel)
         {
             IResumeStore store = Options.ResumeStore;
             // No store, no key, or an unknown or zero length means no resume. A load error other
             // than cancellation also means a fresh start, but it leaves the stored entry alone.
             if (store == null || string.IsNullOrEmpty(_resumeKey) || totalBytes <= 0) { return null; }
-            ResumeModel.ResumeState state;
+            ResumeState state;
             try { state = await store.LoadAsync(_resumeKey, cancel).ConfigureAwait(false); }
             catch (OperationCanceledException) { throw; }
             catch { return null; }
@@ -928,11 +927,11 @@ namespace AllaVel.DownloadEngine.Framework
         /// 100) and 100-199 (position 50) it returns 100. A gap returns the offset where the gap
         /// starts, and a null entry returns -1.
         /// </summary>
-        private static long SafeResumeOffset(ResumeModel.ResumeState state)
+        private static long SafeResumeOffset(ResumeState state)
         {
             if (state == null || state.Chunks == null || state.Chunks.Length == 0) { return -1; }
             long expected = 0;
-            foreach (ResumeModel.ResumeChunk c in state.Chunks)
+            foreach (ResumeChunk c in state.Chunks)
             {
                 if (c == null) { return -1; }
                 if (c.Start != expected) { return expected; }
@@ -1044,11 +1043,11 @@ namespace AllaVel.DownloadEngine.Framework
             }
         }
 
-        private void ApplyResume(DownloadPackage package, ResumeModel.ResumeState state)
+        private void ApplyResume(DownloadPackage package, ResumeState state)
         {
             long batchTotal = Options.BatchMaxBytes > 0 ? Options.BatchMaxBytes : 0;
             int unfinishedChunks = 0;
-            foreach (ResumeModel.ResumeChunk rc in state.Chunks)
+            foreach (ResumeChunk rc in state.Chunks)
             {
                 if (rc == null) { continue; }
                 long rcSpan = rc.End - rc.Start + 1;
@@ -1062,7 +1061,7 @@ namespace AllaVel.DownloadEngine.Framework
             bool first = true;
             for (int i = 0; i < state.Chunks.Length; i++)
             {
-                ResumeModel.ResumeChunk rc = state.Chunks[i];
+                ResumeChunk rc = state.Chunks[i];
                 long span = rc.End - rc.Start + 1;
                 long position = rc.Position;
                 if (position < 0) { position = 0; }
@@ -1244,7 +1243,7 @@ namespace AllaVel.DownloadEngine.Framework
 
             if (string.IsNullOrEmpty(_resumeKey)) { return; }
 
-            if (!ResumeModel.ResumeSnapshotPolicy.ShouldSave(IsPaused, finalSave))
+            if (!ResumeSnapshotPolicy.ShouldSave(IsPaused, finalSave))
             {
                 _logger?.LogDebug("续传快照：暂停期间跳过周期保存（写盘闸门关闭，记录的位置会比磁盘多）");
                 return;
@@ -1286,13 +1285,13 @@ namespace AllaVel.DownloadEngine.Framework
                 }
                 if (sorted.Length == 0) { return; }
 
-                var state = new ResumeModel.ResumeState
+                var state = new ResumeState
                 {
                     TotalBytes = Package.TotalFileSize,
                     Validator = _validatorValue,
                     SourceKey = _sourceKeyValue,
                     SavedAtUtc = DateTime.UtcNow,
-                    Chunks = new ResumeModel.ResumeChunk[sorted.Length]
+                    Chunks = new ResumeChunk[sorted.Length]
                 };
 
                 IChunkStorage snapStorage = Package?.Storage;
@@ -1346,9 +1345,9 @@ namespace AllaVel.DownloadEngine.Framework
                     long span = chunk.End - chunk.Start + 1;
                     // The position is clamped to what is known flushed and then to the chunk span.
                     // A completed chunk records exactly its length, never more.
-                    long restored = ResumeModel.ResumeSnapshotPolicy.ClampToFlushed(capturedPositions[i], chunk.Start, flushedBound, durableBoundary);
+                    long restored = ResumeSnapshotPolicy.ClampToFlushed(capturedPositions[i], chunk.Start, flushedBound, durableBoundary);
                     if (restored > span) { restored = span; }
-                    state.Chunks[i] = new ResumeModel.ResumeChunk { Start = chunk.Start, End = chunk.End, Position = restored };
+                    state.Chunks[i] = new ResumeChunk { Start = chunk.Start, End = chunk.End, Position = restored };
                     durableSum += restored;
                 }
 
@@ -1563,7 +1562,7 @@ namespace AllaVel.DownloadEngine.Framework
             return VerifyOutcome.Skip($"未校验哈希（网盘接口没给），已按 {byStart.Length} 个分片核对覆盖范围完整（共 {Package.TotalFileSize} 字节）");
         }
 
-        private void ValidateBeforeChunking(ResumeModel.ResumeState resume = null)
+        private void ValidateBeforeChunking(ResumeState resume = null)
         {
             // The single-chunk size check runs before SetRangedSizes, so it sees the full file
             // size, not the ranged size.
@@ -1615,7 +1614,7 @@ namespace AllaVel.DownloadEngine.Framework
             }
         }
 
-        private void CheckSizes(ResumeModel.ResumeState resume = null)
+        private void CheckSizes(ResumeState resume = null)
         {
             if (Options.CheckDiskSizeBeforeDownload && !Package.InMemoryStream)
             {
