@@ -2067,12 +2067,12 @@ namespace AllaVel.DownloadEngine.Framework
             if (medianBps <= 0) { return; }
 
             Options.DynamicSlowThresholdBps = SlowWatchdog.DynamicFloorFromMedian(medianBps, Options.DynamicSlowRatio);
-            long deathCell = 4L * 1024;
+            long deathCeil = 4L * 1024;
             // The slow-death floor is half the median, clamped to 512..4096 B/s. A median of 2000
             // gives 1000, 600 gives 512, and 20000 gives 4096.
             long deathRaw = (long)(medianBps * 0.5);
             if (deathRaw < 512) { deathRaw = 512; }
-            Options.SlowDeathFloorBps = deathRaw < deathCell ? deathRaw : deathCell;
+            Options.SlowDeathFloorBps = deathRaw < deathCeil ? deathRaw : deathCeil;
 
             double relativeThresholdBps = Math.Max((double)Options.PreemptMinBps, medianBps * Options.PreemptSpeedRatio);
             int belowCount = 0;
@@ -2244,10 +2244,10 @@ namespace AllaVel.DownloadEngine.Framework
                 // last bytes can still spread across connections.
                 if (endgameTotal <= 32L * 1024 * 1024 && minSlice > 16L * 1024) { minSlice = 16L * 1024; }
 
-                long adaptateSlice = AdaptiveTailSliceBytes();
-                if (adaptateSlice < minSlice) { adaptateSlice = minSlice; }
+                long adaptiveSlice = AdaptiveTailSliceBytes();
+                if (adaptiveSlice < minSlice) { adaptiveSlice = minSlice; }
 
-                long tailSlice = DownloadSizing.TailShrink(endgameTotal, target, adaptateSlice, minSlice);
+                long tailSlice = DownloadSizing.TailShrink(endgameTotal, target, adaptiveSlice, minSlice);
                 if (tailSlice <= 0) { tailSlice = minSlice; }
 
                 int produced = 0;
