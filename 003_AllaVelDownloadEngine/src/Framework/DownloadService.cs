@@ -57,8 +57,7 @@ namespace AllaVel.DownloadEngine.Framework
 
             long claimableChunks = (long)active.Count + (long)queue.Count;
             
-            long reservedHeadroom = 8;
-            long cap = claimableChunks + reservedHeadroom;
+            long cap = claimableChunks + RefillProbeHeadroom;
 
             if (cap > extraCeiling) { cap = extraCeiling; }
             if (cap < EndgameMinCap) { cap = EndgameMinCap; }
@@ -551,7 +550,7 @@ namespace AllaVel.DownloadEngine.Framework
             bool foundLayout;
             using (head)
             {
-                byte[] probe = await ReadAllAsync(head.Stream, 65536, cancel).ConfigureAwait(false);
+                byte[] probe = await ReadAllAsync(head.Stream, Mp4Moov.HeadProbeBytes, cancel).ConfigureAwait(false);
                 foundLayout = Mp4Moov.TryFindMdatEnd(probe, probe.Length, total, out mdatEnd);
             }
             if (!foundLayout)
