@@ -102,7 +102,7 @@ namespace AllaVel.DownloadEngine.Framework
 
                 // The first request instance alone decides the total size and range support for
                 // the whole download.
-                Package.TotalFileSize = await _requestInstances.First().GetFileSize().ConfigureAwait(false); ;
+                Package.TotalFileSize = await _requestInstances.First().GetFileSize().ConfigureAwait(false);
 
                 Package.IsSupportDownloadInRange = await _requestInstances.First().IsSupportDownloadInRange().ConfigureAwait(false);
 
@@ -2073,7 +2073,7 @@ namespace AllaVel.DownloadEngine.Framework
             if (deathRaw < 512) { deathRaw = 512; }
             Options.SlowDeathFloorBps = deathRaw < deathCeil ? deathRaw : deathCeil;
 
-            double relativeThresholdBps = Math.Max((double)Options.PreemptMinBps, medianBps * Options.PreemptSpeedRatio);
+            double relativeThresholdBps = Math.Max(Options.PreemptMinBps, medianBps * Options.PreemptSpeedRatio);
             int belowCount = 0;
             foreach (KeyValuePair<string, double> s in speeds)
             {

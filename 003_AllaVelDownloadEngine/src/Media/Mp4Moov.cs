@@ -273,7 +273,7 @@ namespace AllaVel.DownloadEngine.Media
             long lo = ReadU32(b, i + 4);
             // A high word above int.MaxValue would shift into the sign bit. long.MaxValue is
             // returned instead, which then fails the totalSize checks.
-            if (hi > (long)int.MaxValue)
+            if (hi > int.MaxValue)
             {
                 return long.MaxValue;
             }
