@@ -111,8 +111,8 @@ namespace AllaVel.DownloadEngine
                 // file still under cap, at most n of them.
                 if (!progressed)
                 {
-                    int guard2 = 0;
-                    while (spare > 0 && guard2++ < n)
+                    int handedOut = 0;
+                    while (spare > 0 && handedOut++ < n)
                     {
                         int best = -1;
                         for (int i = 0; i < n; i++)
