@@ -708,22 +708,22 @@ namespace AllaVel.DownloadEngine.Framework
             // Head and tail samples are at most 1 MiB and at most a quarter of the file. The two
             // middle samples are at most 512 KiB and an eighth of the file. For a 100 MiB file
             // that is 1 MiB at each end and 512 KiB centred on the 1/3 and 2/3 points.
-            long hiSpan = Math.Min(1048576L, Math.Max(1L, total / 4));
-            long tiSpan = hiSpan;
-            long miSpan = Math.Min(524288L, Math.Max(1L, total / 8));
+            long headSpan = Math.Min(1048576L, Math.Max(1L, total / 4));
+            long tailSpan = headSpan;
+            long midSpan = Math.Min(524288L, Math.Max(1L, total / 8));
 
             int probes = 4;
             long[] starts = new long[probes];
             long[] ends = new long[probes];
             starts[0] = 0;
-            ends[0] = Math.Min(total - 1, hiSpan - 1);
+            ends[0] = Math.Min(total - 1, headSpan - 1);
             long oneThird = total / 3;
-            starts[1] = Math.Max(0L, oneThird - miSpan / 2);
-            ends[1] = Math.Min(total - 1, starts[1] + miSpan - 1);
+            starts[1] = Math.Max(0L, oneThird - midSpan / 2);
+            ends[1] = Math.Min(total - 1, starts[1] + midSpan - 1);
             long twoThirds = total * 2 / 3;
-            starts[2] = Math.Max(0L, twoThirds - miSpan / 2);
-            ends[2] = Math.Min(total - 1, starts[2] + miSpan - 1);
-            starts[3] = Math.Max(0L, total - tiSpan);
+            starts[2] = Math.Max(0L, twoThirds - midSpan / 2);
+            ends[2] = Math.Min(total - 1, starts[2] + midSpan - 1);
+            starts[3] = Math.Max(0L, total - tailSpan);
             ends[3] = total - 1;
             // For small files the samples would overlap, so each one is pushed to start after the
             // previous one. A sample pushed past the end is disabled with -1 and counted as
