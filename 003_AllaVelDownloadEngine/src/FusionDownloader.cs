@@ -128,7 +128,7 @@ namespace AllaVel.DownloadEngine
 
             int linkSlots = 0;
             if (linkPool.Count > 1) linkSlots = linkPool.Count;
-            var linkCounter = linkSlots > 0 ? new AllaVel.DownloadEngine.LinkByteCounter() : null;
+            var linkCounter = linkSlots > 0 ? new LinkByteCounter() : null;
             var prevBytes = new long[LinkByteCounter.Slots];
             var speeds = new double[LinkByteCounter.Slots];
             long prevTicks = 0;
@@ -584,9 +584,9 @@ namespace AllaVel.DownloadEngine
                         try
                         {
                             CompletionAuditResult? audit = null;
-                            if (package.Storage is AllaVel.DownloadEngine.Storage.SharedFileStorage shared)
+                            if (package.Storage is SharedFileStorage shared)
                                 audit = shared.BuildCompletionAudit(package.TotalFileSize);
-                            else if (package.Storage is AllaVel.DownloadEngine.Storage.SequentialFileStorage sequential)
+                            else if (package.Storage is SequentialFileStorage sequential)
                                 audit = sequential.BuildCompletionAudit(package.TotalFileSize);
                             if (audit != null && !audit.IsComplete)
                                 log("落盘覆盖审计（不判失败）：" + audit.Reason);
@@ -738,7 +738,7 @@ namespace AllaVel.DownloadEngine
         }
 
         private static DownloadConfiguration BuildOptions(DownloadJob job, int eff, StorageMode storageMode, long sequentialWindowBytes,
-            string? expectedMd5, string? expectedSha1, string? expectedSha256, AllaVel.DownloadEngine.LinkByteCounter? linkCounter)
+            string? expectedMd5, string? expectedSha1, string? expectedSha256, LinkByteCounter? linkCounter)
         {
             // The rate limiter is a shared instance, so this applies the job's total limit to it.
             // AIMD on HTTP/2 is enabled only when a limit is set.
@@ -847,7 +847,7 @@ namespace AllaVel.DownloadEngine
 
 
                 IsDeleteRemoveRequested = () => job.DeleteAndRemoveRequested,
-                RangeDowngrade = new AllaVel.Core.Support.RangeDowngradeGate(),
+                RangeDowngrade = new RangeDowngradeGate(),
                 AlternateUrls = job.AlternateUrls,
                 LinkCounter = linkCounter,
                 LinkRefresher = job.LinkRefresher

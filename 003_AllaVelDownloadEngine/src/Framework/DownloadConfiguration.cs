@@ -86,7 +86,7 @@ namespace AllaVel.DownloadEngine.Framework
         public Func<bool> IsDeleteRemoveRequested { get; set; }
         public AllaVel.Core.Support.RangeDowngradeGate RangeDowngrade { get; set; }
         public IList<string> AlternateUrls { get; set; }
-        public AllaVel.DownloadEngine.LinkByteCounter LinkCounter { get; set; }
+        public LinkByteCounter LinkCounter { get; set; }
         public Func<CancellationToken, Task<string>> LinkRefresher { get; set; }
     }
 

@@ -2431,7 +2431,7 @@ namespace AllaVel.DownloadEngine.Framework
         private const int CrossCheckMatched = 1;
         private const int CrossCheckUnverified = 2;
 
-        private System.Threading.CancellationTokenSource _phaseDelayCts;
+        private CancellationTokenSource _phaseDelayCts;
 
         private const int PhaseShowDelayMs = 400;
 
