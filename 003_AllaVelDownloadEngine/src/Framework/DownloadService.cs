@@ -2290,15 +2290,15 @@ namespace AllaVel.DownloadEngine.Framework
                 // The last tailBytes are cut off: for chunk 0..9999 at position 2000 with a
                 // 3000-byte tail, the head becomes 0..6999 and the tail 7000..9999.
                 long newChunkStart = chunkEnd - tailBytes + 1;
-                long movedTail = newChunkStart - 1;
+                long newHeadEnd = newChunkStart - 1;
 
                 long originalEnd = chunk.End;
 
                 // Reconcile splits the captured position into the part the head keeps and the part
                 // credited to the tail, logged as carried bytes.
-                ChunkSplitAccounting.Reconcile(chunkStart, posValue, movedTail, out long keepPos, out long carryPos);
+                ChunkSplitAccounting.Reconcile(chunkStart, posValue, newHeadEnd, out long keepPos, out long carryPos);
 
-                chunk.End = movedTail;
+                chunk.End = newHeadEnd;
                 chunk.Position = keepPos;
 
                 var tailChunk = new Chunk(newChunkStart, originalEnd)
@@ -2336,13 +2336,13 @@ namespace AllaVel.DownloadEngine.Framework
                 // The remaining bytes are cut in half: for chunk 0..9999 at position 2000, the
                 // head keeps 0..5999 and the tail is 6000..9999.
                 long newChunkStart = chunkStart + posValue + remaining / 2;
-                long movedTail = newChunkStart - 1;
+                long newHeadEnd = newChunkStart - 1;
 
                 long originalEnd = chunk.End;
 
-                ChunkSplitAccounting.Reconcile(chunkStart, posValue, movedTail, out long keepPos, out long carryPos);
+                ChunkSplitAccounting.Reconcile(chunkStart, posValue, newHeadEnd, out long keepPos, out long carryPos);
 
-                chunk.End = movedTail;
+                chunk.End = newHeadEnd;
                 chunk.Position = keepPos;
 
                 var tailChunk = new Chunk(newChunkStart, originalEnd)
@@ -2356,7 +2356,7 @@ namespace AllaVel.DownloadEngine.Framework
                 queue.Enqueue(tailChunk);
                 _splitChunks[tailChunk.Id] = tailChunk;
 
-                _logger?.LogDebug($"抢占分片 {chunk.Id}：在 {movedTail} 处切开，尾部 {tailChunk.Id}（{originalEnd - movedTail} 字节，转记 {carryPos} 字节）");
+                _logger?.LogDebug($"抢占分片 {chunk.Id}：在 {newHeadEnd} 处切开，尾部 {tailChunk.Id}（{originalEnd - newHeadEnd} 字节，转记 {carryPos} 字节）");
             }
             return true;
         }
