@@ -63,9 +63,9 @@ namespace AllaVel.DownloadEngine.Framework
             if (cap < EndgameMinCap) { cap = EndgameMinCap; }
             int newCap = cap > int.MaxValue ? int.MaxValue : (int)cap;
 
-            if (newCap == _climbCap) { return; }
-            int oldCap = _climbCap;
-            _climbCap = newCap;
+            if (newCap == _endgameCap) { return; }
+            int oldCap = _endgameCap;
+            _endgameCap = newCap;
 
             if (newCap < extraCeiling && (oldCap == 0 || newCap < oldCap))
             {
@@ -1780,7 +1780,7 @@ namespace AllaVel.DownloadEngine.Framework
 
                     while (!cancel.IsCancellationRequested)
                     {
-                        int effectiveCap = _climbCap;
+                        int effectiveCap = _endgameCap;
                         // A cap of 0 means no cap. Workers at or above the cap idle in 200 ms
                         // steps without leaving the pool.
                         if (effectiveCap > 0 && workerIndex >= effectiveCap)
@@ -2472,7 +2472,7 @@ namespace AllaVel.DownloadEngine.Framework
         /// </summary>
         private volatile bool _chunkSplitPaused;
 
-        private int _climbCap;
+        private int _endgameCap;
         private const int EndgameMinCap = 64;
         private const int RefillProbeHeadroom = 8;
     }
