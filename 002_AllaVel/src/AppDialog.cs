@@ -7,7 +7,7 @@ using System.Windows.Shapes;
 namespace AllaVel
 {
     /// <summary>
-    /// 跟主题走的消息框，用法同 MessageBox.Show（MainWindow.2.xaml.cs 直接把 MessageBox 指到这里）。
+    /// 跟主题走的消息框，用法同 MessageBox.Show（MainWindow.ProviderLogin.cs 直接把 MessageBox 指到这里）。
     /// </summary>
     internal static class AppDialog
     {
