@@ -122,7 +122,7 @@ namespace AllaVel
                     try { await startup.ConfigureAwait(true); } catch { }
                     return;
                 }
-                LogDetail("登录态校验超过 " + HistoryRevealSize + " 秒仍未完成，先询问未完成的任务（稍后可在任务页重试续传）。");
+                LogDetail("登录态校验超过 20 秒仍未完成，先询问未完成的任务（稍后可在任务页重试续传）。");
             }
             catch { }
         }

@@ -650,7 +650,7 @@ namespace AllaVel
                 {
                     this.Dispatcher.BeginInvoke(new System.Action(() => {
                         if (!captured.DeletePending) return;  // 已被 FinishDelete 收口过
-                        Log("删除超时（" + SleepGuardTickSec + " 秒没等到下载器停下），任务行已移除，后台收尾与本地清理继续：「" + captured.Name + "」");
+                        Log("删除超时（30 秒没等到下载器停下），任务行已移除，后台收尾与本地清理继续：「" + captured.Name + "」");
                         FinishDelete(captured);
                     }));
                 }

@@ -328,12 +328,12 @@ namespace AllaVel
             return NewTaskGroupRef(groupName, DownloadPanKind);
         }
 
-        // 分批取链：首批 8 个尽快开下，其后每批 SleepGuardTickSec 个，等下载队列降到水位再取下一批。
+        // 分批取链：首批 8 个尽快开下，其后每批 30 个，等下载队列降到水位再取下一批。
 private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSave, PanKind srcKind, CancellationToken ct, TaskGroupRef taskGroup = null)
         {
             // The first chunk is capped at 8 so downloads start quickly; later chunks take
-            // SleepGuardTickSec files each. With 30 files and SleepGuardTickSec = 10, the chunks
-            // are 8, 10, 10 and 2.
+            // 30 files each. With 70 files, the chunks
+            // are 8, 30, 30 and 2.
             var chunks = new List<List<ShareFileItem>>();
             int offset = 0;
             if (files.Count > 0)
@@ -344,8 +344,8 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
             }
             while (offset < files.Count)
             {
-                chunks.Add(files.Skip(offset).Take(SleepGuardTickSec).ToList());
-                offset += SleepGuardTickSec;
+                chunks.Add(files.Skip(offset).Take(30).ToList());
+                offset += 30;
             }
             var chain = new ChainRun(chunks.Count, files.Count);
 
@@ -446,10 +446,10 @@ private async Task<List<DownloadItem>> FetchItemsChunkedAsync(
             var all = new System.Collections.Generic.List<DownloadItem>();
             int done = 0;
             try {
-            for (int i = 0; i < files.Count; i += SleepGuardTickSec)
+            for (int i = 0; i < files.Count; i += 30)
             {
                 ct.ThrowIfCancellationRequested();
-                var chunk = files.Skip(i).Take(SleepGuardTickSec).ToList();
+                var chunk = files.Skip(i).Take(30).ToList();
 
                 // 容量不足时，本批及后续改走免转存。
                 List<DownloadItem> part;
@@ -466,7 +466,7 @@ private async Task<List<DownloadItem>> FetchItemsChunkedAsync(
                 if (part != null && part.Count > 0) all.AddRange(part);
                 done += chunk.Count;
                 // 只有真分批才提示「正在取直链 x/y」。
-                if (files.Count > SleepGuardTickSec)
+                if (files.Count > 30)
                 {
                     LogDetail("正在取直链 " + done + "/" + files.Count + "…");
                     SetIslandChainProgress(done, files.Count, "正在准备直链");
