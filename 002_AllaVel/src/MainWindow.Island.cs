@@ -96,7 +96,7 @@ namespace AllaVel
             // Stop any previous countdown first so only one auto-hide timer is ever live.
             StopIslandTimer();
             if (!_islandOpen) return;
-            _islandTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.0) };
+            _islandTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(IslandAutoCloseSeconds) };
             _islandTimer.Tick += (s, e) =>
             {
                 // One-shot timer: it stops itself on the first tick, and the branches below re-arm

@@ -158,7 +158,7 @@ namespace AllaVel
             try
             {
                 var now = DateTime.UtcNow;
-                var staleAfter = TimeSpan.FromMinutes(5);
+                var staleAfter = TimeSpan.FromMinutes(SleepGuardStaleMinutes);
                 // A task keeps the machine awake only while Running or Queued and either in a
                 // named phase or with progress in the last 5 minutes. A task with no phase and no
                 // progress for 5 minutes stops holding off sleep.
@@ -1070,7 +1070,7 @@ namespace AllaVel
                 FileLog.Write(level, line);
                 // The on-screen queue is capped at 20,000 lines. The Interlocked flag makes the
                 // overflow warning appear once, and nothing here resets it.
-                if (_logQueue.Count >= 20000)
+                if (_logQueue.Count >= MaxQueuedLogLines)
                 {
                     if (Interlocked.Exchange(ref _logQueueOverflowNotified, 1) == 0)
                     {

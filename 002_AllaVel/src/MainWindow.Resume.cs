@@ -113,7 +113,7 @@ namespace AllaVel
                 // The wait is capped at 20 seconds (20000 ms). Whichever task finishes first
                 // decides whether the startup login counts as done.
                 var done = await System.Threading.Tasks.Task
-                    .WhenAny(startup, System.Threading.Tasks.Task.Delay(20000)).ConfigureAwait(true);
+                    .WhenAny(startup, System.Threading.Tasks.Task.Delay(StartupLoginWaitMs)).ConfigureAwait(true);
                 if (done == startup)
                 {
                     // The login task won the race, so awaiting it again only picks up its

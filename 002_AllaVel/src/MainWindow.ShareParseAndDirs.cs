@@ -202,7 +202,7 @@ namespace AllaVel
         private static string FindQuarkShareUrl(string text)
         {
             // Very long clipboard text is skipped rather than scanned with the regex.
-            if (string.IsNullOrEmpty(text) || text.Length > 20000) return null;
+            if (string.IsNullOrEmpty(text) || text.Length > MaxClipboardScanChars) return null;
             foreach (Match m in ClipboardUrlRx.Matches(text))
             {
                 string u = m.Value;

@@ -134,7 +134,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
         };
         _filesView.CollectionChanged += (_, _) => UpdateEmptyStates();
 
-        _logFlushTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(200), DispatcherPriority.Background,
+        _logFlushTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(LogFlushMs), DispatcherPriority.Background,
             (_, _) => FlushLogs(), Dispatcher);
         _logFlushTimer.Start();
         _logPurgeTimer = new DispatcherTimer(TimeSpan.FromHours(6), DispatcherPriority.Background,
@@ -143,10 +143,10 @@ public partial class MainWindow : Window, IStoredCleanupHost
         App.LogSink = (s, d) => EnqueueLog(s, d);
         RestoreLogFromDisk();
 
-        _sleepGuardTimer = new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Background,
+        _sleepGuardTimer = new DispatcherTimer(TimeSpan.FromSeconds(SleepGuardTickSec), DispatcherPriority.Background,
             (_, _) => RefreshSleepGuard(), Dispatcher);
         _sleepGuardTimer.Start();
-        _stallTickTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
+        _stallTickTimer = new DispatcherTimer(TimeSpan.FromSeconds(StallTickSec), DispatcherPriority.Background,
             (_, _) => RefreshStallIndicators(), Dispatcher);
         _stallTickTimer.Start();
         SleepGuard.Log = Log;
@@ -154,7 +154,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
         _autoRetryTimer = new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Background,
             (_, _) => RunAutoRetryPass(), Dispatcher);
         _autoRetryTimer.Start();
-        _progressLogTimer = new DispatcherTimer(TimeSpan.FromSeconds(10), DispatcherPriority.Background,
+        _progressLogTimer = new DispatcherTimer(TimeSpan.FromSeconds(ProgressLogSec), DispatcherPriority.Background,
             (_, _) => LogAggregateProgress(), Dispatcher);
         _progressLogTimer.Start();
         _capacityTimer = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background,
@@ -379,7 +379,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 // Clearing resets every destination's round count, not only the one being updated.
                 if (_autoRetryRoundsByDest.Count > TrimSweep) _autoRetryRoundsByDest.Clear();  // 防长跑累积
                 _autoRetryRoundsByDest[dest] = rounds + 1;
-                LogDetail($"[自动重试] {task.Name} 第 {rounds + 1}/{2} 次"
+                LogDetail($"[自动重试] {task.Name} 第 {rounds + 1}/{AutoRetryPolicy.MaxRounds} 次"
                           + $"（{(int)(now - task.FailedAtUtc).TotalSeconds} 秒前失败：{task.Error ?? "原因未知"}）。进度会从断点继续。");
                 RetryFailedTask(task);
             }

@@ -733,7 +733,7 @@ namespace AllaVel
                 Hide();
                 // While hidden, the log is flushed less often (2 s). RestoreFromTray sets it back
                 // to 200 ms.
-                if (_logFlushTimer != null) _logFlushTimer.Interval = TimeSpan.FromMilliseconds(2000);
+                if (_logFlushTimer != null) _logFlushTimer.Interval = TimeSpan.FromMilliseconds(LogFlushMsHidden);
                 if (_tray != null && !_trayHintShown)
                 {
                     // The balloon is shown only the first time the window is hidden during the
@@ -751,7 +751,7 @@ namespace AllaVel
         {
             try
             {
-                if (_logFlushTimer != null) _logFlushTimer.Interval = TimeSpan.FromMilliseconds(200);
+                if (_logFlushTimer != null) _logFlushTimer.Interval = TimeSpan.FromMilliseconds(LogFlushMs);
                 if (!IsVisible) Show();
                 if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
                 Activate();

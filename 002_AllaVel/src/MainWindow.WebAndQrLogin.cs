@@ -267,7 +267,7 @@ namespace AllaVel
             _dirSizeQueue.Clear();
             // Every reset refills the scan budget to 300. Each new folder, share or login
             // therefore starts with the same allowance, whatever the previous listing used.
-            _dirSizeBudget = 300;
+            _dirSizeBudget = DirSizeRequestBudget;
             _dirSizeGen++;       // 旧 gen 的扫描不得再写回速度列
             _dirSizeCtx = null;
             _dirSizeRunning = false;   // 旧 loop 即将退出；下面排队时会重新拉起一个

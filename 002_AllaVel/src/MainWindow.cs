@@ -188,7 +188,7 @@ namespace AllaVel
             }
             // Example: with 2 running and 4 pending, 4 <= 2 + 2, so the queue counts as low enough
             // to fetch more.
-            if (pending <= active + 2) return true;
+            if (pending <= active + QueueAheadLimit) return true;
             // When nothing is running, waiting would never end, so any pending work lets fetching
             // continue.
             if (active == 0 && pending > 0) return true;

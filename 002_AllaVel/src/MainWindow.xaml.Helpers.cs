@@ -99,10 +99,10 @@ public partial class MainWindow
                 Interlocked.Exchange(ref _debugLogCount, 0);
                 var dropped = Interlocked.Exchange(ref _debugLogDropped, 0);
                 if (dropped > 0)
-                    FileLog.Write(LogLevel.Verbose, "（上一秒有 " + dropped + " 条引擎调试日志因限流 " + 200 + " 条/秒被丢弃）");
+                    FileLog.Write(LogLevel.Verbose, "（上一秒有 " + dropped + " 条引擎调试日志因限流 " + DebugLogPerSecond + " 条/秒被丢弃）");
             }
 
-            if (Interlocked.Increment(ref _debugLogCount) > 200)
+            if (Interlocked.Increment(ref _debugLogCount) > DebugLogPerSecond)
             {
                 Interlocked.Increment(ref _debugLogDropped);
                 return;
@@ -247,7 +247,7 @@ public partial class MainWindow
     {
         try
         {
-            if (_logAll.Count <= 2000)
+            if (_logAll.Count <= LogMaxLines)
                 return false;
 
             var remove = 1500;
@@ -323,7 +323,7 @@ public partial class MainWindow
         try
         {
             try { LogStore.PurgeOldLogs(); } catch { }
-            var tail = LogStore.LoadTail(2000);
+            var tail = LogStore.LoadTail(LogMaxLines);
             if (tail == null || tail.Count == 0)
                 return;
             foreach (var raw in tail)
@@ -337,8 +337,8 @@ public partial class MainWindow
             }
 
             // Caps the panel at 2000 lines, in case lines were already queued before the restore.
-            if (_logAll.Count > 2000)
-                _logAll.RemoveRange(0, _logAll.Count - 2000);
+            if (_logAll.Count > LogMaxLines)
+                _logAll.RemoveRange(0, _logAll.Count - LogMaxLines);
             RebuildLogBox();
         }
         catch
