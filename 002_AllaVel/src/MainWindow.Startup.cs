@@ -111,8 +111,8 @@ public partial class MainWindow : Window, IStoredCleanupHost
         try { AccountStore.EnsurePrimaryFlags(); } catch { }
         try
         {
-            int __dedup = AccountStore.DedupeAllProviderAccounts();
-            if (__dedup > 0) LogDetail("[账号] 启动时收敛了 " + __dedup + " 份重复的阿里/迅雷档案");
+            int dedup = AccountStore.DedupeAllProviderAccounts();
+            if (dedup > 0) LogDetail("[账号] 启动时收敛了 " + dedup + " 份重复的阿里/迅雷档案");
         }
         catch { }
 
@@ -223,11 +223,11 @@ public partial class MainWindow : Window, IStoredCleanupHost
         RebuildPolicy();
         try
         {
-            int __tier = SpeedTier.Normalize(_settings.SpeedTier), __ceil = SpeedTier.Ceiling(__tier);
-            int __budget = ConcurrencyBudget.ForExplicit(__ceil, EffectiveConcurrentTasks());
+            int tier = SpeedTier.Normalize(_settings.SpeedTier), ceiling = SpeedTier.Ceiling(tier);
+            int budget = ConcurrencyBudget.ForExplicit(ceiling, EffectiveConcurrentTasks());
             LogDetail("启动 AllaVel " + (typeof(MainWindow).Assembly.GetName().Version?.ToString()) + "，档位 "
-                      + SpeedTier.Name(__tier) + "（单任务 " + __ceil + "），同时下载 " + EffectiveConcurrentTasks()
-                      + "，全局并发池 " + (__budget > 0 ? __budget.ToString() : "自动") + "，日志 " + LogStore.FilePath);
+                      + SpeedTier.Name(tier) + "（单任务 " + ceiling + "），同时下载 " + EffectiveConcurrentTasks()
+                      + "，全局并发池 " + (budget > 0 ? budget.ToString() : "自动") + "，日志 " + LogStore.FilePath);
         }
         catch { }
         UpdateService.Attach(_settings);
@@ -307,9 +307,9 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 : ApplyLoginAsync(chosenToken, chosenKind);
             UpdateLoginPendingUi();
             // 登录在后台跑；结束时再刷新一次登录中的界面状态。
-            var __startupLogin = _panAccount.StartupLoginTask;
-            if (__startupLogin != null)
-                __startupLogin.ContinueWith(_ =>
+            var startupLogin = _panAccount.StartupLoginTask;
+            if (startupLogin != null)
+                startupLogin.ContinueWith(_ =>
                 {
                     try { Dispatcher.BeginInvoke((Action)(() => { try { UpdateLoginPendingUi(); } catch { } })); } catch { }
                 }, System.Threading.Tasks.TaskScheduler.Default);
