@@ -561,7 +561,7 @@ namespace AllaVel
         {
             string failWhy = null; bool failLogin = false;
             var kind = (PanKind)p.PanKindValue;
-            string continueCookie;
+            string url;
             // The route follows the source stored on the record, not the account that is currently
             // active.
             var route = ResumeRoutePolicy.Decide(p.ResolveSource(), p.PanKindValue);
@@ -609,10 +609,10 @@ namespace AllaVel
                     return new ResumeFetchOutcome { NeedsReparse = true, Name = p.Name };
                 }
                 var sl = await FetchShareLinkForPendingAsync(kind, p.PwdId, p.Passcode, p.StartFid, p.Fid, p.Token, ct).ConfigureAwait(false);
-                continueCookie = sl == null ? null : sl.Url;
+                url = sl == null ? null : sl.Url;
                 // A reason is recorded only when a response came back without a URL; a null
                 // response leaves the reason empty.
-                if (string.IsNullOrEmpty(continueCookie) && sl != null) { failWhy = sl.Error; failLogin = sl.NeedLogin; }
+                if (string.IsNullOrEmpty(url) && sl != null) { failWhy = sl.Error; failLogin = sl.NeedLogin; }
                 // 取链响应带大小：拿到就记下。
                 if (sl != null && sl.Size > 0)
                 {
@@ -626,8 +626,8 @@ namespace AllaVel
             {
                 // 自有文件：fid + token 取链。
                 var ownLink = await FetchOwnLinkForPendingAsync(kind, p.Fid, p.Token, ct).ConfigureAwait(false);
-                continueCookie = ownLink == null ? null : ownLink.Url;
-                if (string.IsNullOrEmpty(continueCookie) && ownLink != null)
+                url = ownLink == null ? null : ownLink.Url;
+                if (string.IsNullOrEmpty(url) && ownLink != null)
                 {
                     failWhy = ownLink.Error; failLogin = ownLink.NeedLogin;
                 }
@@ -653,7 +653,7 @@ namespace AllaVel
                 }
                 // This route records no failure reason, login flag or size. Fresh credentials are
                 // written back onto the task through the callback.
-                continueCookie = await GetShareLinkWithReResolveAsync(clients.Value, p.Fid, p.Token, p.PwdId, p.Stoken, p.Passcode,
+                url = await GetShareLinkWithReResolveAsync(clients.Value, p.Fid, p.Token, p.PwdId, p.Stoken, p.Passcode,
                     p.StartFid, p.ShareRelDir, (freshStoken, freshToken) =>
                     {
                         Log($"[{p.Name}] 分享凭证已过期，已自动重新解析分享。");
@@ -695,9 +695,8 @@ namespace AllaVel
                 };
                 var result = await LinkFetchGateway.FetchQuarkOwnAsync(clients.Value, targets, ct);
                 var link = LinkPick.FirstUsable(result);
-                // The name continueCookie holds the download URL here. It stays null when no
-                // usable link came back.
-                continueCookie = link == null ? null : link.DownloadUrl;
+                // url stays null when no usable link came back.
+                url = link == null ? null : link.DownloadUrl;
                 if (link != null && link.Size > 0)
                 {
                     if (p.Size <= 0)
@@ -710,7 +709,7 @@ namespace AllaVel
             }
             // Url may be null; the caller then tries the saved snapshot before reporting a
             // failure.
-            return new ResumeFetchOutcome { Url = continueCookie, FailWhy = failWhy, FailLogin = failLogin };
+            return new ResumeFetchOutcome { Url = url, FailWhy = failWhy, FailLogin = failLogin };
         }
 
         /// <summary>续传的失败/待办汇总弹窗——一趟一通知。</summary>
