@@ -196,7 +196,7 @@ namespace AllaVel
                         ?? PanLoginState.Unknown(provider.LastError);
                     // Provider 的 LastError 通常比 Unknown 标签更具体，保留以便排查。
                     string showReason = string.IsNullOrEmpty(provider.LastError) ? st.Reason : provider.LastError;
-                    string panLabel0 = PanUrlParser.DisplayNameOf(kind);
+                    string panLabel = PanUrlParser.DisplayNameOf(kind);
                     // 失败时销毁本次 provider。
                     try { provider.Dispose(); } catch { }
 
@@ -205,26 +205,26 @@ namespace AllaVel
                     if (st.NeedsRelogin)
                     {
                         string dialogText = string.IsNullOrEmpty(showReason)
-                            ? panLabel0 + " 登录态无效，请重新登录"
-                            : panLabel0 + " 登录态无效：" + showReason;
+                            ? panLabel + " 登录态无效，请重新登录"
+                            : panLabel + " 登录态无效：" + showReason;
                         UpdateAccountCard(null, 0, 0);
                         LogDetail(dialogText);
-                        Log(panLabel0 + " 登录校验失败" + (string.IsNullOrEmpty(showReason) ? "" : "：" + showReason));
+                        Log(panLabel + " 登录校验失败" + (string.IsNullOrEmpty(showReason) ? "" : "：" + showReason));
                         if (notifyFailure)
                             MessageBox.Show(this,
                                 dialogText + "\n\n请重新点「登录账号」；手动粘贴的话注意要把整条凭证复制完整。",
-                                panLabel0 + " 登录失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                panLabel + " 登录失败", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                     else
                     {
                         // 暂时性失败不判为失效。
                         RefreshPanCards();
-                        string transientText = panLabel0 + " 暂时无法确认登录态：" + showReason
+                        string transientText = panLabel + " 暂时无法确认登录态：" + showReason
                             + "（未判为失效，稍后重试即可）";
                         LogDetail(transientText);
-                        Log(panLabel0 + " 登录校验未完成：" + showReason);
+                        Log(panLabel + " 登录校验未完成：" + showReason);
                         if (notifyFailure)
-                            MessageBox.Show(this, transientText, panLabel0 + " 校验未完成", MessageBoxButton.OK, MessageBoxImage.Information);
+                            MessageBox.Show(this, transientText, panLabel + " 校验未完成", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     // The failed attempt returns before ParkCurrentPan and the _panAccount
                     // changes, so the previously active account stays in place.
