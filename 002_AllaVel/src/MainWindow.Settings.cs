@@ -541,13 +541,13 @@ namespace AllaVel
                 }
                 _settings.AutoClean = AutoCleanCheck.IsChecked == true;
                 _settings.StrictVerify = StrictVerifyCheck.IsChecked == true;
-                int hi = HddThreadsBox.SelectedIndex;
+                int hddIdx = HddThreadsBox.SelectedIndex;
                 // An invalid hard-disk selection falls back to preset index 2.
-                if (hi < 0 || hi >= HddThreadPresets.Length) hi = 2;
-                _settings.HddMaxConcurrency = HddThreadPresets[hi];
-                int tmp = MaxTotalSpeedBox.SelectedIndex;
-                if (tmp < 0 || tmp >= MaxTotalSpeedPresets.Length) tmp = 0;
-                _settings.MaxTotalSpeedKb = MaxTotalSpeedPresets[tmp];
+                if (hddIdx < 0 || hddIdx >= HddThreadPresets.Length) hddIdx = 2;
+                _settings.HddMaxConcurrency = HddThreadPresets[hddIdx];
+                int speedIdx = MaxTotalSpeedBox.SelectedIndex;
+                if (speedIdx < 0 || speedIdx >= MaxTotalSpeedPresets.Length) speedIdx = 0;
+                _settings.MaxTotalSpeedKb = MaxTotalSpeedPresets[speedIdx];
                 // Clamped to 0..2, so no selection (−1) maps to 0.
                 _settings.OnCloseButton = (CloseAction)Math.Max(0, Math.Min(2, CloseActionBox.SelectedIndex));
 
