@@ -688,9 +688,9 @@ namespace AllaVel
             PanKind kind = _share.Kind;
 
             // 目标网盘若不支持转存，直接走免转存
-            var _transit = TransitClient;
+            var transit = TransitClient;
             // With no transit client, this falls back to the no-save path for all files.
-            if (_transit == null) { Log("当前分享网盘不支持「转存后下载」，已改走免转存路径。"); return await NoSaveGetItemsAsync(files, ct); }
+            if (transit == null) { Log("当前分享网盘不支持「转存后下载」，已改走免转存路径。"); return await NoSaveGetItemsAsync(files, ct); }
 
             string parent = await EnsureFolderAsync("AllaVel");
             // If the transit folder cannot be created, an empty list is returned and nothing is
@@ -709,10 +709,10 @@ namespace AllaVel
                 List<string> newFids;
                 try
                 {
-                    newFids = await _transit.SaveShareAndGetFidsAsync(fids, tokens, parent, pwdId, stoken, ct);
+                    newFids = await transit.SaveShareAndGetFidsAsync(fids, tokens, parent, pwdId, stoken, ct);
                 }
                 catch (OperationCanceledException) { throw; }
-                catch (QuarkApiException starCapEx) when (QuarkClient.IsCapacityMessage(starCapEx.Message))
+                catch (QuarkApiException capEx) when (QuarkClient.IsCapacityMessage(capEx.Message))
                 {
                     // A capacity error aborts the whole method through CapacityDowngradeException,
                     // including batches not yet processed.
