@@ -42,16 +42,16 @@ namespace AllaVel
             // This only ticks the share-mode radio when it exists and is unchecked. A null radio
             // is left alone.
             if (ShareModeRadio is { } ? !ShareModeRadio.IsChecked.GetValueOrDefault() : false) ShareModeRadio.IsChecked = true;
-            PanShareRef prefix = PanUrlParser.Parse(raw);
+            PanShareRef linkRef = PanUrlParser.Parse(raw);
             // A link the parser doesn't recognise (null) falls through and is treated as Quark.
             // Only recognised non-Quark/UC kinds go to the provider path.
-            if (prefix != null && prefix.Kind != PanKind.Quark && prefix.Kind != PanKind.Uc)
+            if (linkRef != null && linkRef.Kind != PanKind.Quark && linkRef.Kind != PanKind.Uc)
             {
-                await ParseOtherPanAsync(prefix, alreadyBusy);
+                await ParseOtherPanAsync(linkRef, alreadyBusy);
                 return;
             }
-            PanKind volKind = prefix != null ? prefix.Kind : PanKind.Quark;
-            _share.Kind = volKind;
+            PanKind shareKind = linkRef != null ? linkRef.Kind : PanKind.Quark;
+            _share.Kind = shareKind;
             _share.ShareRef = null;
             if (_share.Provider != null)
             {
@@ -76,10 +76,10 @@ namespace AllaVel
             if (_share.Client != null) { try { _share.Client.Dispose(); } catch { } _share.Client = null; }
             // A separate share client is only built when there is no account client, or it is for
             // a different kind. Otherwise _share.Client stays null.
-            if (_panAccount.Client == null || _panAccount.Client.Kind != volKind)
+            if (_panAccount.Client == null || _panAccount.Client.Kind != shareKind)
             {
-                string ck = volKind == PanKind.Uc ? (_settings.UcCookie ?? "") : (_settings.Cookie ?? "");
-                _share.Client = new AllaVel.Providers.Quark.QuarkClient(ck, volKind);
+                string ck = shareKind == PanKind.Uc ? (_settings.UcCookie ?? "") : (_settings.Cookie ?? "");
+                _share.Client = new AllaVel.Providers.Quark.QuarkClient(ck, shareKind);
             }
             // 调用方已 BeginBusy 时跳过，由外层统一 EndBusy
             long tk0 = BusyClock();
