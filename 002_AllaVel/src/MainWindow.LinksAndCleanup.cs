@@ -366,7 +366,7 @@ namespace AllaVel
         /// This is a cheap probe so the full sweep is skipped when no .geziparts entry exists. A
         /// root itself named *.geziparts counts, but only direct entries are searched.
         /// </summary>
-        private static bool HasAnyQparts(IList<string> roots, string outDir)
+        private static bool HasAnyPartsEntries(IList<string> roots, string outDir)
         {
             var probes = new List<string>();
             if (roots != null) probes.AddRange(roots);
@@ -394,7 +394,7 @@ namespace AllaVel
             {
                 try
                 {
-                    if (!HasAnyQparts(roots, outDir)) return;
+                    if (!HasAnyPartsEntries(roots, outDir)) return;
                     // Configured roots are swept first, then the default location under the output
                     // folder.
                     PartsSweeper.SweepResult a = PartsSweeper.Sweep(roots, 1, null);
