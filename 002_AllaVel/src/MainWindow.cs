@@ -78,7 +78,7 @@ namespace AllaVel
             // 新建任务组（同一顶层目录用目录名，单个文件用文件名）。
             var taskGroup = MakeTaskGroupFromItems(items);
             var rows = new System.Collections.Generic.List<TaskItem>(jobs.Count);
-            foreach (var jj in jobs) rows.Add(new TaskItem(jj, jj.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
+            foreach (var job in jobs) rows.Add(new TaskItem(job, job.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
             AddTaskRows(rows);
             Log("已加入下载队列: " + jobs.Count + " 个文件（复用已取链接）");
             ShowIsland(jobs.Count, SumJobBytes(jobs));
@@ -394,7 +394,7 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
                 }
 
                 var rows = new System.Collections.Generic.List<TaskItem>(cs.Count);
-                foreach (var jj in cs) rows.Add(new TaskItem(jj, jj.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
+                foreach (var job in cs) rows.Add(new TaskItem(job, job.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
                 AddTaskRows(rows);
                 chain.AllJobs.AddRange(cs);
                 queued += cs.Count;
