@@ -484,7 +484,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 bool ok; string nick;
                 // A validation that throws still releases the probe before the error goes on.
                 try { (ok, nick) = await probe.ValidateAsync(default).ConfigureAwait(true); }
-                catch { try { ((IDisposable)probe).Dispose(); } catch { } throw; }
+                catch { try { probe.Dispose(); } catch { } throw; }
                 newNick = nick ?? "";
                 if (ok)
                 {
@@ -494,7 +494,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                         // The probe is dropped because ApplyProviderLoginAsync is given only the
                         // token. On the other branch the probe is handed to PrewarmProvider and
                         // not disposed here.
-                        try { ((IDisposable)probe).Dispose(); } catch { }
+                        try { probe.Dispose(); } catch { }
                         await ApplyProviderLoginAsync(PanKind.Xunlei, newToken, false).ConfigureAwait(true);
                     }
                     else PrewarmProvider(PanKind.Xunlei, probe);
@@ -515,7 +515,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 }
                 else
                 {
-                    try { ((IDisposable)probe).Dispose(); } catch { }
+                    try { probe.Dispose(); } catch { }
                     Log("迅雷云盘令牌续期后仍无效：" + probe.LastError);
                 }
             }
