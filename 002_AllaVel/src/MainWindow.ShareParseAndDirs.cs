@@ -41,7 +41,7 @@ namespace AllaVel
             if (string.IsNullOrEmpty(raw)) { Log("请先粘贴分享链接"); NoticeParse("请输入分享链接或口令"); return; }
             // This only ticks the share-mode radio when it exists and is unchecked. A null radio
             // is left alone.
-            if (ShareModeRadio is { } ? !ShareModeRadio.IsChecked.GetValueOrDefault() : false) ShareModeRadio.IsChecked = true;
+            if (ShareModeRadio != null && ShareModeRadio.IsChecked != true) ShareModeRadio.IsChecked = true;
             PanShareRef linkRef = PanUrlParser.Parse(raw);
             // A link the parser doesn't recognise (null) falls through and is treated as Quark.
             // Only recognised non-Quark/UC kinds go to the provider path.
@@ -467,7 +467,7 @@ namespace AllaVel
                     // 别家网盘：用当前账号的客户端删除
                     IPanProvider delProv = _panAccount.OwnProvider ?? CreateProviderFor(_panAccount.ActiveKind);
                     if (delProv is null) throw new InvalidOperationException("这家网盘的客户端未就绪，请重新登录后再试。");
-                    await delProv.DeleteFilesAsync((IList<string>)fids);
+                    await delProv.DeleteFilesAsync(fids);
                 }
                 Log("已从网盘删除 " + fids.Count + " 项。");
                 // Passing true bypasses _dirCache; a cached listing would still show the deleted
