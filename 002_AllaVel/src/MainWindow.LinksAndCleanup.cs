@@ -45,18 +45,15 @@ namespace AllaVel
             {
                 case LinkFetchRoute.TransitDownloadPage:
                     {
-                        var transitLinks = await LinkFetchGateway.FetchTransitAsync(TransitClient, batch).ConfigureAwait(true);
-                        return transitLinks;
+                        return await LinkFetchGateway.FetchTransitAsync(TransitClient, batch).ConfigureAwait(true);
                     }
                 case LinkFetchRoute.ProviderShare:
                     {
-                        var providerLinks = await LinkFetchGateway.FetchProviderShareAsync(_share.Provider, _share.ShareRef, batch).ConfigureAwait(true);
-                        return providerLinks;
+                        return await LinkFetchGateway.FetchProviderShareAsync(_share.Provider, _share.ShareRef, batch).ConfigureAwait(true);
                     }
                 case LinkFetchRoute.QuarkShare:
                     {
-                        var shareLinks = await LinkFetchGateway.FetchQuarkShareAsync(ShareClient, _share.PwdId, _share.Stoken, batch).ConfigureAwait(true);
-                        return shareLinks;
+                        return await LinkFetchGateway.FetchQuarkShareAsync(ShareClient, _share.PwdId, _share.Stoken, batch).ConfigureAwait(true);
                     }
                 default:
                     {

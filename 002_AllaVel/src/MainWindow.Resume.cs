@@ -138,7 +138,6 @@ namespace AllaVel
             if (_share.Client != null) return _share.Client;
             if (_panAccount.Client != null) return _panAccount.Client;
             LogDetail("续传需要登录态，正在等待自动登录完成…");
-            QuarkClient own;
             var startup = _panAccount.StartupLoginTask;
             // Wait only while the startup login is still running. If it fails, the code drops to
             // the fallbacks below.
@@ -186,8 +185,7 @@ namespace AllaVel
                 try
                 {
                     LogDetail("自动登录尚未完成，已直接用保存的登录态开始续传。");
-                    own = new QuarkClient(_settings.Cookie, _panAccount.ActiveKind);
-                    return own;
+                    return new QuarkClient(_settings.Cookie, _panAccount.ActiveKind);
                 }
                 catch (Exception ex)
                 {

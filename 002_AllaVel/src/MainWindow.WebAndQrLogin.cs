@@ -278,7 +278,7 @@ namespace AllaVel
         {
             // Null share fields are stored as "" so the ordinal comparisons in
             // IsDirSizeContextCurrent match a share whose PwdId or Stoken is still null.
-            var ctx = new DirSizeScanContext
+            return new DirSizeScanContext
             {
                 Gen = _dirSizeGen,
                 ShareMode = ShareMode,
@@ -287,7 +287,6 @@ namespace AllaVel
                 Stoken = ShareMode ? (_share.Stoken ?? "") : "",
                 AccountTag = ShareMode ? "" : DirCacheAccountTag
             };
-            return ctx;
         }
 
         /// <summary>扫描批对得上当前上下文才可写速度列；否则静默丢弃。</summary>
