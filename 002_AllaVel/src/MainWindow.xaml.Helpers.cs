@@ -456,9 +456,8 @@ public partial class MainWindow
                 new("全局连接预算", DownloadConnBudget.ToString())
             };
 
-            var accountEntries = settingsEntries;
-            accountEntries.Add(new("当前网盘", IsLoggedInAny ? PanUrlParser.DisplayNameOf(_panAccount.ActiveKind) : "(未登录)"));
-            accountEntries.Add(new("当前模式", ShareMode ? "分享链接" : "我的网盘"));
+            settingsEntries.Add(new("当前网盘", IsLoggedInAny ? PanUrlParser.DisplayNameOf(_panAccount.ActiveKind) : "(未登录)"));
+            settingsEntries.Add(new("当前模式", ShareMode ? "分享链接" : "我的网盘"));
             foreach (var panKind in new[] { PanKind.Quark, PanKind.Uc, PanKind.Ali, PanKind.Thunder })
             {
                 string entry;
@@ -477,12 +476,12 @@ public partial class MainWindow
                     entry = "(读取失败: " + ex.Message + ")";
                 }
 
-                accountEntries.Add(new(PanUrlParser.DisplayNameOf(panKind), entry));
+                settingsEntries.Add(new(PanUrlParser.DisplayNameOf(panKind), entry));
             }
 
-            accountEntries.Add(new("资源快照", DiagProbe.DescribeResources()));
+            settingsEntries.Add(new("资源快照", DiagProbe.DescribeResources()));
             var slow = DiagProbe.DescribeRecentSlowOps();
-            accountEntries.Add(new("最近慢操作", string.IsNullOrEmpty(slow) ? "(无)" : slow.TrimStart('；')));
+            settingsEntries.Add(new("最近慢操作", string.IsNullOrEmpty(slow) ? "(无)" : slow.TrimStart('；')));
             try
             {
                 var n = 0;
@@ -501,7 +500,7 @@ public partial class MainWindow
                     if (!interesting)
                         continue;
                     n++;
-                    accountEntries.Add(new(
+                    settingsEntries.Add(new(
                         "任务现场 " + n.ToString("00"),
                         string.Format("{0} | {1} | {2} | {3}/{4} | {5}/s | 连接 {6} | {7}",
                             t.Name, t.PanGroup, t.State, Util.FormatSize(t.Done), Util.FormatSize(t.Total),
@@ -519,7 +518,7 @@ public partial class MainWindow
                 "鸽子下载 AllaVel",
                 ver,
                 currentLog,
-                accountEntries);
+                settingsEntries);
             LogDetail("诊断包已导出: " + outPath);
         }
         catch (Exception ex)
