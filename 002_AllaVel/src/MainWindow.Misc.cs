@@ -20,8 +20,6 @@ using AllaVel.Services;
 
 namespace AllaVel
 {
-    // ------------------ MainWindow Partial: Transfer, Files, Clipboard, Navigation & Link Box ------------------
-
     partial class MainWindow
     {
         // ------------------ Transfer ------------------
