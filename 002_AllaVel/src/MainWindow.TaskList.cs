@@ -20,10 +20,6 @@ using Forms = System.Windows.Forms;
 
 namespace AllaVel
 {
-    public partial class MainWindow : Window, IStoredCleanupHost
-    {
-    }
-
     // ---- 分享链接 ----
     public partial class MainWindow
     {
