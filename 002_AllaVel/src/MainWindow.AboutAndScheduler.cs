@@ -202,7 +202,7 @@ namespace AllaVel
 
             try
             {
-                string parts = dest + ".geziparts";
+                string parts = dest + PartsPaths.PartsSuffix;
                 if (Directory.Exists(parts))
                 {
                     Directory.Delete(parts, true);
@@ -216,7 +216,7 @@ namespace AllaVel
 
             try
             {
-                string res = dest + ".geziresume";
+                string res = dest + PartsPaths.ResumeSuffix;
                 if (File.Exists(res))
                 {
                     File.Delete(res);

@@ -254,7 +254,7 @@ namespace AllaVel
                 DeleteRound(dest, out _, out pendingReboot, failures);
                 // A round is clean only when both the file and its resume sidecar are gone and
                 // nothing failed or was deferred to reboot.
-                if (!File.Exists(dest) && !File.Exists(dest + ".geziresume") && failures.Count == 0 && pendingReboot == 0)
+                if (!File.Exists(dest) && !File.Exists(dest + PartsPaths.ResumeSuffix) && failures.Count == 0 && pendingReboot == 0)
                 {
                     cleanRounds++;
                     if (cleanRounds < 2)
@@ -272,9 +272,9 @@ namespace AllaVel
             {
                 // This is one more try at the resume sidecar after the loop, for when every round
                 // ended with it still present.
-                if (File.Exists(dest + ".geziresume"))
+                if (File.Exists(dest + PartsPaths.ResumeSuffix))
                 {
-                    File.Delete(dest + ".geziresume");
+                    File.Delete(dest + PartsPaths.ResumeSuffix);
                 }
             }
             catch

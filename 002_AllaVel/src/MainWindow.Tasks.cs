@@ -216,10 +216,10 @@ namespace AllaVel
                 int removed = 0;
                 try
                 {
-                    foreach (string res in Directory.EnumerateFiles(outDir, "*.geziresume", SearchOption.AllDirectories))
+                    foreach (string res in Directory.EnumerateFiles(outDir, "*" + PartsPaths.ResumeSuffix, SearchOption.AllDirectories))
                     {
-                        string dest = res.Substring(0, res.Length - ".geziresume".Length);
-                        if (known.Contains(dest) || File.Exists(dest) || Directory.Exists(dest + ".geziparts")) continue;
+                        string dest = res.Substring(0, res.Length - PartsPaths.ResumeSuffix.Length);
+                        if (known.Contains(dest) || File.Exists(dest) || Directory.Exists(dest + PartsPaths.PartsSuffix)) continue;
                         if (PartsPaths.EnumeratePartialPaths(dest, roots).Any(p => File.Exists(p) || Directory.Exists(p))) continue;
                         try { File.Delete(res); removed++; } catch { }
                     }
