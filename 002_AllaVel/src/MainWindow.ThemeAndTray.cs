@@ -279,7 +279,7 @@ namespace AllaVel
             if (provider == null) return;
             if (IsLoggedInAny && _panAccount.ActiveKind == kind)
             {
-                try { ((IDisposable)provider).Dispose(); } catch { }
+                try { provider.Dispose(); } catch { }
                 return;
             }
             IPanProvider old;
@@ -287,7 +287,7 @@ namespace AllaVel
             // stored.
             if (_panAccount.ProviderCache.TryGetValue(kind, out old) && old != null && old != provider)
             {
-                try { ((IDisposable)old).Dispose(); } catch { }
+                try { old.Dispose(); } catch { }
             }
             _panAccount.ProviderCache[kind] = provider;
         }
@@ -369,7 +369,7 @@ namespace AllaVel
                     {
                         if (provider != null)
                         {
-                            try { ((IDisposable)provider).Dispose(); } catch { }
+                            try { provider.Dispose(); } catch { }
                         }
                         // When there is no usable provider, Aliyun and Xunlei try to renew their
                         // credential. PanLive is not written here, so any previous result stays in
@@ -390,11 +390,11 @@ namespace AllaVel
                     }
                     catch
                     {
-                        try { ((IDisposable)provider).Dispose(); } catch { }
+                        try { provider.Dispose(); } catch { }
                         throw;
                     }
                     if (ok) PrewarmProvider(kind, provider);
-                    else { try { ((IDisposable)provider).Dispose(); } catch { } }
+                    else { try { provider.Dispose(); } catch { } }
                     if (ok && _panAccount.ProviderCache.TryGetValue(kind, out var kept) && ReferenceEquals(kept, provider)) PersistProviderToken(kind, provider);
                 }
 

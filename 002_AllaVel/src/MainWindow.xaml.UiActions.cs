@@ -422,7 +422,7 @@ public partial class MainWindow
         }
         try
         {
-            (_share.Provider as IDisposable)?.Dispose();
+            _share.Provider?.Dispose();
             _share.Provider = null;
         }
         catch
