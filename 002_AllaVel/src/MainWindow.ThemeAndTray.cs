@@ -872,23 +872,23 @@ namespace AllaVel
             rootEl.UpdateLayout();
             var geo = new EllipseGeometry(centerInRoot, 0, 0);
             rootEl.Clip = geo;
-            int my = ++_themeRevealSeq; // 只有最新一次动画的 Completed 才收尾，旧动画的 Completed 静默丢弃
+            int revealSeq = ++_themeRevealSeq; // 只有最新一次动画的 Completed 才收尾，旧动画的 Completed 静默丢弃
             var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
             var dur = TimeSpan.FromMilliseconds(420);
-            var anim = new DoubleAnimation(0, radius, dur) { EasingFunction = ease };
-            var anim2 = new DoubleAnimation(0, radius, dur) { EasingFunction = ease };
+            var radiusXAnim = new DoubleAnimation(0, radius, dur) { EasingFunction = ease };
+            var radiusYAnim = new DoubleAnimation(0, radius, dur) { EasingFunction = ease };
             // Only the X animation's Completed does the cleanup. Both animations share the same
             // duration and easing, so Y has finished by then too.
-            anim.Completed += (s, e) =>
+            radiusXAnim.Completed += (s, e) =>
             {
-                if (my != _themeRevealSeq) return;
+                if (revealSeq != _themeRevealSeq) return;
                 try { afterApply(); } catch { }
                 rootEl.Clip = null;
                 ThemeOldSnapshot.Visibility = Visibility.Collapsed;
                 ThemeOldSnapshot.Source = null;
             };
-            geo.BeginAnimation(EllipseGeometry.RadiusXProperty, anim);
-            geo.BeginAnimation(EllipseGeometry.RadiusYProperty, anim2);
+            geo.BeginAnimation(EllipseGeometry.RadiusXProperty, radiusXAnim);
+            geo.BeginAnimation(EllipseGeometry.RadiusYProperty, radiusYAnim);
         }
     }
 }
