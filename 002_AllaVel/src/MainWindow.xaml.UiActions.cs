@@ -127,7 +127,7 @@ public partial class MainWindow
 
         LogDetail(string.Format(
             "已按文件大小分配连接数（总预算 {0}）：{1} —— 大文件多分、小文件少分，每文件不低于 {2} 路。",
-            DownloadConnBudget, sb, 4));
+            DownloadConnBudget, sb, MinThreadsPerFile));
     }
 
     private void OnDiagnostics(DiagnosticsSnapshot? snap)
