@@ -873,7 +873,7 @@ namespace AllaVel
                 {
                     // Forgetting the last key means the same share is parsed again after the
                     // listener is turned back on.
-                    _clipboardLastPwdId = null;
+                    _clipboardLastShareKey = null;
                 }
             }
             catch (Exception ex)
@@ -911,12 +911,12 @@ namespace AllaVel
                 // Duplicates are detected by pan kind plus share id only. Copying the same share
                 // again, even with a different passcode, doesn't trigger another parse.
                 var key = shareRef.Kind + ":" + shareRef.ShareId;
-                if (string.Equals(key, _clipboardLastPwdId, StringComparison.Ordinal))
+                if (string.Equals(key, _clipboardLastShareKey, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                _clipboardLastPwdId = key;
+                _clipboardLastShareKey = key;
                 FillAndParse(shareRef.RawUrl, shareRef.Passcode);
             }
             catch (Exception ex)

@@ -121,7 +121,7 @@ namespace AllaVel
         private System.Windows.Controls.Button? _enqueueBusyBtn;
         private System.IntPtr _clipboardHookHwnd = IntPtr.Zero;
         private System.IntPtr _hooksOnHwnd = IntPtr.Zero;
-        private string _clipboardLastPwdId = "";
+        private string _clipboardLastShareKey = "";
         private static readonly System.Text.RegularExpressions.Regex ClipboardUrlRx = new(@"https?://\S+", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         private const int MaxClipboardScanChars = 20000;
         /// <summary>批量入队/批量下载的确认门槛。</summary>
