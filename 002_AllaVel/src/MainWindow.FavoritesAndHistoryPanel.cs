@@ -98,7 +98,7 @@ namespace AllaVel
             var vkey = FavoriteStore.ValidityKey(it.PanKind, it.ShareId);
             if (!_favoriteBadges.TryGetValue(vkey, out var bList))
             {
-                bList = new List<Border> { };
+                bList = new List<Border>();
                 _favoriteBadges[vkey] = bList;
             }
             bList.Add(badgeBorder);
