@@ -468,7 +468,7 @@ public partial class MainWindow
                 // pan has not been parked yet, so it stays active.
                 if (provider == null || !provider.IsLoggedIn)
                 {
-                    try { (provider as IDisposable)?.Dispose(); }
+                    try { provider?.Dispose(); }
                     catch { }
                     return false;
                 }
