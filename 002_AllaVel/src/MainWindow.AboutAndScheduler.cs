@@ -605,9 +605,9 @@ namespace AllaVel
         {
             try
             {
-                GitHubRelease m = await UpdateService.CheckNowAsync();
+                GitHubRelease release = await UpdateService.CheckNowAsync();
                 // A null release means the check itself failed, not that no update exists.
-                if (m == null)
+                if (release == null)
                 {
                     SetAboutUpdateStatus("检查失败：网络不通或接口异常，请稍后再试。", true);
                     Log("检查更新失败（网络不通或接口异常），稍后再试。");
@@ -615,22 +615,22 @@ namespace AllaVel
                 }
                 if (UpdateService.Settings != null)
                 {
-                    UpdateService.Apply(UpdateService.Settings, m);
+                    UpdateService.Apply(UpdateService.Settings, release);
                 }
                 // The prompt opens only for a strictly newer version. It still opens for a version
                 // the user ignored before, because this check was requested by hand.
-                if (m.Version != null && UpdateService.CurrentVersion != null
-                    && m.Version.CompareTo(UpdateService.CurrentVersion) > 0)
+                if (release.Version != null && UpdateService.CurrentVersion != null
+                    && release.Version.CompareTo(UpdateService.CurrentVersion) > 0)
                 {
-                    ShowUpdatePrompt(m);
+                    ShowUpdatePrompt(release);
                     if (UpdateService.HasUpdate)
                     {
-                        SetAboutUpdateStatus("已打开更新窗口 v" + m.Version + "。", false);
+                        SetAboutUpdateStatus("已打开更新窗口 v" + release.Version + "。", false);
                     }
                     else
                     {
                         SetAboutUpdateStatus(
-                            "已打开 v" + m.Version + " 的更新窗口（你之前忽略过这个版本）。",
+                            "已打开 v" + release.Version + " 的更新窗口（你之前忽略过这个版本）。",
                             false);
                     }
                 }
@@ -661,15 +661,15 @@ namespace AllaVel
             }
         }
 
-        private void ShowUpdatePrompt(GitHubRelease m)
+        private void ShowUpdatePrompt(GitHubRelease release)
         {
-            if (m == null)
+            if (release == null)
             {
                 return;
             }
             try
             {
-                UpdatePromptWindow upd = new UpdatePromptWindow(m);
+                UpdatePromptWindow upd = new UpdatePromptWindow(release);
                 upd.Owner = this;
                 upd.ShowDialog();
                 // ShowDialog blocks until the window closes. An ignore choice is saved immediately
@@ -678,7 +678,7 @@ namespace AllaVel
                 {
                     UpdateService.IgnoreCurrent(UpdateService.Settings);
                     SettingsStore.Save(UpdateService.Settings);
-                    SetAboutUpdateStatus("已忽略 v" + m.Version + " 的更新提醒。", false);
+                    SetAboutUpdateStatus("已忽略 v" + release.Version + " 的更新提醒。", false);
                 }
             }
             catch (Exception ex)
