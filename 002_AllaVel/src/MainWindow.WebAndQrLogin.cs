@@ -417,11 +417,11 @@ namespace AllaVel
                         SetQrStatus(DescribeExpired(result) + " 点「刷新二维码」可重新获取。", "#C0392B");
                         return;
                     }
-                    var ex = await svc.ExchangeTicketAsync(result.Ticket);
-                    if (!ex.Ok) { SetQrStatus(ex.Message, "#C0392B"); return; }
+                    var exchange = await svc.ExchangeTicketAsync(result.Ticket);
+                    if (!exchange.Ok) { SetQrStatus(exchange.Message, "#C0392B"); return; }
 
                     // 换得的 Cookie 是网页登录态，同样走 ApplyLoginAsync
-                    await ApplyLoginAsync(ex.Cookie, AllaVel.Core.Api.PanKind.Quark);
+                    await ApplyLoginAsync(exchange.Cookie, AllaVel.Core.Api.PanKind.Quark);
                     SetQrStatus("登录成功", "#2E7D32");
                     HideQrImage();
                     // 登录成功即自动关闭窗口，直接进入主界面
