@@ -383,31 +383,31 @@ private async Task QueueInChunksAsync(List<ShareFileItem> files, bool forceNoSav
                     items = await GetDownloadItemsAsync(chunk, ct, forceNoSave: true);
                 }
 
-                var cs = await BuildJobs(items, srcKind, ct, takenDests).ConfigureAwait(true);
+                var chunkJobs = await BuildJobs(items, srcKind, ct, takenDests).ConfigureAwait(true);
 
                 // A chunk that yields no jobs is reported to the chain as skipped, so the chain's
                 // chunk count still reaches its total.
-                if (cs is null || cs.Count == 0)
+                if (chunkJobs is null || chunkJobs.Count == 0)
                 {
                     chain.SkipChunk();
                     continue;
                 }
 
-                var rows = new System.Collections.Generic.List<TaskItem>(cs.Count);
-                foreach (var job in cs) rows.Add(new TaskItem(job, job.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
+                var rows = new System.Collections.Generic.List<TaskItem>(chunkJobs.Count);
+                foreach (var job in chunkJobs) rows.Add(new TaskItem(job, job.Name, taskGroup != null ? taskGroup.Id : null, taskGroup != null ? taskGroup.Name : null));
                 AddTaskRows(rows);
-                chain.AllJobs.AddRange(cs);
-                queued += cs.Count;
+                chain.AllJobs.AddRange(chunkJobs);
+                queued += chunkJobs.Count;
                 if (chunks.Count > 1)
-                    Log("已加入下载队列: " + cs.Count + " 个文件（累计 " + queued + "/" + files.Count + "）");
+                    Log("已加入下载队列: " + chunkJobs.Count + " 个文件（累计 " + queued + "/" + files.Count + "）");
                 else
-                    Log("已加入下载队列: " + cs.Count + " 个文件");
-                ShowIsland(cs.Count, SumJobBytes(cs));
+                    Log("已加入下载队列: " + chunkJobs.Count + " 个文件");
+                ShowIsland(chunkJobs.Count, SumJobBytes(chunkJobs));
                 SetIslandChainProgress(queued, files.Count, null);
                 chain.ChunkStarted();
                 // This call is not awaited, so the next chunk's links are fetched while this chunk
                 // downloads. Pacing comes only from WaitForWatermarkAsync.
-                RunJobsCoreAsync(cs, chain);
+                RunJobsCoreAsync(chunkJobs, chain);
             }
             }
             finally
