@@ -543,8 +543,7 @@ namespace AllaVel
             };
             // The refresher lambda needs the finished job, so it is assigned after the
             // initializer, where job is already definitely assigned.
-            var captured = job;
-            job.LinkRefresher = ct => RefreshLinkAsyncForPending(captured, ct);
+            job.LinkRefresher = ct => RefreshLinkAsyncForPending(job, ct);
             // Set only for share-origin Quark tasks.
             job.ResumeCannotRefresh = p.FromShare && p.PanKindValue == (int)PanKind.Quark;
             return job;

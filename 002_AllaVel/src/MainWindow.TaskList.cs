@@ -525,7 +525,6 @@ namespace AllaVel
             foreach (TaskItem li in rows)
             {
                 {
-                    string destForCleanup;
                     string destToDelete = li.Job.Dest;
                     string nameToDelete = li.Name;
                     // The rows in this selection are passed as ignored, so two selected rows
@@ -568,9 +567,8 @@ namespace AllaVel
                         RemoveTaskRow(li);   // 未运行的直接移除任务行
                         DeleteLocalFilesAsync(destToDelete, nameToDelete);
                         // 清理这个路径下的存储记录
-                        destForCleanup = destToDelete;
                         this.Dispatcher.BeginInvoke(new System.Action(async () => {
-                            await CleanupStoredForDestAsync(destForCleanup);
+                            await CleanupStoredForDestAsync(destToDelete);
                         }));
                     }
                 }
@@ -589,9 +587,8 @@ namespace AllaVel
             string destToDelete = item.Job?.Dest;
             string nameToDelete = item.Name;
             RemoveTaskRow(item);
-            string destForCleanup = destToDelete;
             this.Dispatcher.BeginInvoke(new System.Action(async () => {
-                await CleanupStoredForDestAsync(destForCleanup);
+                await CleanupStoredForDestAsync(destToDelete);
             }));
             // Stored-record cleanup still runs for rows that keep their files. Only the disk
             // deletion is skipped.
@@ -638,16 +635,15 @@ namespace AllaVel
         private void ScheduleDeleteWatchdog(TaskItem item)
         {
             if (item == null) return;
-            TaskItem captured = item;
             // The continuation runs on a pool thread, so the DeletePending check is done on the UI
             // thread after BeginInvoke.
             System.Threading.Tasks.Task.Delay(DeleteWaitTimeoutMs).ContinueWith(_ => {
                 try
                 {
                     this.Dispatcher.BeginInvoke(new System.Action(() => {
-                        if (!captured.DeletePending) return;  // 已被 FinishDelete 收口过
-                        Log("删除超时（30 秒没等到下载器停下），任务行已移除，后台收尾与本地清理继续：「" + captured.Name + "」");
-                        FinishDelete(captured);
+                        if (!item.DeletePending) return;  // 已被 FinishDelete 收口过
+                        Log("删除超时（30 秒没等到下载器停下），任务行已移除，后台收尾与本地清理继续：「" + item.Name + "」");
+                        FinishDelete(item);
                     }));
                 }
                 catch { }
