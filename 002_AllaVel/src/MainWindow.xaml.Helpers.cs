@@ -250,10 +250,10 @@ public partial class MainWindow
             if (_logAll.Count <= LogMaxLines)
                 return false;
 
-            var remove = 1500;
-            if (remove < TrimSweep)
-                remove = TrimSweep;
-            var excess = _logAll.Count - remove;
+            var keep = 1500;
+            if (keep < TrimSweep)
+                keep = TrimSweep;
+            var excess = _logAll.Count - keep;
             if (excess <= 0)
                 return false;
 
