@@ -45,7 +45,7 @@ namespace AllaVel
         {
             // True for negative indexes and for index >= _webFiles.Length, so GetWebFile can index
             // directly afterwards.
-            return index < 0 || !(index < _webFiles.Length);
+            return index < 0 || index >= _webFiles.Length;
         }
 
         private ShareFileItem GetWebFile(int index)
