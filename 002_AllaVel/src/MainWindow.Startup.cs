@@ -157,7 +157,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
         _progressLogTimer = new DispatcherTimer(TimeSpan.FromSeconds(ProgressLogSec), DispatcherPriority.Background,
             (_, _) => LogAggregateProgress(), Dispatcher);
         _progressLogTimer.Start();
-        _capacityTimer = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background,
+        _capacityTimer = new DispatcherTimer(TimeSpan.FromSeconds(CapacityRefreshSec), DispatcherPriority.Background,
             (_, _) => OnCapacityTick(), Dispatcher);
         _capacityTimer.Start();
 
