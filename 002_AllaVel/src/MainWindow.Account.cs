@@ -257,9 +257,8 @@ namespace AllaVel
             foreach (var acc in accounts)
             {
                 if (acc == null || string.IsNullOrWhiteSpace(acc.Cookie)) continue;
-                var a = acc;
-                string name = string.IsNullOrEmpty(a.DisplayName) ? a.Key : a.DisplayName;
-                items.Add(Tuple.Create<string, Action>((activeKind && a.IsPrimary ? "✓ " : "") + name, () => { _ = SwitchToAccountAsync(kind, a); }));
+                string name = string.IsNullOrEmpty(acc.DisplayName) ? acc.Key : acc.DisplayName;
+                items.Add(Tuple.Create<string, Action>((activeKind && acc.IsPrimary ? "✓ " : "") + name, () => { _ = SwitchToAccountAsync(kind, acc); }));
             }
             items.Add(Tuple.Create<string, Action>("登录新账号", () => OpenWebLoginForNewAccount(kind)));
             ShowChoiceMenu(sender, items.ToArray());
@@ -326,17 +325,15 @@ namespace AllaVel
             root.Children.Add(hint);
 
             var list = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-            foreach (var g in groups)
+            foreach (var group in groups)
             {
-                var group = g;
                 group.HeadBox = new CheckBox { Content = group.DisplayName, IsChecked = true, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 2) };
                 group.Body = new StackPanel { Margin = new Thickness(22, 0, 0, 0) };
                 foreach (var acc in group.Accounts)
                 {
-                    var a = acc;
-                    var box = new CheckBox { Content = string.IsNullOrEmpty(a.DisplayName) ? a.Key : a.DisplayName, IsChecked = true, Margin = new Thickness(0, 2, 0, 2) };
-                    box.Checked += (s, args) => group.AccountChecked[a.Key ?? ""] = true;
-                    box.Unchecked += (s, args) => group.AccountChecked[a.Key ?? ""] = false;
+                    var box = new CheckBox { Content = string.IsNullOrEmpty(acc.DisplayName) ? acc.Key : acc.DisplayName, IsChecked = true, Margin = new Thickness(0, 2, 0, 2) };
+                    box.Checked += (s, args) => group.AccountChecked[acc.Key ?? ""] = true;
+                    box.Unchecked += (s, args) => group.AccountChecked[acc.Key ?? ""] = false;
                     group.Body.Children.Add(box);
                 }
                 group.HeadBox.Checked += (s, args) => { group.Checked = true; group.Body.IsEnabled = true; };
