@@ -605,18 +605,18 @@ namespace AllaVel
                         + "回「下载」页重新解析这个分享即可接着下（不会重下）。");
                     return new ResumeFetchOutcome { NeedsReparse = true, Name = p.Name };
                 }
-                var sl = await FetchShareLinkForPendingAsync(kind, p.PwdId, p.Passcode, p.StartFid, p.Fid, p.Token, ct).ConfigureAwait(false);
-                url = sl == null ? null : sl.Url;
+                var shareLink = await FetchShareLinkForPendingAsync(kind, p.PwdId, p.Passcode, p.StartFid, p.Fid, p.Token, ct).ConfigureAwait(false);
+                url = shareLink == null ? null : shareLink.Url;
                 // A reason is recorded only when a response came back without a URL; a null
                 // response leaves the reason empty.
-                if (string.IsNullOrEmpty(url) && sl != null) { failWhy = sl.Error; failLogin = sl.NeedLogin; }
+                if (string.IsNullOrEmpty(url) && shareLink != null) { failWhy = shareLink.Error; failLogin = shareLink.NeedLogin; }
                 // 取链响应带大小：拿到就记下。
-                if (sl != null && sl.Size > 0)
+                if (shareLink != null && shareLink.Size > 0)
                 {
                     // The record's size is filled only when it is unknown, but knownSizes always
                     // takes the response size, which is used for SourceKey.
-                    if (p.Size <= 0) p.Size = sl.Size;
-                    knownSizes[p] = sl.Size;
+                    if (p.Size <= 0) p.Size = shareLink.Size;
+                    knownSizes[p] = shareLink.Size;
                 }
             }
             else if (route == ResumeRoute.ProviderOwn)
