@@ -104,7 +104,7 @@ namespace AllaVel
                 if (_files.Count == 0) NoticeParse("链接已失效或网络故障"); else NoticeParse("解析成功，共 " + _files.Count + " 个文件");
                 NotifyIfHidden("已解析剪贴板里的分享链接", _files.Count > 0 ? ("共 " + _files.Count + " 个文件。双击托盘图标打开窗口即可下载。") : "该分享的当前目录是空的（文件可能在子目录里）。双击托盘图标打开窗口查看。");
             }
-            catch (PasscodeRequiredException pre) { { string t = string.IsNullOrEmpty(pre.ShareTitle) ? "" : "：" + pre.ShareTitle; Log("该分享需要提取码" + t + "，请在提取码框填写后重试"); NoticeParse("该分享需要提取码，请在提取码框填写后重试"); try { if (PassBox != null) PassBox.Focus(); } catch { } } }
+            catch (PasscodeRequiredException pre) { string t = string.IsNullOrEmpty(pre.ShareTitle) ? "" : "：" + pre.ShareTitle; Log("该分享需要提取码" + t + "，请在提取码框填写后重试"); NoticeParse("该分享需要提取码，请在提取码框填写后重试"); try { if (PassBox != null) PassBox.Focus(); } catch { } }
             catch (Exception ex) { Log("解析失败: " + ex.Message); NoticeParse("链接已失效或网络故障"); NotifyIfHidden("自动解析失败", ex.Message); }
             finally { SetBusy(false); if (ownsBusy) await EndBusyAsync(ParseBtn, tk0); }
         }
