@@ -270,7 +270,7 @@ namespace AllaVel
             }
 
             // 整块透明行：双击用默认应用打开
-            var rowBg = (Brush)System.Windows.Media.Brushes.Transparent; // 命中区走 ListBoxItem 的 hover trigger
+            var rowBg = System.Windows.Media.Brushes.Transparent; // 命中区走 ListBoxItem 的 hover trigger
             // Transparent rather than null, so clicks on the padding still hit-test and reach the
             // double-click handler.
             var item = new Border
