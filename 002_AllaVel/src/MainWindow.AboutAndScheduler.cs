@@ -833,8 +833,8 @@ namespace AllaVel
             lock (_deletedPendingDests)
             {
                 DateTime now = DateTime.UtcNow;
-                DateTime cutoff = now - LogDupWindow;
-                // Entries older than LogDupWindow are pruned on every mark, so the dictionary only
+                DateTime cutoff = now - TimeSpan.FromSeconds(10);
+                // Entries older than 10 seconds are pruned on every mark, so the dictionary only
                 // holds recent deletions. ToList snapshots the keys before any removal.
                 foreach (string k in _deletedPendingDests
                              .Where(kv => kv.Value < cutoff)
@@ -860,7 +860,7 @@ namespace AllaVel
                 {
                     return false;
                 }
-                // The lookup uses a fixed 60 seconds, independent of LogDupWindow. A destination
+                // The lookup uses a fixed 60 seconds, independent of that pruning. A destination
                 // counts as recently deleted only if it is both still stored and at most 60 s old.
                 return (DateTime.UtcNow - t).TotalSeconds <= 60;
             }
