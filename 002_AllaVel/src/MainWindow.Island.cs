@@ -13,7 +13,6 @@ using AllaVel.Core;
 using AllaVel.Core.Api;
 using AllaVel.Providers;
 using AllaVel.DownloadEngine;
-using DEngineResult = AllaVel.DownloadEngine.DownloadResult;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
