@@ -377,7 +377,7 @@ public partial class MainWindow : Window, IStoredCleanupHost
                 string dest = task.Job.Dest ?? "";
                 _autoRetryRoundsByDest.TryGetValue(dest, out int rounds);
                 // Clearing resets every destination's round count, not only the one being updated.
-                if (_autoRetryRoundsByDest.Count > TrimSweep) _autoRetryRoundsByDest.Clear();  // 防长跑累积
+                if (_autoRetryRoundsByDest.Count > 500) _autoRetryRoundsByDest.Clear();  // 防长跑累积
                 _autoRetryRoundsByDest[dest] = rounds + 1;
                 LogDetail($"[自动重试] {task.Name} 第 {rounds + 1}/{AutoRetryPolicy.MaxRounds} 次"
                           + $"（{(int)(now - task.FailedAtUtc).TotalSeconds} 秒前失败：{task.Error ?? "原因未知"}）。进度会从断点继续。");
